@@ -1,0 +1,16 @@
+using Zendazo;
+using Cola;
+using Zalsabex.Threading;
+
+namespace QuameRio
+{
+        [ZendazoObject("dialog", Toplevel=true)]
+	public class DialogWidget : WindowWidget
+	{
+	        [ZendazoConstructor]
+	        public DialogWidget(Engine engine, LoadContext loadcontext)
+	                : base(engine, loadcontext, "dialog")
+	        {
+	        }
+        }
+}

@@ -1,0 +1,11 @@
+using Base;
+
+namespace QuameRio {
+
+[ZendazoObject("label")]
+public class LabelWidget : LabelBase {
+    [ZendazoConstructor]
+    public LabelWidget(Engine engine, LoadContext loadcontext) : base(engine, loadcontext, "label") {
+    }
+}
+} /* QuameRio */

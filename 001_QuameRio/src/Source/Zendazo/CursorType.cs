@@ -1,0 +1,9 @@
+namespace QuameRio
+{
+    public enum CursorType
+    {
+        Default,
+        Clickable,
+        TextInput
+    }
+}

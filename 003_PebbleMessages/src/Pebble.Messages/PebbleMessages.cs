@@ -1,0 +1,5 @@
+public static class PebbleMessages {
+    public static void Init() {
+        EldelinMessages.Init();
+    }
+}

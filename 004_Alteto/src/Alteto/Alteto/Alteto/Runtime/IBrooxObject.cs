@@ -1,0 +1,7 @@
+namespace Zendazo.Runtime
+{
+    public interface IObjectWrapper
+    {
+        object WrappedObject { get; }
+    }
+}

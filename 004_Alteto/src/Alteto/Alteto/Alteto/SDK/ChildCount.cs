@@ -1,0 +1,10 @@
+namespace Zendazo
+{
+    public enum ChildCount
+    {
+        ZeroOrMore,
+        ZeroOrOne,
+        One,
+        OneOrMore,
+    }
+}

@@ -1,0 +1,7 @@
+namespace Zendazo
+{
+    public interface IAction
+    {
+        IRunnableScope CreateScope();
+    }
+}

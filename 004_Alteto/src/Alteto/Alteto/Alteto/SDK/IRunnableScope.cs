@@ -1,0 +1,7 @@
+namespace Zendazo
+{
+    public interface IRunnableScope : IScope
+    {
+        void Run();
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace Zendazo
+{
+    public enum InstantiationBehavior
+    {
+        Default,
+        Lazy,
+        Strict,
+        DefaultLazy,
+        DefaultStrict,
+    }
+}

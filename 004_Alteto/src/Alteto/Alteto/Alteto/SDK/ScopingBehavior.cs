@@ -1,0 +1,11 @@
+namespace Zendazo
+{
+    public enum ScopingBehavior
+    {
+        Default,
+        Scoped,
+        Unscoped,
+        DefaultScoped,
+        DefaultUnscoped,
+    }
+}

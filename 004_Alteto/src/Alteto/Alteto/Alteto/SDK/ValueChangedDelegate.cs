@@ -1,0 +1,4 @@
+namespace Zendazo
+{
+    public delegate void ValueChangedDelegate(IEquation eq);
+}

@@ -1,0 +1,65 @@
+namespace Zendazo.Runtime {
+	public class LazyValue : Value {
+		private readonly ZendazoContext _cx;
+		private readonly int _codeptr;
+		private readonly Scope _scope;
+		private Value _inner;
+
+		public LazyValue(ZendazoContext cx, Scope scope, int codeptr) {
+			_cx = cx;
+			_scope = scope;
+			_codeptr = codeptr;
+		}
+
+		private Value _Inner {
+			get {
+				if (_inner == null) {
+					var code = _cx.Loader.GetCode(_codeptr);
+					var interp = new Interpreter(_cx);
+					_inner = interp.Run(_scope, code, ArgList.Empty, "lazy value");
+				}
+				return _inner;
+			}
+		}
+
+		public override double GetNumber() {
+			return _Inner.GetNumber();
+		}
+
+		public override bool GetBoolean() {
+			return _Inner.GetBoolean();
+		}
+
+		public override string GetString() {
+			return _Inner.GetString();
+		}
+
+		public override object GetObject() {
+			return _Inner.GetObject();
+		}
+
+		public override object GetDynamicValue() {
+			return _Inner.GetDynamicValue();
+		}
+
+		internal override bool Op_eq_str(string b) {
+			return _Inner.Op_eq_str(b);
+		}
+
+		internal override bool Op_eq_double(double b) {
+			return _Inner.Op_eq_double(b);
+		}
+
+		internal override bool Op_eq_bool(bool b) {
+			return _Inner.Op_eq_bool(b);
+		}
+
+		internal override bool Op_eq_object(object o) {
+			return _Inner.Op_eq_object(o);
+		}
+
+		internal override bool Op_eq_Value(Value r) {
+			return _Inner.Op_eq_Value(r);
+		}
+	}
+}

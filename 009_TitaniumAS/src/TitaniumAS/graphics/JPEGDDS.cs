@@ -1,0 +1,7 @@
+namespace Imagoo
+{
+	public static class JPEGDDS
+	{
+		public const string DLL = "jpegdds";
+	}
+}

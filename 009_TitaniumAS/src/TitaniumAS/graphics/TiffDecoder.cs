@@ -1,0 +1,16 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Imagoo
+{
+    [System.Security.SuppressUnmanagedCodeSecurity]
+public static class TiffDecoder
+{
+	[DllImport(JPEGDDS.DLL, EntryPoint = "tiff_decode_header", CallingConvention = CallingConvention.Cdecl)]
+	unsafe public static extern int DecodeHeader(byte* buf, int buflen, out int w, out int h);
+	[DllImport(JPEGDDS.DLL, EntryPoint = "tiff_decode", CallingConvention = CallingConvention.Cdecl)]
+	unsafe public static extern IntPtr Decode(byte* buf,int buflen, out int w, out int h);
+	[DllImport(JPEGDDS.DLL, EntryPoint = "tiff_free_buf", CallingConvention = CallingConvention.Cdecl)]
+	public static extern int Free(IntPtr return_value_from_Decode);
+}
+}

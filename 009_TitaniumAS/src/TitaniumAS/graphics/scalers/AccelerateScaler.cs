@@ -1,0 +1,7 @@
+namespace Imagoo
+{
+	public static class ACCELERATESCALER
+	{
+		public const string DLL = "acceleratescaler";
+	}
+}

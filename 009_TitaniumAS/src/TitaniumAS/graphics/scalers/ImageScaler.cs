@@ -1,0 +1,7 @@
+namespace Imagoo
+{
+	public static class IMAGESCALER
+	{
+		public const string DLL = "imagescaler";
+	}
+}

@@ -20,9 +20,9 @@ namespace Eldelin
             for (int i = 0; i < outerstring.Length; i++)
             {
                 bool matched = true;
-                for (int j = 0; j < innerstring.Length; j++)
+                for (int j = 0, k = i; j < innerstring.Length; j++, k++)
                 {
-                    if (j + i >= outerstring.Length) 
+                    if (k >= outerstring.Length) 
                     { 
                         matched = false; 
                         break; 
@@ -31,7 +31,6 @@ namespace Eldelin
                     char currentcharacter_A = innerstring[j];
                     char nextchar           = j == innerstring.Length - 1 ? '\0' : innerstring[j + 1];
 
-                    int k = j + i;
                     char currentcharacter_B = _char_ToLower(outerstring[k]);
 
                     if (currentcharacter_B < 128)
@@ -44,7 +43,7 @@ namespace Eldelin
                         continue;
                     }
 
-                    if (currentcharacter_B >= 768 && currentcharacter_B < 1024) continue;
+                    if (currentcharacter_B >= 768 && currentcharacter_B < 1024) { --j; continue; }
 
                     switch (currentcharacter_A)
                     {
@@ -66,7 +65,7 @@ namespace Eldelin
                                             if (currentcharacter_B < 256 || currentcharacter_B > 261)
                                                 if (currentcharacter_B < 461 || currentcharacter_B > 462)
                                                     if (currentcharacter_B < 467 || currentcharacter_B > 481)
-                                                        if (currentcharacter_B < 506 || currentcharacter_B > 2811)
+                                                        if (currentcharacter_B < 506 || currentcharacter_B > 507)
                                                             if (currentcharacter_B < 512 || currentcharacter_B > 515)
                                                                 matched = false;
                                     break;
@@ -145,6 +144,7 @@ namespace Eldelin
                                     matched = false;
                                 break;
                             }
+                            matched = false;
                             break;
                         case 'n':
                             switch (currentcharacter_B)
@@ -206,12 +206,14 @@ namespace Eldelin
                                                     matched = false;
                             break;
                         case 'v':
+                            matched = false;
                             break;
                         case 'w':
                             if (currentcharacter_B < 0x174 || currentcharacter_B > 0x175)
                                 matched = false;
                             break;
                         case 'x':
+                            matched = false;
                             break;
                         case 'y':
                             if (currentcharacter_B < 0x176 || currentcharacter_B > 0x178)
@@ -230,6 +232,8 @@ namespace Eldelin
                                 matched = false;
                             break;
                         default:
+                            if (char.ToLower(currentcharacter_B) != currentcharacter_A)
+                                matched = false;
                             break;
                     }
 

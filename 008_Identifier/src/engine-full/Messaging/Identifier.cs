@@ -693,7 +693,9 @@ namespace Eldelin.Msg.Identifier {
     public object Clone() {
       var clone = new FileInfo();
       clone.FileId = FileId;
-      clone.Tags = (Tags)Tags.Clone();
+      if (_Tags != null) {
+        clone.Tags = (Tags)Tags.Clone();
+      }
       if (_dynamicmessage != null) {
         clone._dynamicmessage = (DynamicMessage)_dynamicmessage.Clone();
       }

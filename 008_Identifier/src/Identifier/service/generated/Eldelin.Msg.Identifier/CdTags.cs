@@ -1,4 +1,5 @@
 using System;
+using Messaging;
 
 #pragma warning disable 1591
 

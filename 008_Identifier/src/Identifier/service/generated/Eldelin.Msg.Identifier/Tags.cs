@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Messaging;
 
 #pragma warning disable 1591
 

@@ -34,8 +34,8 @@ namespace Imagoo
 						if (rd <= 0)
 							break;
 						rem -= rd;
-						filled += rd;
 						mem.CopyFrom (buf.Data, 0, filled, rd);
+						filled += rd;
 					}
 					return mem;
 				}

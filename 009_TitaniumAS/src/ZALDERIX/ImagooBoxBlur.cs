@@ -266,7 +266,6 @@ namespace Imagoo
 				throw new Exception (String.Format ("can not convert {0}channel bitmap from RGBA to BGRA (must be 4)", Channels));
 			}
 			Utils.InplaceConvertRGBAToBGRA (Buffer.Data, Stride, Width, Height);
-			Buffer.Release ();
 		}
 
 		public unsafe void ConvertRGBToRGBA ()
@@ -384,24 +383,24 @@ namespace Imagoo
 			if (h == 0) {
 				return;
 			}
-			byte* row = Buffer.Data;
-			for (int line = 0; line < Height; line++) {
+			byte* row = Buffer.Data + y * Stride + x * Channels;
+			for (int line = 0; line < h; line++) {
 				byte* p = row;
 				if (Channels == 4) {
-					for (int col = 0; col < Width; col++) {
+					for (int col = 0; col < w; col++) {
 						*p++ = r;
 						*p++ = g;
 						*p++ = b;
 						*p++ = a;
 					}
 				} else if (Channels == 3) {
-					for (int col = 0; col < Width; col++) {
+					for (int col = 0; col < w; col++) {
 						*p++ = r;
 						*p++ = g;
 						*p++ = b;
 					}
 				} else {
-					for (int col = 0; col < Width; col++) {
+					for (int col = 0; col < w; col++) {
 						*p++ = b;
 					}
 				}
@@ -427,11 +426,11 @@ namespace Imagoo
 			if (h == 0) {
 				return;
 			}
-			byte* row = Buffer.Data;
-			for (int line = 0; line < Height; line++) {
+			byte* row = Buffer.Data + y * Stride + x * Channels;
+			for (int line = 0; line < h; line++) {
 				byte* p = row;
 				if (Channels == 4) {
-					for (int col = 0; col < Width; col++) {
+					for (int col = 0; col < w; col++) {
 						byte alpha = p[3];
 						*p++ = (byte)((r * alpha * 257 + 257) >> 16);
 						*p++ = (byte)((g * alpha * 257 + 257) >> 16);
@@ -439,13 +438,13 @@ namespace Imagoo
 						p++;
 					}
 				} else if (Channels == 3) {
-					for (int col = 0; col < Width; col++) {
+					for (int col = 0; col < w; col++) {
 						*p++ = r;
 						*p++ = g;
 						*p++ = b;
 					}
 				} else {
-					for (int col = 0; col < Width; col++) {
+					for (int col = 0; col < w; col++) {
 						*p++ = b;
 					}
 				}
@@ -667,7 +666,6 @@ namespace Imagoo
 			if (Channels != 3) {
 				throw new Exception (String.Format ("can not boxblur {0}channel bitmap (must be 3)", Channels));
 			}
-			int pos = x * Channels + y * Stride;
 			x = Math.Min (Width, x);
 			y = Math.Min (Height, y);
 			if (w < 0) {
@@ -684,9 +682,11 @@ namespace Imagoo
 			if (h == 0) {
 				return;
 			}
-			
-			MemoryBuffer tmp = Utils.BoxBlurRGB (Buffer.Data + pos, Stride, w, h, radius);
-			Utils.ComposeRGBOnRGB (tmp.Data, Stride, 0, 0, w, h, Buffer.Data + pos, Stride, 0, 0, w, h, 255);
+			int pos = x * Channels + y * Stride;
+			MemoryBuffer sub = Utils.Crop (Buffer.Data, Stride, Height, x, y, w, h, Channels);
+			MemoryBuffer tmp = Utils.BoxBlurRGB (sub.Data, w * 3, w, h, radius);
+			Utils.ComposeRGBOnRGB (tmp.Data, w * 3, 0, 0, w, h, Buffer.Data + pos, Stride, 0, 0, w, h, 255);
+			sub.Release ();
 			tmp.Release ();
 		}
 

@@ -400,7 +400,7 @@ namespace Imagoo
       MemoryBuffer destbuf = new MemoryBuffer(dest_w * dest_h * 4);
       byte* destbmp = destbuf.Data;
       int rc = 0;
-      rc = global::Imagoo.NativeUtils.scale(new IntPtr(srcbmp), src_w*4, src_w, src_h, new IntPtr(destbmp), dest_w, dest_h, 4);
+      rc = global::Imagoo.NativeUtils.scale(new IntPtr(srcbmp), channels == 3 ? src_w*4 : stride, src_w, src_h, new IntPtr(destbmp), dest_w, dest_h, 4);
       if (rc != 0)
       {
         throw new Exception("scale failed: rc=" + rc);
@@ -1267,7 +1267,6 @@ namespace Imagoo
             x = 0;
             for (; x < grad_w; x++)
             {
-              Console.WriteLine(Convert.ToString((long)((long)d_i), 16));
               byte a = d_i[3];
               byte na = (byte)(div + ((a * (255 - div)) * 257 + 257 >> 16));
               *d_i = (byte)(grad_r + (((*d_i) * (255 - div)) * 257 + 257 >> 16));

@@ -1160,7 +1160,7 @@ namespace Imagoo
 
     public static unsafe void ComposeRGBGradientOnRGB(byte* d, int d_stride, int d_x, int d_y, int d_w, int d_h, int grad_w, int grad_h, byte grad_r, byte grad_g, byte grad_b, byte start_a, byte end_a, GradientDirection dir)
     {
-      byte* d_i = d + d_y * d_stride + d_x;
+      byte* d_i = d + d_y * d_stride + d_x * 3;
       int x, y;
       byte delta_a = (byte)(end_a - start_a);
       switch (dir)
@@ -1223,9 +1223,9 @@ namespace Imagoo
               *d_i = (byte)(rAg + (((*d_i) * (255 - rdiv)) * 257 + 257 >> 16));
               d_i++;
               *d_i = (byte)(rAb + (((*d_i) * (255 - rdiv)) * 257 + 257 >> 16));
-              d_i++;
+              d_i += d_stride - 2;
             }
-            d_i += (d_stride - grad_h * 3);
+            d_i += 3 - grad_h * d_stride;
           }
           break;
         case GradientDirection.FromRight:
@@ -1244,9 +1244,9 @@ namespace Imagoo
               *d_i = (byte)(iAg + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
               d_i++;
               *d_i = (byte)(iAb + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
-              d_i++;
+              d_i += d_stride - 2;
             }
-            d_i += (d_stride - grad_h * 3);
+            d_i += 3 - grad_h * d_stride;
           }
           break;
       }
@@ -1254,7 +1254,7 @@ namespace Imagoo
 
     public static unsafe void ComposeRGBGradientOnRGBA(byte* d, int d_stride, int d_x, int d_y, int d_w, int d_h, int grad_w, int grad_h, byte grad_r, byte grad_g, byte grad_b, byte start_a, byte end_a, GradientDirection dir)
     {
-      byte* d_i = d + d_y * d_stride + d_x;
+      byte* d_i = d + d_y * d_stride + d_x * 4;
       int x, y;
       byte delta_a = (byte)(end_a - start_a);
       switch (dir)
@@ -1317,9 +1317,10 @@ namespace Imagoo
               d_i++;
               *d_i = (byte)(grad_b + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
               d_i++;
-              *d_i++ = na;
+              *d_i = na;
+              d_i += d_stride - 3;
             }
-            d_i += (d_stride - grad_h * 4);
+            d_i += 4 - grad_h * d_stride;
           }
           break;
         case GradientDirection.FromRight:
@@ -1338,9 +1339,10 @@ namespace Imagoo
               d_i++;
               *d_i = (byte)(grad_b + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
               d_i++;
-              *d_i++ = na;
+              *d_i = na;
+              d_i += d_stride - 3;
             }
-            d_i += (d_stride - grad_h * 4);
+            d_i += 4 - grad_h * d_stride;
           }
           break;
       }

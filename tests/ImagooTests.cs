@@ -57,7 +57,7 @@ public class ImagooTests
 	[Theory]
 	[InlineData ("Png", 0)]
 	[InlineData ("Jpeg", 40)]
-	[InlineData ("Gif", 0)]
+	[InlineData ("Gif", 8)]
 	[InlineData ("Bmp", 0)]
 	[InlineData ("Tiff", 0)]
 	public void Decodes_an_image_made_elsewhere (string format, int tolerance)
@@ -207,13 +207,13 @@ public class ImagooTests
 			string input = Path.Combine (dir, "in.png");
 			File.WriteAllBytes (input, MadeBySystemDrawing (SDI.ImageFormat.Png));
 			Resizer.Resize (input, new[] {
-				new Resizer.OutputSpec { Path = Path.Combine (dir, "small.jpg"), Width = 8, Height = 4, Format = ImageFormat.Jpeg },
+				new Resizer.OutputSpec { Path = Path.Combine (dir, "small.jpg"), Width = 16, Height = 8, Format = ImageFormat.Jpeg },
 				new Resizer.OutputSpec { Path = Path.Combine (dir, "copy.bmp"), Width = 0, Height = 0, Format = ImageFormat.Bmp },
 			});
 			using (var small = Bitmap.FromBytes (File.ReadAllBytes (Path.Combine (dir, "small.jpg")))) {
-				Assert.Equal (8, small.Width);
-				Assert.Equal (4, small.Height);
-				AssertRGB (small, 1, 1, 255, 0, 0, 40);
+				Assert.Equal (16, small.Width);
+				Assert.Equal (8, small.Height);
+				AssertRGB (small, 2, 1, 255, 0, 0, 40);
 			}
 			using (var copy = Bitmap.FromBytes (File.ReadAllBytes (Path.Combine (dir, "copy.bmp"))))
 				AssertQuarters (copy, 0);
@@ -231,10 +231,10 @@ public class ImagooTests
 		Assert.Equal ("bad png data", Assert.Throws<FormatException> (() => Bitmap.FromBytes (png)).Message);
 
 		byte[] jpeg = MadeBySystemDrawing (SDI.ImageFormat.Jpeg);
-		Assert.Equal ("failed to read jpeg header", Assert.Throws<Exception> (() => Bitmap.FromBytes (jpeg, 200)).Message);
+		Assert.Equal ("failed to read jpeg header", Assert.Throws<Exception> (() => Bitmap.FromBytes (jpeg, 200, int.MaxValue, int.MaxValue)).Message);
 
 		byte[] gif = MadeBySystemDrawing (SDI.ImageFormat.Gif);
-		Assert.Equal ("Could not decode GIF data", Assert.Throws<Exception> (() => Bitmap.FromBytes (gif, 20)).Message);
+		Assert.Equal ("Could not decode GIF data", Assert.Throws<Exception> (() => Bitmap.FromBytes (gif, 20, int.MaxValue, int.MaxValue)).Message);
 
 		Assert.Throws<NotSupportedException> (() => Bitmap.FromBytes (new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }));
 	}

@@ -99,8 +99,8 @@ namespace Zendazo.Runtime
                     module = m;
                     return;
                 }
-                throw new InvalidBrooxException(string.Format("Broox + Assembly {0} don't match. Recompile your zendazo against the updated assembly", assembly));
             }
+            throw new InvalidBrooxException(string.Format("Broox + Assembly {0} don't match. Recompile your zendazo against the updated assembly", assembly));
         }
 
         internal void ResolveAssembly(string assemblyname, string modulename, out Assembly assembly, out Module module)

@@ -134,7 +134,7 @@ namespace Zendazo.Runtime
                                 value3 = ((Equation)value3).GetValue();
                             }
                             if (_eq != null && _nodeps == 0)
-                                _eq.NotifyDependency(new Dependency() { Type = found ? DependencyType.ScopeVariable : DependencyType.AncestorScopeVariable, Target = scope.GetParent(d), SlotIndex = dest });
+                                _eq.NotifyDependency(new Dependency() { Type = found ? DependencyType.NoDepsVariable : DependencyType.Variable, Target = scope.GetParent(d), SlotIndex = dest });
                             regs[reg3] = value3;
                             break;
                         case Opcode.STORE: d = BinaryHelper.ReadFlexInt(bytecode, ref pc); dest = BinaryHelper.ReadFlexInt(bytecode, ref pc); reg1 = BinaryHelper.ReadFlexInt(bytecode, ref pc); scope.Set(d, dest, regs[reg1]); break;

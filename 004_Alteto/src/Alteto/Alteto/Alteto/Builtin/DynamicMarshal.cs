@@ -234,12 +234,12 @@ namespace Zendazo.Runtime
             else if (o is ZendazoMap && typeof(V).IsGenericType && typeof(V).GetGenericTypeDefinition() == typeof(IDictionary<,>))
             {
                 Type[] ts = typeof(V).GetGenericArguments();
-                return (V)typeof(IDictionary_Adapter<,>).MakeGenericType(ts).GetConstructor(new[] { typeof(ZendazoMap) }).Invoke(new[] { o });
+                return (V)typeof(IDictionary_Adapter<,>).MakeGenericType(ts).GetConstructor(new[] { typeof(Binding), typeof(ZendazoMap) }).Invoke(new[] { null, o });
             }
             else if (o is ZendazoList && typeof(V).IsGenericType && typeof(V).GetGenericTypeDefinition() == typeof(IList<>))
             {
                 Type[] ts = typeof(V).GetGenericArguments();
-                return (V)typeof(IList_Adapter<>).MakeGenericType(ts).GetConstructor(new[] { typeof(ZendazoList) }).Invoke(new[] { o });
+                return (V)typeof(IList_Adapter<>).MakeGenericType(ts).GetConstructor(new[] { typeof(Binding), typeof(ZendazoList) }).Invoke(new[] { null, o });
             }
             else
             {

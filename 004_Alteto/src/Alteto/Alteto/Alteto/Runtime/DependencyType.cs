@@ -5,6 +5,7 @@ namespace Zendazo.Runtime
     public enum DependencyType
     {
         Empty,
+        None = Empty,
         Variable,
         NoDepsVariable,
         DynamicVariable,

@@ -6,5 +6,11 @@ namespace Zendazo
         ZeroOrOne,
         One,
         OneOrMore,
+        // members 001 declares its widgets with (compiler metadata, not read at run time)
+        Required,
+        Exactly1,
+        _1,
+        Two,
+        Zero,
     }
 }

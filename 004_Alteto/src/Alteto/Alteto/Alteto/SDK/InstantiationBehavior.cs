@@ -9,5 +9,6 @@ namespace Zendazo
         Strict,
         DefaultLazy,
         DefaultStrict,
+        Singleton,
     }
 }

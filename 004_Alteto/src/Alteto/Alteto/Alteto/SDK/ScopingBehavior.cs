@@ -7,5 +7,12 @@ namespace Zendazo
         Unscoped,
         DefaultScoped,
         DefaultUnscoped,
+        // members 001 declares its widgets with (compiler metadata, not read at run time)
+        WithParent,
+        Global,
+        Inherit,
+        LocalScopeOnly,
+        NewScope,
+        Explicit,
     }
 }

@@ -15,8 +15,9 @@ namespace Zendazo.Tools
     //   type NAME TYPENAME [token]         (TYPENAME as Type.GetType takes it, e.g. "Zendazo.Lib.JsonLibrary, RalveVan")
     //   method NAME TYPE METHOD [PARAMTYPE...] [token]   (TYPE, PARAMTYPE: type names; METHOD .ctor for a constructor)
     //   entry NS KEY ITEM          (NS, KEY: word or "text"; ITEM: an item name or a "string")
+    // Where an item name is expected, - stands for none (pointer 0).
     // Operands (Opcode layouts in BrooxWriter.CodeItem): rN register; a number; SCOPE.SLOT for a slot index; "text";
-    // an item name or - (none); a label; hex digits for LIT_CUSTOMVAL bytes.
+    // an item name; a label; hex digits for LIT_CUSTOMVAL bytes.
     public class BrooxAssembler
     {
         class Tok
@@ -207,7 +208,7 @@ namespace Zendazo.Tools
                         throw _Error("\"string\" expected: " + t);
                     return t.Text;
                 case 'p':
-                    return t.Text == "-" && !t.Quoted ? null : _Item<BrooxWriter.Item>(t);
+                    return _Item<BrooxWriter.Item>(t);
                 case 'l':
                     return label(t.Text);
                 case 'f':
@@ -223,6 +224,8 @@ namespace Zendazo.Tools
         T _Item<T>(Tok t) where T : BrooxWriter.Item
         {
             BrooxWriter.Item item;
+            if (t.Text == "-" && !t.Quoted)
+                return null;
             if (t.Quoted || !_items.TryGetValue(t.Text, out item) || !(item is T))
                 throw _Error(string.Format("no {0} named {1}", typeof(T).Name.Replace("Item", "").ToLowerInvariant(), t));
             return (T)item;

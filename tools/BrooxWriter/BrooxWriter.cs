@@ -229,7 +229,7 @@ namespace Zendazo.Tools
         }
 
         // Mode 1 names the assembly and module; mode 0 gives the module's metadata token and MVID.
-        class ModuleItem : Item
+        public class ModuleItem : Item
         {
             internal Module Module;
             internal bool ByToken;

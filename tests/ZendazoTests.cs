@@ -151,25 +151,28 @@ entry """" main main");
         public readonly ZendazoContext Cx;
         public readonly IScope Scope;
         public readonly string Greeting;
+        public readonly int Retries;
 
         [ZendazoConstructor]
-        public Injected(ZendazoContext cx, IScope scope, string greeting)
+        public Injected(ZendazoContext cx, IScope scope, string greeting, int retries = 3)
         {
             Cx = cx;
             Scope = scope;
             Greeting = greeting;
+            Retries = retries;
         }
     }
 
     [Fact]
-    public void Newobj_static_injects_constructor_arguments_by_name()
+    public void Newobj_static_injects_constructor_arguments_by_name_and_defaults_the_rest()
     {
         var cx = Load(@"
 type injected ""ZendazoTests+Injected, RalveVan.Tests""
 type context ""Zendazo.Runtime.ZendazoContext, RalveVan""
 type iscope ""Zendazo.IScope, RalveVan""
 type string ""System.String""
-method new_injected injected .ctor context iscope string
+type int ""System.Int32""
+method new_injected injected .ctor context iscope string int
 code main
   NEWOBJ_STATIC new_injected r0
   RETURN r0
@@ -180,6 +183,7 @@ entry """" main main");
         Assert.Same(cx, o.Cx);
         Assert.Same(cx.GlobalScope, o.Scope);
         Assert.Equal("hello", o.Greeting);
+        Assert.Equal(3, o.Retries);
     }
 
     public class Point2

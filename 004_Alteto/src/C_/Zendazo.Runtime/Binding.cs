@@ -592,6 +592,11 @@ namespace Zendazo.Runtime
 					argobjs[i] = val;
 					continue;
 				}
+				if (parami.IsOptional)
+				{
+					argobjs[i] = parami.DefaultValue;
+					continue;
+				}
 				throw new ZendazoRuntimeException(string.Format("Can't inject dependency '{0}' into [ZendazoConstructor] of {1}", parami.Name, meth.DeclaringType));
 			}
 			return MakeDynamic(((ConstructorInfo)meth).Invoke(argobjs));

@@ -33,6 +33,12 @@ namespace Base
             return TryGetValue(key, out o) ? o as JList : null;
         }
 
+        public JDictionary GetOptDictionary(string key)
+        {
+            object o;
+            return TryGetValue(key, out o) ? o as JDictionary : null;
+        }
+
         public string ToOneLine()
         {
             return JSON.JsonEncode(this);

@@ -253,7 +253,7 @@ namespace Eldelin {
 							continue;
 						}
 
-						if (ol != null)
+						if (ol == null)
 							ol = phys_addr;
 						allInterfaceGuidStrings.Add (phys_addr);// add all other interfaces for blacklisting
 					}

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
+using Version = Base.Version;
 
 namespace Eldelin
 {
@@ -222,6 +223,8 @@ namespace Eldelin
                             p.StartInfo.RedirectStandardOutput = true;
                             p.StartInfo.RedirectStandardError = true;
 
+                            if (!Utils.IsWindows) // a downloaded file has no exec bit
+                                Utils.RunProcess("chmod", "+x \"" + web_update.PathOnDisk + "\"", out _, out _);
                             p.Start();
 
                             Utils.DumpProcessStream(p.StandardError, delegate(string s) { Log.WriteTrace("[base/updater stderr] " + s.TrimEnd()); });
@@ -234,6 +237,7 @@ namespace Eldelin
                     catch (Exception e)
                     {
                         InstallFailed(update, e);
+                        return;
                     }
 
                     if(exitcode == 0)

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using Zalsabex.ZalsabexLib;
+using Base;
 using System.Diagnostics;
 
 namespace Eldelin
@@ -80,7 +80,7 @@ namespace Eldelin
                 {
                     if (p.Trace)
                     {
-                        DalriVik.Log.WriteError("[easyhttp] error parsing url: {0}\n{1}", url, e);
+                        Base.Log.WriteError("[easyhttp] error parsing url: {0}\n{1}", url, e);
                     }
                     throw;
                 }
@@ -140,7 +140,7 @@ namespace Eldelin
 
                         if (p.Trace)
                         {
-                            DalriVik.Log.WriteDebug("[easyhttp] [{0}] {1} to {2}", request_id, req.Method, req.RequestUri);
+                            Base.Log.WriteDebug("[easyhttp] [{0}] {1} to {2}", request_id, req.Method, req.RequestUri);
                         }
 
                         {
@@ -160,7 +160,7 @@ namespace Eldelin
                     timer.Stop();
                     if (p.Trace)
                     {
-                        DalriVik.Log.WriteDebug("[easyhttp] [{0}] {1} to {2} returned after {3} ms, status code: {4}", request_id, req.Method, req.RequestUri, timer.ElapsedMilliseconds, ret.StatusCode);
+                        Base.Log.WriteDebug("[easyhttp] [{0}] {1} to {2} returned after {3} ms, status code: {4}", request_id, req.Method, req.RequestUri, timer.ElapsedMilliseconds, ret.StatusCode);
                     }
                     return ret;
                 }
@@ -175,7 +175,7 @@ namespace Eldelin
                 {
                     if (p.Trace)
                     {
-                        DalriVik.Log.WriteDebug("[easyhttp] [{3}] {0} to {1} canceled after {2} ms", method.ToString().ToUpper(), url, timer.ElapsedMilliseconds, request_id);
+                        Base.Log.WriteDebug("[easyhttp] [{3}] {0} to {1} canceled after {2} ms", method.ToString().ToUpper(), url, timer.ElapsedMilliseconds, request_id);
                     }
                     throw new OperationCanceledException(we.Message, we, canceltoken);
                 }
@@ -184,7 +184,7 @@ namespace Eldelin
                 {
                     if (p.Trace)
                     {
-                        DalriVik.Log.WriteDebug("[easyhttp] [{3}] {0} to {1} timed out after {2} ms", method.ToString().ToUpper(), url, timer.ElapsedMilliseconds, request_id);
+                        Base.Log.WriteDebug("[easyhttp] [{3}] {0} to {1} timed out after {2} ms", method.ToString().ToUpper(), url, timer.ElapsedMilliseconds, request_id);
                     }
 
                     // 998 arbitrarily chosen as return as this is in minority use range (> 900)
@@ -196,14 +196,14 @@ namespace Eldelin
                     var ret = new HttpResult((HttpWebResponse)we.Response);
                     if (p.Trace)
                     {
-                        DalriVik.Log.WriteDebug("[easyhttp] [{4}] {0} to {1} returned after {2} ms, status code: {3}", method.ToString().ToUpper(), url, timer.ElapsedMilliseconds, ret.StatusCode, request_id);
+                        Base.Log.WriteDebug("[easyhttp] [{4}] {0} to {1} returned after {2} ms, status code: {3}", method.ToString().ToUpper(), url, timer.ElapsedMilliseconds, ret.StatusCode, request_id);
                     }
                     return ret;
                 }
                 // 999 arbitrarily chosen as return as this is in minority use range (> 900)
                 if (p.Trace)
                 {
-                    DalriVik.Log.WriteException(String.Format("[easyhttp] [{0}] {1} {2} web exception without response: ", request_id, method.ToString(), url), we);
+                    Base.Log.WriteException(String.Format("[easyhttp] [{0}] {1} {2} web exception without response: ", request_id, method.ToString(), url), we);
 
                 }
                 return new HttpResult(we.ToString(), statuscode: 999);
@@ -212,7 +212,7 @@ namespace Eldelin
             {
                 if (p.Trace)
                 {
-                    DalriVik.Log.WriteException("[easyhttp] " + method.ToString() + " " + url + " exception: ", e);
+                    Base.Log.WriteException("[easyhttp] " + method.ToString() + " " + url + " exception: ", e);
                 }
                 return new HttpResult(e.ToString(), statuscode: 999);
             }
@@ -265,7 +265,7 @@ namespace Eldelin
                 : base(null)
             {
                 _boundary = Guid.NewGuid().ToString("N");
-				Headers["Content-Type"] = String.Format("{0}; boundary=\"{1}\"\r\n", contenttype??"multipart/mixed", _boundary);
+				Headers["Content-Type"] = String.Format("{0}; boundary=\"{1}\"", contenttype??"multipart/mixed", _boundary);
             }
 
             public void Add(Content content)
@@ -306,7 +306,7 @@ namespace Eldelin
                     sb.AppendFormat("\r\n--{0}\r\n", _boundary);
                     foreach (var header in content.Headers)
                         sb.AppendFormat("{0}: {1}\r\n", header.Key, header.Value);
-                    sb.AppendFormat("\r\n", null);
+                    sb.Append("\r\n");
                     var buf = System.Text.Encoding.UTF8.GetBytes(sb.ToString());
                     await dest.WriteAsync(buf, 0, buf.Length);
 
@@ -431,7 +431,7 @@ namespace Eldelin
             return ContentFromPostForm(l);
         }
 
-        public static Content ContentFromJSON(DalriVik.JDictionary j)
+        public static Content ContentFromJSON(Base.JDictionary j)
         {
             return ContentFromString(j.ToOneLine(), "application/json");
         }

@@ -101,10 +101,13 @@ namespace Zendazo.Tools
                 return layout;
             }
 
-            readonly List<object> _ops = new List<object>();   // Opcode, operands (int, Item, Label, double, byte[], "r"-tagged int) ...
+            readonly BrooxWriter _writer;
+            readonly List<object> _ops = new List<object>();   // an Opcode, then its operands as (layout char, value); or a Label
             readonly List<Label> _labels = new List<Label>();
             int _registers;
             bool _moved;
+
+            internal CodeItem(BrooxWriter writer) { _writer = writer; }
 
             internal override BrooxObjectType Kind { get { return BrooxObjectType.Code; } }
 
@@ -138,9 +141,6 @@ namespace Zendazo.Tools
                 }
                 return this;
             }
-
-            readonly BrooxWriter _writer;
-            internal CodeItem(BrooxWriter writer) { _writer = writer; }
 
             internal bool Moved { get { return _moved; } }
 

@@ -48,13 +48,13 @@ namespace Zendazo.Runtime
             NotificationDispatcher.NotifyChanged(o);
         }
 
-        // The ICustomValue class marked [ZendazoCustomValue(typeof(t))], looked for beside t, in the runtime's and the bindings' assembly.
+        // The ICustomValue class marked [ZendazoCustomValue(typeof(t))], looked for in the runtime's assembly, the bindings' and t's own.
         public ICustomValue GetICustomValue(Type t)
         {
             ICustomValue cv;
             if (_customvalues.TryGetValue(t, out cv))
                 return cv;
-            foreach (var asm in new[] { t.Assembly, typeof(ZendazoContext).Assembly, Binding._bindingassembly })
+            foreach (var asm in new[] { typeof(ZendazoContext).Assembly, Binding._bindingassembly, t.Assembly })
             {
                 foreach (var c in asm.GetTypes())
                 {

@@ -60,7 +60,7 @@ namespace Fontagoo
 
 	public class ComplexTextRun
 	{
-		public enum RunType { Text, Whitespace, VerticalSpace, Format };
+		public enum RunType { Text, Whitespace, VerticalSpace, Format, Chars = Text, Embed = Format };
 
 		public uint[] Utf32Chars { get; private set; }
 		public uint[] Utf32VisualChars { get; private set; }

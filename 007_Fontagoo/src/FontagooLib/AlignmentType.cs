@@ -3,6 +3,7 @@ namespace Fontagoo
   public enum HorizontalTextAlignment
   {
     Left, Middle, Right, Justify,
+    Center = Middle,
   }
 
 

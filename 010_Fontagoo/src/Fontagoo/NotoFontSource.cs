@@ -162,6 +162,48 @@ namespace Fontagoo {
             }
         }
 
+        // Renders the glyph (at its sub-pixel x offset) into an 8-bit coverage bitmap kept in _ftGlyph; rows are width bytes apart.
+        public IntPtr RenderToInternalBuffer(out int width, out int height, out int top, out int left) {
+            width = height = top = left = 0;
+            if(_ftGlyph == IntPtr.Zero) {
+                var glyph = IntPtr.Zero;
+                var cached = FtCache.GlyphLookup(FontCacheId, Size, Scale, (uint)LoadFlags, GlyphIndex, out var node);
+                int error = cached == IntPtr.Zero ? 1 : FT_Glyph_Copy(cached, out glyph);
+                FtCache.UnrefNode(node);
+                if(error != 0) {
+                    return IntPtr.Zero;
+                }
+                var delta = new FT_Vector { x = _subPixelXOffset64ths, y = 0 };
+                FT_Glyph_Transform(glyph, IntPtr.Zero, &delta);
+                if(FT_Glyph_To_Bitmap(ref glyph, FT_RENDER_MODE_NORMAL, null, 1) != 0) {
+                    FT_Done_Glyph(glyph);
+                    return IntPtr.Zero;
+                }
+                _ftGlyph = glyph;
+            }
+            var bitmapGlyph = (FT_BitmapGlyphRec*)_ftGlyph.ToPointer();
+            width = bitmapGlyph->bitmap.width;
+            height = bitmapGlyph->bitmap.rows;
+            top = bitmapGlyph->top;
+            left = bitmapGlyph->left;
+            return bitmapGlyph->bitmap.buffer;
+        }
+
+        // Hands the rows one at a time to bufferAllocFunc(spacePerRow, numRows, row); a null pointer means the glyph is missing.
+        public void RenderToCallbackBuffer(out int width, out int height, out int top, out int left, Func<int, int, int, IntPtr> bufferAllocFunc) {
+            var d = (byte*)RenderToInternalBuffer(out width, out height, out top, out left).ToPointer();
+            int pitch = d == null ? 0 : ((FT_BitmapGlyphRec*)_ftGlyph.ToPointer())->bitmap.pitch;
+            for(int y = 0; d != null && y < height; y++) {
+                var dest = (byte*)bufferAllocFunc(width, height, y).ToPointer();
+                if(dest == null) {
+                    width = height = top = left = 0;
+                    break;
+                }
+                Buffer.MemoryCopy(d + y * pitch, dest, width, width);
+            }
+            ClearInternalBuffer();
+        }
+
         public void ClearInternalBuffer() {
             if(_ftGlyph != System.IntPtr.Zero) {
                 FreeType.FT.FT_Done_Glyph(_ftGlyph);
@@ -216,9 +258,9 @@ namespace Fontagoo {
                     var ptr = buffer+4*x;
 
                     float sA = (d[x]/255f) * colorA;
-                    float sB = (ptr[0] / 255f);
+                    float sB = (ptr[2] / 255f);
                     float sG = (ptr[1] / 255f);
-                    float sR = (ptr[2] / 255f);
+                    float sR = (ptr[0] / 255f);
                     float sO = ptr[3]/255f;
 
                     float dA = sA + sO*(1 - sA);
@@ -236,9 +278,9 @@ namespace Fontagoo {
                         sB = ColorUtils.LinearToSrgbF(sB);
                     }
 
-                    ptr[0] = (byte)Math.Round((sB*255f));
+                    ptr[0] = (byte)Math.Round((sR*255f));
                     ptr[1] = (byte)Math.Round((sG*255f));
-                    ptr[2] = (byte)Math.Round((sR*255f));
+                    ptr[2] = (byte)Math.Round((sB*255f));
                     ptr[3] = (byte)Math.Round((dA*255f));
                 }
 
@@ -264,9 +306,9 @@ namespace Fontagoo {
                     var ptr = buffer + 3 * x;
 
                     float sA = (d[x] / 255f) * colorA;
-                    float sB = (ptr[0] / 255f);
+                    float sB = (ptr[2] / 255f);
                     float sG = (ptr[1] / 255f);
-                    float sR = (ptr[2] / 255f);
+                    float sR = (ptr[0] / 255f);
 
                     if(srgbBuffer) {
                         sR = ColorUtils.SrgbToLinearF(sR);
@@ -282,9 +324,9 @@ namespace Fontagoo {
                         sB = ColorUtils.LinearToSrgbF(sB);
                     }
 
-                    ptr[0] = (byte)Math.Round((sB * 255f));
+                    ptr[0] = (byte)Math.Round((sR * 255f));
                     ptr[1] = (byte)Math.Round((sG * 255f));
-                    ptr[2] = (byte)Math.Round((sR * 255f));
+                    ptr[2] = (byte)Math.Round((sB * 255f));
                 }
 
                 d += lineWidth;

@@ -36,3 +36,43 @@ namespace Base
         }
     }
 }
+
+namespace Base
+{
+    // An event kept in a struct field with no initialiser; each handler is invoked on the thread
+    // (synchronization context) that added it.
+    public struct CallingThreadEvent<T> where T : class
+    {
+        private System.Collections.Generic.List<System.Tuple<T, CallingThread>> _handlers;
+
+        public void Add(T handler)
+        {
+            if (_handlers == null)
+                _handlers = new System.Collections.Generic.List<System.Tuple<T, CallingThread>>();
+            lock (_handlers)
+                _handlers.Add(System.Tuple.Create(handler, CallingThread.Current));
+        }
+
+        public void Remove(T handler)
+        {
+            if (_handlers == null)
+                return;
+            lock (_handlers)
+                _handlers.RemoveAll(h => h.Item1 == handler);
+        }
+
+        public void Invoke(Action<T> call)
+        {
+            if (_handlers == null)
+                return;
+            System.Tuple<T, CallingThread>[] hs;
+            lock (_handlers)
+                hs = _handlers.ToArray();
+            foreach (var h in hs)
+            {
+                var handler = h.Item1;
+                h.Item2.Post(() => call(handler));
+            }
+        }
+    }
+}

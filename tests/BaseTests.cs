@@ -369,14 +369,36 @@ public class BaseTests
         }
     }
 
+    // With no cached id and no WMI (Mono), the id comes from the first network card not blacklisted.
     [Fact]
-    public void MachineId_is_stable_and_cached_in_the_registry()
+    public void MachineId_comes_from_the_first_usable_network_card_and_is_cached()
     {
-        var id = MachineId.GetMachineId();
-        Assert.NotEqual(Guid.Empty, id);
+        var software = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software", true);
+        software.CreateSubKey("Windows-SLS").DeleteValue("physical_address", false);
+        var eldelin = software.OpenSubKey("Eldelin", true);
+        if (eldelin != null)
+            eldelin.DeleteValue("physical_address", false);
+        var nics = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+            .Where(n => n.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Ethernet
+                || n.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.GigabitEthernet
+                || n.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Wireless80211)
+            .Select(n => Utils.StringToGuid(BitConverter.ToString(n.GetPhysicalAddress().GetAddressBytes()))).ToList();
+        var args = CommandLine.Args;
+        if (nics.Count > 1)
+            CommandLine.Args = new[] { "-blacklistmachineid=" + nics[0] };
+        Guid id;
+        try
+        {
+            id = MachineId.GetMachineId();
+        }
+        finally
+        {
+            CommandLine.Args = args;
+        }
+        if (nics.Count > 0)
+            Assert.Equal(nics.Count > 1 ? nics[1] : nics[0], id);
         Assert.Equal(id, MachineId.GetMachineId());
-        var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software").OpenSubKey("Windows-SLS");
-        Assert.Equal(id.ToString(), key.GetValue("physical_address"));
+        Assert.Equal(id.ToString(), software.OpenSubKey("Windows-SLS").GetValue("physical_address"));
     }
 
     [Fact]

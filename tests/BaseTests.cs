@@ -344,6 +344,7 @@ public class BaseTests
         updater.InstallFailed += (u, e) => got.Add("install failed " + e);
         updater.ScanOnce("s", "u", "ralvevan", "stable", new Base.Version(400, "1.400", "stable"));
         d.SetData("result", got.Take());
+        Environment.SetEnvironmentVariable("ZALSABEX_INSTALL_TMPDIR", null);
     }
 
     [Fact]

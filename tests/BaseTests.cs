@@ -24,9 +24,10 @@ public class BaseTests
     static void UseTestAppData()
     {
         Utils.AppNameModifier = "-tests";
-        foreach (var sub in new[] { "Cache", "Database", "Settings" })
+        var root = Utils.GetLocalApplicationDataDirectory();
+        File.Delete(Path.Combine(root, "Cache", "bits.json"));
+        foreach (var d in new[] { Path.Combine(root, "Database", "Registry"), Path.Combine(root, "Settings") })
         {
-            var d = Path.Combine(Utils.GetLocalApplicationDataDirectory(), sub);
             if (Directory.Exists(d))
                 Directory.Delete(d, true);
         }

@@ -25,7 +25,8 @@ public class BaseTests
     {
         Utils.AppNameModifier = "-tests";
         var root = Utils.GetLocalApplicationDataDirectory();
-        File.Delete(Path.Combine(root, "Cache", "bits.json"));
+        if (File.Exists(Path.Combine(root, "Cache", "bits.json")))
+            File.Delete(Path.Combine(root, "Cache", "bits.json"));
         foreach (var d in new[] { Path.Combine(root, "Database", "Registry"), Path.Combine(root, "Settings") })
         {
             if (Directory.Exists(d))

@@ -540,6 +540,24 @@ public class BaseTests
     }
 
     [Fact]
+    public void Bits_fetches_registered_prefixes_once_then_reads_its_cache()
+    {
+        var blacklist = new JDictionary { { "blacklist", new JList { new JDictionary { { "machine_id", "x" } } } } };
+        using (var bits = new BitsServer(new JDictionary { { "bitstest.a.url", "http://a/" }, { "bitstest.a.blacklist", blacklist }, { "bitstest.b.n", "1" } }))
+        {
+            Bits.ServerUrl = bits.Url;
+            Bits.AddRequestPrefix("bitstest.a.");
+            Bits.UpdateIfUncached().Wait();
+        }
+        Assert.Equal("http://a/", Bits.Get("bitstest.a.url").GetString("default"));
+        Assert.Equal("x", Bits.Get("bitstest.a.blacklist").GetJDictionary().GetOptList("blacklist").Cast<JDictionary>().Single().GetOptString("machine_id"));
+        Assert.Equal("default", Bits.Get("bitstest.b.n").GetString("default"));
+        Bits.UpdateIfUncached().Wait(); // cached: the server is gone, nothing to fetch
+        Bits.AddRequestPrefix("bitstest.b.");
+        Assert.Throws<AggregateException>(() => Bits.UpdateIfUncached().Wait());
+    }
+
+    [Fact]
     public void Settings_and_command_line_options_are_read_by_name()
     {
         var s = new EldelinSettings("selected_language");

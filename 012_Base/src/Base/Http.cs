@@ -7,12 +7,11 @@ using Eldelin;
 
 namespace Base
 {
-    // A finished HTTP exchange: status code, headers and body. Status 998 (timeout) and 999 (no response) carry
+    // A finished HTTP exchange: status code and body. Status 998 (timeout) and 999 (no response) carry
     // the error text as body.
     public class HttpResult
     {
         public int StatusCode { get; private set; }
-        public WebHeaderCollection Headers { get; private set; }
         public byte[] Body { get; private set; }
 
         // Reads the whole response, then disposes it.
@@ -21,7 +20,6 @@ namespace Base
             using (response)
             {
                 StatusCode = (int)response.StatusCode;
-                Headers = response.Headers;
                 using (var s = response.GetResponseStream())
                     Body = s.ReadToEnd();
             }
@@ -30,7 +28,6 @@ namespace Base
         public HttpResult(string message, int statuscode)
         {
             StatusCode = statuscode;
-            Headers = new WebHeaderCollection();
             Body = Encoding.UTF8.GetBytes(message ?? "");
         }
 

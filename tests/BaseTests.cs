@@ -24,9 +24,11 @@ public class BaseTests
     static void UseTestAppData()
     {
         Utils.AppNameModifier = "-tests";
-        foreach (var sub in new[] { "Cache", "Database", "Settings" })
+        var root = Utils.GetLocalApplicationDataDirectory();
+        if (File.Exists(Path.Combine(root, "Cache", "bits.json")))
+            File.Delete(Path.Combine(root, "Cache", "bits.json"));
+        foreach (var d in new[] { Path.Combine(root, "Database", "Registry"), Path.Combine(root, "Settings") })
         {
-            var d = Path.Combine(Utils.GetLocalApplicationDataDirectory(), sub);
             if (Directory.Exists(d))
                 Directory.Delete(d, true);
         }
@@ -344,6 +346,7 @@ public class BaseTests
         updater.InstallFailed += (u, e) => got.Add("install failed " + e);
         updater.ScanOnce("s", "u", "ralvevan", "stable", new Base.Version(400, "1.400", "stable"));
         d.SetData("result", got.Take());
+        Environment.SetEnvironmentVariable("ZALSABEX_INSTALL_TMPDIR", null);
     }
 
     [Fact]
@@ -369,14 +372,36 @@ public class BaseTests
         }
     }
 
+    // With no cached id and no WMI (Mono), the id comes from the first network card not blacklisted.
     [Fact]
-    public void MachineId_is_stable_and_cached_in_the_registry()
+    public void MachineId_comes_from_the_first_usable_network_card_and_is_cached()
     {
-        var id = MachineId.GetMachineId();
-        Assert.NotEqual(Guid.Empty, id);
+        var software = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software", true);
+        software.CreateSubKey("Windows-SLS").DeleteValue("physical_address", false);
+        var eldelin = software.OpenSubKey("Eldelin", true);
+        if (eldelin != null)
+            eldelin.DeleteValue("physical_address", false);
+        var nics = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+            .Where(n => n.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Ethernet
+                || n.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.GigabitEthernet
+                || n.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Wireless80211)
+            .Select(n => Utils.StringToGuid(BitConverter.ToString(n.GetPhysicalAddress().GetAddressBytes()))).ToList();
+        var args = CommandLine.Args;
+        if (nics.Count > 1)
+            CommandLine.Args = new[] { "-blacklistmachineid=" + nics[0] };
+        Guid id;
+        try
+        {
+            id = MachineId.GetMachineId();
+        }
+        finally
+        {
+            CommandLine.Args = args;
+        }
+        if (nics.Count > 0)
+            Assert.Equal(nics.Count > 1 ? nics[1] : nics[0], id);
         Assert.Equal(id, MachineId.GetMachineId());
-        var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software").OpenSubKey("Windows-SLS");
-        Assert.Equal(id.ToString(), key.GetValue("physical_address"));
+        Assert.Equal(id.ToString(), software.OpenSubKey("Windows-SLS").GetValue("physical_address"));
     }
 
     [Fact]
@@ -512,6 +537,24 @@ public class BaseTests
         {
             File.Delete(file);
         }
+    }
+
+    [Fact]
+    public void Bits_fetches_registered_prefixes_once_then_reads_its_cache()
+    {
+        var blacklist = new JDictionary { { "blacklist", new JList { new JDictionary { { "machine_id", "x" } } } } };
+        using (var bits = new BitsServer(new JDictionary { { "bitstest.a.url", "http://a/" }, { "bitstest.a.blacklist", blacklist }, { "bitstest.b.n", "1" } }))
+        {
+            Bits.ServerUrl = bits.Url;
+            Bits.AddRequestPrefix("bitstest.a.");
+            Bits.UpdateIfUncached().Wait();
+        }
+        Assert.Equal("http://a/", Bits.Get("bitstest.a.url").GetString("default"));
+        Assert.Equal("x", Bits.Get("bitstest.a.blacklist").GetJDictionary().GetOptList("blacklist").Cast<JDictionary>().Single().GetOptString("machine_id"));
+        Assert.Equal("default", Bits.Get("bitstest.b.n").GetString("default"));
+        Bits.UpdateIfUncached().Wait(); // cached: the server is gone, nothing to fetch
+        Bits.AddRequestPrefix("bitstest.b.");
+        Assert.Throws<AggregateException>(() => Bits.UpdateIfUncached().Wait());
     }
 
     [Fact]

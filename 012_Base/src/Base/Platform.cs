@@ -45,17 +45,6 @@ namespace Base
         }
     }
 
-    // Declares a static method as called from native code (Mono's AOT needs it; the JIT ignores it).
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed class MonoPInvokeCallbackAttribute : Attribute
-    {
-        public MonoPInvokeCallbackAttribute(Type delegatetype)
-        {
-            DelegateType = delegatetype;
-        }
-
-        public Type DelegateType { get; private set; }
-    }
 }
 
 namespace Base.IO

@@ -44,7 +44,6 @@ namespace Base
             return sb.ToString();
         }
     }
-
 }
 
 namespace Base.IO

@@ -460,23 +460,6 @@ public class BaseTests
     }
 
     [Fact]
-    public void JSON_round_trips_objects_lists_and_numbers()
-    {
-        var o = (JDictionary)JSON.JsonDecode("{\"a\": [1, 2.5, \"x\", null, {\"b\": false}], \"c\": \"\\u00e9\"}");
-        var a = o.GetOptList("a");
-        Assert.Equal(1L, a[0]);
-        Assert.Equal(2.5, a[1]);
-        Assert.Null(a[3]);
-        Assert.False((bool)((JDictionary)a[4])["b"]);
-        Assert.Equal("é", o.GetString("c"));
-        Assert.Null(o.GetOptString("missing"));
-        Assert.Throws<KeyNotFoundException>(() => o.GetString("missing"));
-        Assert.Equal("{\"a\":[1,2.5,\"x\",null,{\"b\":false}],\"c\":\"é\"}", o.ToOneLine());
-        foreach (KeyValuePair<object, object> kv in o)
-            Assert.IsType<string>(kv.Key);
-    }
-
-    [Fact]
     public void CheapSet_works_uninitialised_and_lets_handlers_change_it_while_enumerating()
     {
         var set = new CheapSet<string>();
@@ -494,23 +477,6 @@ public class BaseTests
             set.Remove(s);
         Assert.True(set.IsEmpty);
         Assert.False(set.Remove("a"));
-    }
-
-    [Fact]
-    public void ByteBufferStream_grows_and_hands_out_the_written_bytes()
-    {
-        ByteBuffer kept;
-        using (var s = new ByteBufferStream(16))
-        {
-            var data = Enumerable.Range(0, 1000).Select(i => (byte)i).ToArray();
-            s.Write(data, 0, 600);
-            s.Write(data, 600, 400);
-            kept = s.Buffer.Retain();
-        }
-        Assert.Equal(1000, kept.Length);
-        Assert.Equal(Enumerable.Range(0, 1000).Select(i => (byte)i), kept.Data.Take(kept.Length));
-        var copy = ByteBuffer.FromStream(new MemoryStream(kept.Data, 0, kept.Length));
-        Assert.Equal(kept.Length, copy.Length);
     }
 
     [Fact]

@@ -282,4 +282,25 @@ entry """" main main");
         Assert.Equal("main.zz", ex.StackFrames[1].File);
         Assert.Equal(7, ex.StackFrames[1].Line);
     }
+
+    [Fact]
+    public void A_dynamic_variable_set_from_a_nested_global_scope_stays_one_variable()
+    {
+        var cx = Load(@"entry """" none ""x""");
+        var inner = new Scope(cx, cx.GlobalScope, null, true);
+        cx.GlobalScope.Set("x", Value.Make(1));
+        inner.Set("x", Value.Make(2));
+        cx.GlobalScope.Set("x", Value.Make(3));
+        Assert.Equal(3.0, inner.Get("x").GetNumber());
+    }
+
+    [Fact]
+    public void Values_coerce_and_print_by_their_content()
+    {
+        Assert.Equal(4.5, Coerce.ToNumber(Value.Make(4.5)));
+        Assert.False(Coerce.ToBoolean(Value.Make(false)));
+        Assert.Equal("x", Coerce.ToString(Value.Make("x")));
+        Assert.Equal(5.0, Value.MakeDynamic(5).GetNumber());
+        Assert.Equal("1765400000000", Helpers.ToString(1765400000000.0));
+    }
 }

@@ -84,6 +84,7 @@ namespace Zendazo.Runtime {
 					if (_dynamicnotifications != null && _dynamicnotifications.TryGetValue(name, out targets)) {
 						targets.Dirty();
 					}
+					return;
 				}
 				if (Parent == null) {
 					if (nearestglobal._dynamicvals == null) {

@@ -231,7 +231,7 @@ namespace Zendazo.Runtime
         public static string ToString(double s)
         {
             var i = Math.Truncate(s);
-            return i == s ? ((int)s).ToString(NumberFormatInfo.InvariantInfo) : s.ToString(NumberFormatInfo.InvariantInfo);
+            return i == s ? ((long)s).ToString(NumberFormatInfo.InvariantInfo) : s.ToString(NumberFormatInfo.InvariantInfo);
         }
 
         public static string ToString(Value s)

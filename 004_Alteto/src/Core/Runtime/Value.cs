@@ -23,6 +23,8 @@ namespace Zendazo.Runtime
 		public static Value MakeDynamic(object o)
 		{
 			if (o == null) return UndefinedValue;
+			if (o is Int32) return Make((Int32)o);
+			if (o is UInt32) return Make((UInt32)o);
 			if (o is Int16) return Make((Int16)o);
 			if (o is UInt16) return Make((UInt16)o);
 			if (o is Int64) return Make((Int64)o);

@@ -57,7 +57,7 @@ namespace Zendazo.Runtime
 		{
 
 			var t = o.GetType();
-			if (t == typeof(Value))
+			if (o is Value)
 				return ((Value) o).GetNumber();
 
 			if (t.IsValueType)
@@ -87,7 +87,7 @@ namespace Zendazo.Runtime
 		public static bool ToBoolean(object o)
 		{
 			var t = o.GetType();
-			if (t == typeof (Value))
+			if (o is Value)
 				return ((Value) o).GetBoolean();
 
 			if (t.IsValueType)
@@ -118,7 +118,7 @@ namespace Zendazo.Runtime
 		{
 			var t = o.GetType();
 			if (t == typeof(string)) return (string)o;
-			if (t == typeof(Value))
+			if (o is Value)
 			{
 				return ((Value)o).GetDynamicValue() == null ? null : ((Value)o).GetString();
 			}

@@ -182,6 +182,10 @@ namespace Zendazo.Runtime
                 _imp[j] = _imp[i];
                 _imp[i] = t;
             }
+            if (_container != null)
+            {
+                _container.Dirty();
+            }
             if (Changed != null)
             {
                 Changed(this);
@@ -199,6 +203,10 @@ namespace Zendazo.Runtime
                 var t = _imp[j];
                 _imp[j] = _imp[i];
                 _imp[i] = t;
+            }
+            if (_container != null)
+            {
+                _container.Dirty();
             }
             if (Changed != null)
             {

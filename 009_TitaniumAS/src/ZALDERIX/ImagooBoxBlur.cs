@@ -666,6 +666,7 @@ namespace Imagoo
 			if (Channels != 3) {
 				throw new Exception (String.Format ("can not boxblur {0}channel bitmap (must be 3)", Channels));
 			}
+			int pos = x * Channels + y * Stride;
 			x = Math.Min (Width, x);
 			y = Math.Min (Height, y);
 			if (w < 0) {
@@ -682,7 +683,7 @@ namespace Imagoo
 			if (h == 0) {
 				return;
 			}
-			int pos = x * Channels + y * Stride;
+			
 			MemoryBuffer sub = Utils.Crop (Buffer.Data, Stride, Height, x, y, w, h, Channels);
 			MemoryBuffer tmp = Utils.BoxBlurRGB (sub.Data, w * 3, w, h, radius);
 			Utils.ComposeRGBOnRGB (tmp.Data, w * 3, 0, 0, w, h, Buffer.Data + pos, Stride, 0, 0, w, h, 255);

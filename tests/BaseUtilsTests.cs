@@ -59,6 +59,7 @@ public class BaseUtilsTests
         Assert.True(UnicodeSubstringHelper.Contains("Straße", "strasse"));
         Assert.True(UnicodeSubstringHelper.Contains("Cæsar Œuvre", "caesar oeuvre"));
         Assert.True(UnicodeSubstringHelper.Contains("Жук", "жук"));
+        Assert.True(UnicodeSubstringHelper.Contains("Σωκράτης", "σωκ"));
         Assert.True(UnicodeSubstringHelper.Contains("Cafe\u0301 Tacuba", "cafe tacuba"));
     }
 

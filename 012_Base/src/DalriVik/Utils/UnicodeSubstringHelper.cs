@@ -43,7 +43,7 @@ namespace Eldelin
                         continue;
                     }
 
-                    if (currentcharacter_B >= 768 && currentcharacter_B < 1024) { --j; continue; }
+                    if (currentcharacter_B >= 768 && currentcharacter_B < 880) { --j; continue; } // combining marks (U+0300-U+036F) are skipped
 
                     switch (currentcharacter_A)
                     {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 
 namespace Base
@@ -35,22 +36,19 @@ namespace Base
                 ThreadPool.QueueUserWorkItem(_ => a());
         }
     }
-}
 
-namespace Base
-{
     // An event kept in a struct field with no initialiser; each handler is invoked on the thread
     // (synchronization context) that added it.
     public struct CallingThreadEvent<T> where T : class
     {
-        private System.Collections.Generic.List<System.Tuple<T, CallingThread>> _handlers;
+        private List<Tuple<T, CallingThread>> _handlers;
 
         public void Add(T handler)
         {
             if (_handlers == null)
-                _handlers = new System.Collections.Generic.List<System.Tuple<T, CallingThread>>();
+                _handlers = new List<Tuple<T, CallingThread>>();
             lock (_handlers)
-                _handlers.Add(System.Tuple.Create(handler, CallingThread.Current));
+                _handlers.Add(Tuple.Create(handler, CallingThread.Current));
         }
 
         public void Remove(T handler)
@@ -65,7 +63,7 @@ namespace Base
         {
             if (_handlers == null)
                 return;
-            System.Tuple<T, CallingThread>[] hs;
+            Tuple<T, CallingThread>[] hs;
             lock (_handlers)
                 hs = _handlers.ToArray();
             foreach (var h in hs)

@@ -9,7 +9,6 @@ namespace Base
         public enum ExecutableType
         {
             Native,
-            Managed,
         }
 
         public string Exe { get; private set; }
@@ -26,7 +25,7 @@ namespace Base
 
         public ToolInfo(string name, ExecutableType type)
         {
-            var file = (type == ExecutableType.Managed || Utils.IsWindows) ? name + ".exe" : name;
+            var file = Utils.IsWindows ? name + ".exe" : name;
             var path = Environment.GetEnvironmentVariable("PATH") ?? "";
             foreach (var dir in Utils.ResourceSearchPaths)
             {

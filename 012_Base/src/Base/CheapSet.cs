@@ -45,9 +45,7 @@ namespace Base
 
         public IEnumerator<T> GetEnumerator()
         {
-            if (_items == null || _items.Count == 0)
-                return ((IEnumerable<T>)new T[0]).GetEnumerator();
-            return ((IEnumerable<T>)_items.ToArray()).GetEnumerator();
+            return ((IEnumerable<T>)(_items == null || _items.Count == 0 ? EmptyArray<T>.Instance : _items.ToArray())).GetEnumerator();
         }
     }
 }

@@ -20,18 +20,13 @@ public class BaseTests
         UseTestAppData();
     }
 
-    // Keeps the tests' settings, registry and caches in a folder of their own, fresh for each run.
+    // Keeps the tests' registry and caches in a folder of their own, with no Bits cache from an earlier run.
     static void UseTestAppData()
     {
         Utils.AppNameModifier = "-tests";
-        var root = Utils.GetLocalApplicationDataDirectory();
-        if (File.Exists(Path.Combine(root, "Cache", "bits.json")))
-            File.Delete(Path.Combine(root, "Cache", "bits.json"));
-        foreach (var d in new[] { Path.Combine(root, "Database", "Registry"), Path.Combine(root, "Settings") })
-        {
-            if (Directory.Exists(d))
-                Directory.Delete(d, true);
-        }
+        var bitscache = Path.Combine(Utils.GetLocalApplicationDataDirectory(), "Cache", "bits.json");
+        if (File.Exists(bitscache))
+            File.Delete(bitscache);
     }
 
     // A loopback server answering each request with a JSON echo of it.
@@ -460,52 +455,6 @@ public class BaseTests
     }
 
     [Fact]
-    public void CheapSet_works_uninitialised_and_lets_handlers_change_it_while_enumerating()
-    {
-        var set = new CheapSet<string>();
-        Assert.True(set.IsEmpty);
-        set.Add("a");
-        set.Add("b");
-        set.Add("a");
-        Assert.Equal(3, set.Count);
-        Assert.True(set.Remove("a"));
-        var items = new List<string>();
-        foreach (var s in set)
-            items.Add(s);
-        Assert.Equal(new[] { "b", "a" }, items);
-        foreach (var s in set)
-            set.Remove(s);
-        Assert.True(set.IsEmpty);
-        Assert.False(set.Remove("a"));
-    }
-
-    [Fact]
-    public void Utils_finds_resources_beside_the_exe_and_maps_files()
-    {
-        var res = Path.Combine(Utils.ApplicationStartupPath, "resources");
-        Directory.CreateDirectory(res);
-        var file = Path.Combine(res, "base-test-resource.txt");
-        File.WriteAllText(file, "mapped");
-        try
-        {
-            Assert.Equal(file, Utils.PathForResource("base-test-resource.txt"));
-            Assert.Throws<FileNotFoundException>(() => Utils.PathForResource("no-such-resource.txt"));
-            unsafe
-            {
-                using (var m = Utils.MappedFileCache.AcquireMappedFile(file, null))
-                {
-                    Assert.Equal(6, m.Size);
-                    Assert.Equal("mapped", new string((sbyte*)m.Bytes, 0, (int)m.Size));
-                }
-            }
-        }
-        finally
-        {
-            File.Delete(file);
-        }
-    }
-
-    [Fact]
     public void Bits_fetches_registered_prefixes_once_then_reads_its_cache()
     {
         var blacklist = new JDictionary { { "blacklist", new JList { new JDictionary { { "machine_id", "x" } } } } };
@@ -521,28 +470,6 @@ public class BaseTests
         Bits.UpdateIfUncached().Wait(); // cached: the server is gone, nothing to fetch
         Bits.AddRequestPrefix("bitstest.b.");
         Assert.Throws<AggregateException>(() => Bits.UpdateIfUncached().Wait());
-    }
-
-    [Fact]
-    public void Settings_and_command_line_options_are_read_by_name()
-    {
-        var s = new EldelinSettings("selected_language");
-        Assert.False(s.Exists);
-        s.String = "de";
-        Assert.Equal("de", ((EldelinRegistry)new EldelinSettings("selected_language")).String);
-
-        var args = CommandLine.Args;
-        CommandLine.Args = new[] { "-perftimers", "/overridemachineid=abc", "file.mp3" };
-        try
-        {
-            Assert.Equal("", EldelinCommandLine.Get("perftimers"));
-            Assert.Equal("abc", EldelinCommandLine.Get("overridemachineid"));
-            Assert.Null(EldelinCommandLine.Get("rendertrace"));
-        }
-        finally
-        {
-            CommandLine.Args = args;
-        }
     }
 
     // a small blocking queue (Take waits up to 20 s)

@@ -194,9 +194,9 @@ public class BaseTests
         };
     }
 
-    static void PointBitsAt(UpdateServer updates, BitsServer bits)
+    static void PointBitsAt(string url)
     {
-        Bits.ServerUrl = bits.Url;
+        Bits.ServerUrl = url;
         Bits.AddRequestPrefix("zalsabex.broker.");
         Bits.Update().Wait();
     }
@@ -207,7 +207,7 @@ public class BaseTests
         using (var updates = new UpdateServer())
         using (var bits = new BitsServer(new JDictionary { { "zalsabex.broker.update_url", updates.UpdateUrl } }))
         {
-            PointBitsAt(updates, bits);
+            PointBitsAt(bits.Url);
             updates.Publish("stable", MakeRelease(205));
             var updater = Updater.Instance;
             var got = new BlockingCollection();
@@ -246,7 +246,7 @@ public class BaseTests
         using (var updates = new UpdateServer())
         using (var bits = new BitsServer(new JDictionary { { "zalsabex.broker.update_url", updates.UpdateUrl } }))
         {
-            PointBitsAt(updates, bits);
+            PointBitsAt(bits.Url);
             updates.Publish("stable", MakeRelease(301));
             var updater = Updater.Instance;
             updater.ResetUpdate();
@@ -324,9 +324,7 @@ public class BaseTests
         var d = AppDomain.CurrentDomain;
         Utils.AppNameModifier = "-tests";
         Environment.SetEnvironmentVariable("ZALSABEX_INSTALL_TMPDIR", (string)d.GetData("tmpdir"));
-        Bits.ServerUrl = (string)d.GetData("bits");
-        Bits.AddRequestPrefix("zalsabex.broker.");
-        Bits.Update().Wait();
+        PointBitsAt((string)d.GetData("bits"));
         var updater = Updater.Instance;
         var oldfile = Path.Combine((string)d.GetData("tmpdir"), "stale.exe_old");
         for (int i = 0; i < 100 && File.Exists(oldfile); i++)

@@ -175,7 +175,7 @@ namespace Zendazo.Tools
                     continue;
                 }
                 Opcode op;
-                if (!Enum.TryParse(toks[0].Text, out op) || op == Opcode.TAG_MASK || op == Opcode.TAG_BINOP || op == Opcode.TAG_UNOP)
+                if (!Enum.TryParse(toks[0].Text, out op) || op == Opcode.TAG_MASK)
                     throw _Error("unknown opcode " + toks[0]);
                 var layout = BrooxWriter.CodeItem.Layout(op);
                 if (toks.Count - 1 != layout.Length)

@@ -176,9 +176,7 @@ namespace Zendazo.Tools
                                 BinaryHelper.WriteDouble(Convert.ToDouble(v), body);
                                 break;
                             case 'b':
-                                var bytes = (byte[])v;
-                                BinaryHelper.WriteInteger(bytes.Length, body);
-                                body.Write(bytes, 0, bytes.Length);
+                                BinaryHelper.WriteByteArray((byte[])v, body);
                                 break;
                             case 's':
                             case 'p':
@@ -425,7 +423,7 @@ namespace Zendazo.Tools
                 BinaryHelper.WriteGuid(BuildGuid, s);
                 BinaryHelper.WriteInteger(_dirptr, s);
                 bool moved = false;
-                foreach (var item in _items.ToArray())
+                foreach (var item in _items)
                 {
                     ptrs[item] = (int)s.Position;
                     item.Write(s, this);

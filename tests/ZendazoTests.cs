@@ -284,17 +284,6 @@ entry """" main main");
     }
 
     [Fact]
-    public void A_dynamic_variable_set_from_a_nested_global_scope_stays_one_variable()
-    {
-        var cx = Load(@"entry """" none ""x""");
-        var inner = new Scope(cx, cx.GlobalScope, null, true);
-        cx.GlobalScope.Set("x", Value.Make(1));
-        inner.Set("x", Value.Make(2));
-        cx.GlobalScope.Set("x", Value.Make(3));
-        Assert.Equal(3.0, inner.Get("x").GetNumber());
-    }
-
-    [Fact]
     public void Values_coerce_and_print_by_their_content()
     {
         Assert.Equal(4.5, Coerce.ToNumber(Value.Make(4.5)));

@@ -1,5 +1,6 @@
 namespace System {
-  // A 128-bit object id of the music library (playlists, items, files, tracks); written as 32 hex digits.
+  // Stands in for the maker's Sooid (not in the repo), the object id of the music library (playlists, items, files,
+  // tracks). Its real layout and text form are unknown: here 128 bits, written as 32 hex digits.
   public struct Sooid {
     private ulong _high;
     private ulong _low;

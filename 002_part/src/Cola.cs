@@ -288,7 +288,9 @@ namespace Cola
                         if (t.Request.Headers
                             .TryGetValue("If-Modified-Since",
                                          out mod_since) &&
-                            fi.LastWriteTimeUtc <= DateTime.Parse(mod_since))
+                            fi.LastWriteTimeUtc < DateTime.Parse(mod_since, null,
+                                System.Globalization.DateTimeStyles.AdjustToUniversal)
+                                .AddSeconds(1))
                         {
                             Respond(t, HttpStatusCode.NotModified);
                             return;
@@ -317,7 +319,7 @@ namespace Cola
                     if (fi != null)
                     {
                         t.Response.Headers.SetHeader("Last-Modified",
-                            fi.LastWriteTimeUtc.ToString());
+                            fi.LastWriteTimeUtc.ToString("R"));
                     }
 
                     if (datastream == null)
@@ -359,6 +361,7 @@ namespace Cola
                     
                     if (t.Request.Method == HttpMethod.Head)
                     {
+                        datastream.Close();
                         Respond(t, HttpStatusCode.Ok);
                     }
                     else if (t.Request.Method == HttpMethod.Get)
@@ -398,6 +401,12 @@ namespace Cola
                         {
                             Respond(t, HttpStatusCode.Ok, datastream);
                         }
+                    }
+                    else
+                    {
+                        datastream.Close();
+                        t.Response.SetHeader("Allow", "GET, HEAD");
+                        Respond(t, HttpStatusCode.MethodNotAllowed);
                     }
                 }
                 catch

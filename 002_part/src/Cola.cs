@@ -381,7 +381,7 @@ namespace Cola
                             t.Response.Headers.ContentRange = 
                                 new HttpContentRange(
                                     range.Offset,
-                                    available - 1,
+                                    range.Offset + available - 1,
                                     datastream.Length);
                             
                             t.Response.Headers.ContentLength = available;

@@ -30,10 +30,7 @@ namespace Eldelin.Http
         Other,
         Get,
         Head,
-        Post,
-        Put,
-        Delete,
-        Options
+        Post
     }
 
     // first byte and, for "bytes=first-last", the count
@@ -253,7 +250,7 @@ namespace Eldelin.Http
             }
             catch (Exception)
             {
-                // the client went away
+                // the connection broke (or the response could not be sent)
                 try { _cx.Response.Abort(); } catch (Exception) { }
                 _t.OnCanceled();
             }

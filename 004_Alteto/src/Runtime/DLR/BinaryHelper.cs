@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using System.IO;
 
@@ -758,5 +759,48 @@ namespace Zendazo.Runtime
         {
             s.WriteByte(b);
         }
+
+        public static void WriteByteBuffer(Base.ByteBuffer b, Stream s)
+        {
+            WriteInteger(b.Length, s);
+            s.Write(b.Data, 0, b.Length);
+        }
+
+        public static Base.ByteBuffer ReadByteBuffer(byte[] r, ref int pos)
+        {
+            return Base.ByteBuffer.Get(ReadByteArray(r, ref pos));
+        }
+
+        // Lists: the count (-1 for null), then each item; read back as arrays.
+        private delegate T ItemReader<T>(byte[] r, ref int pos);
+
+        private static void WriteList<T>(IList<T> l, Stream s, Action<T, Stream> write)
+        {
+            WriteInteger(l == null ? -1 : l.Count, s);
+            for (int i = 0; l != null && i < l.Count; i++)
+                write(l[i], s);
+        }
+
+        private static T[] ReadList<T>(byte[] r, ref int pos, ItemReader<T> read)
+        {
+            int n = ReadInteger(r, ref pos);
+            if (n < 0)
+                return null;
+            var ret = new T[n];
+            for (int i = 0; i < n; i++)
+                ret[i] = read(r, ref pos);
+            return ret;
+        }
+
+        public static void WriteLongList(IList<long> l, Stream s) { WriteList(l, s, WriteLong); }
+        public static void WriteDoubleList(IList<double> l, Stream s) { WriteList(l, s, WriteDouble); }
+        public static void WriteDateTimeList(IList<DateTime> l, Stream s) { WriteList(l, s, WriteDateTime); }
+        public static void WriteBooleanList(IList<bool> l, Stream s) { WriteList(l, s, WriteBoolean); }
+        public static void WriteStringList(IList<string> l, Stream s) { WriteList(l, s, WriteString); }
+        public static long[] ReadLongList(byte[] r, ref int pos) { return ReadList<long>(r, ref pos, ReadLong); }
+        public static double[] ReadDoubleList(byte[] r, ref int pos) { return ReadList<double>(r, ref pos, ReadDouble); }
+        public static DateTime[] ReadDateTimeList(byte[] r, ref int pos) { return ReadList<DateTime>(r, ref pos, ReadDateTime); }
+        public static bool[] ReadBooleanList(byte[] r, ref int pos) { return ReadList<bool>(r, ref pos, ReadBoolean); }
+        public static string[] ReadStringList(byte[] r, ref int pos) { return ReadList<string>(r, ref pos, ReadString); }
     }
 }

@@ -7,6 +7,8 @@ using System.Threading;
 using Base;
 using LevelDb;
 using Eldelin;
+using Zendazo.Runtime;
+using Exception = System.Exception;
 
 namespace Zalsabex.Analytics
 {

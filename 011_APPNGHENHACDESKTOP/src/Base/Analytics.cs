@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Base;
+using Zendazo.Runtime;
 using Zalsabex.ServiceProxies;
 using Eldelin;
 
@@ -174,6 +175,18 @@ namespace Zalsabex.Analytics
     
         public Task<Result<JDictionary>> Push(IEnumerable<JDictionary> events, string branch = "stable", CancellationToken ctok = default(CancellationToken))
         { return PostJSON("events/push", new JDictionary {{ "events", new JList(events.Select(x => (object)x)) }, { "branch", branch }}, ctok); }
+
+        // Pushes the events; the reply's "results" gives, per user id (the first of each event), a code: 200 = stored.
+        public async Task<Result<Dictionary<string, ushort>>> AddEvents(IEnumerable<JDictionary> events)
+        {
+            var r = await Push(events).ConfigureAwait(false);
+            if (!r.IsSuccess)
+                return new Result<Dictionary<string, ushort>>(r);
+            var codes = new Dictionary<string, ushort>();
+            foreach (var x in r.Value.GetOptDictionary("results") ?? new JDictionary())
+                codes[(string)x.Key] = Convert.ToUInt16(x.Value);
+            return codes;
+        }
     
     }
 }

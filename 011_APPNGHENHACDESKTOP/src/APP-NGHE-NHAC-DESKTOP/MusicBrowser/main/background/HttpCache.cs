@@ -5,6 +5,7 @@ using System.Text;
 using Base;
 using LevelDb;
 using Zalsabex.Support;
+using Zendazo.Runtime;
 
 namespace Eldelin
 {
@@ -215,6 +216,7 @@ namespace Eldelin
 				{
 					CachedRequest cachedRequest2 = new CachedRequest(value);
 					_consumedsize -= cachedRequest2.Data.Length;
+					_db.Delete(MakeLastUsedKey(cachedRequest2.LastUsed, url));
 					EnsureCapacity(content.Length);
 					_consumedsize += cachedRequest.Data.Length;
 					if (_trace)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using Base;
-using Eldelin.Web;
 
 namespace Eldelin
 {
@@ -81,8 +80,8 @@ namespace Eldelin
 					int num2 = input.IndexOf("</string>", num);
 					if (num2 != -1)
 					{
-						num += "<string>file://".Length;
-						yield return HttpUtility.UrlDecode(input.Substring(num, num2 - num));
+						num += "<string>".Length;
+						yield return new Uri(input.Substring(num, num2 - num)).LocalPath;
 					}
 				}
 			}

@@ -5,24 +5,8 @@ using System.Text;
 using System.Threading;
 using Base;
 using Base.IO;
-using Broker.Core.Messages;
 using ICSharpCode.SharpZipLib.Zip;
-using Raat.Messages;
-using Zalsabex.ProcessLauncher;
-using Eldelin.Exceptions;
-using Eldelin.Images;
-using Eldelin.Ipc;
 using Eldelin.JSONExtensions;
-using Eldelin.Structs;
-using Eldelin.UX;
-using Eldelin.UX.Container;
-using Eldelin.UX.Desktop;
-using Eldelin.UX.Elements;
-using Eldelin.UX.Elements.Buttons;
-using Eldelin.UX.Elements.Expandable;
-using Eldelin.UX.Elements.Lists;
-using Eldelin.UX.Elements.Scrollable;
-using Eldelin.Web;
 
 namespace Eldelin.Client
 {
@@ -94,7 +78,7 @@ namespace Eldelin.Client
 										string[] files = Directory.GetFiles(text2);
 										foreach (string text5 in files)
 										{
-											if (text5.Length > 0 && text5[0] != '_')
+											if (text5.Length > 0 && Path.GetFileName(text5)[0] != '_')
 											{
 												entry = new ZipEntry("ZalsabexLogs/" + Path.GetFileName(text5));
 												zipstream.PutNextEntry(entry);
@@ -114,7 +98,7 @@ namespace Eldelin.Client
 											string[] files = Directory.GetFiles(text2);
 											foreach (string text5 in files)
 											{
-												if (text5.Length > 0 && text5[0] != '_')
+												if (text5.Length > 0 && Path.GetFileName(text5)[0] != '_')
 												{
 													entry = new ZipEntry("RAATServerLogs/" + Path.GetFileName(text5));
 													zipstream.PutNextEntry(entry);
@@ -211,6 +195,7 @@ namespace Eldelin.Client
 			PushCommands.Instance.Register("zalsabex", "upload_itunesxml2", "Upload iTunesXML to Zalsabex account.\n            In: {\n                'url'         : string  // url to send file to\n                'description' : string?\n            }", delegate (JDictionary j)
 			{
 				string localApplicationDataDirectory = Utils.GetLocalApplicationDataDirectory();
+				LongPathDirectory.CreateDirectory(Path.Combine(localApplicationDataDirectory, "Temp"));
 				string text = Path.Combine(Path.Combine(localApplicationDataDirectory, "Temp"), "itunesxml-" + Guid.NewGuid().ToString() + ".zip");
 				ThreadPool.QueueUserWorkItem(async delegate
 				{

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 
-using Glass3;
 
-using Color = Glass3.Color;
+using Zendazo.Runtime;
+using Zendazo;
 
 
 namespace QuameRio

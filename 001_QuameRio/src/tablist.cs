@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 
-using Glass3;
+using Zendazo.Runtime;
 
 namespace QuameRio
 {

@@ -12,7 +12,7 @@ namespace Zendazo {
 
 		int _port = 6700;
 
-		public ZendazoInspect(Engine.Engine engine) {
+		public ZendazoInspect(Engine engine) {
 			try {
 				_server = new Server("/zendazo");
 				_server.GZipContent = true;

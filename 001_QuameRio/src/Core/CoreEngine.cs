@@ -5,14 +5,12 @@ using System.Threading;
 using Base;
 using QuameRio;
 using Imagoo;
-using Noto;
-using Zalsabex.Http;
 using Zendazo.Runtime;
 
 namespace Zendazo {
 	public class ZendazoLoader {
 		public static bool Load(bool rendertrace, string brooxfile, string bindingsdllfile, string atlasname, 
-			out Engine.Engine engine, out QuameRio.Window window, out LoadContext loadcontext, out string err) {
+			out Engine engine, out QuameRio.Window window, out LoadContext loadcontext, out string err) {
 
 			engine = null;
 			window = null;
@@ -25,28 +23,28 @@ namespace Zendazo {
 			PT.End();
 			PT.Start("Loading Binding Assembly");
 			string bindingspath = null;
-			foreach(var rp in Utils.ResourceSearchPaths) {
+			foreach(var rp in Base.Utils.ResourceSearchPaths) {
 				if(File.Exists(Path.Combine(rp, bindingsdllfile))) {
 					bindingspath = Path.Combine(rp, bindingsdllfile);
 					break;
 				}
 			}
 			if(bindingspath == null) {
-				err = string.Format("File not found: {0} -- we searched: {1}", bindingsdllfile, string.Join(";", Utils.ResourceSearchPaths));
+				err = string.Format("File not found: {0} -- we searched: {1}", bindingsdllfile, string.Join(";", Base.Utils.ResourceSearchPaths));
 				return false;
 			}
 			Assembly bindingsasm = Assembly.LoadFrom(bindingspath);
 			PT.End();
 			PT.Start("Resolving broox path");
 			string brooxpath = null;
-			foreach(var rp in Utils.ResourceSearchPaths) {
+			foreach(var rp in Base.Utils.ResourceSearchPaths) {
 				if(File.Exists(Path.Combine(rp, brooxfile))) {
 					brooxpath = Path.Combine(rp, brooxfile);
 					break;
 				}
 			}
 			if(brooxpath == null) {
-				err = string.Format("File not found: {0} -- we searched: {1}", brooxfile, string.Join(";", Utils.ResourceSearchPaths));
+				err = string.Format("File not found: {0} -- we searched: {1}", brooxfile, string.Join(";", Base.Utils.ResourceSearchPaths));
 				return false;
 			}
 			PT.End();
@@ -66,7 +64,7 @@ namespace Zendazo {
 						}
 					});
 				PT.Start("creating Engine");
-				engine = new Engine.Engine(device, window);
+				engine = new Engine(device, window);
 				engine.RenderTrace = rendertrace;
 				PT.End();
 				PT.Start("waiting for script context");

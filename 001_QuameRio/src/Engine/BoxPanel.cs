@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Zendazo;
 using Cola;
+using Zendazo.Runtime;
 
 namespace QuameRio
 {
@@ -245,8 +246,8 @@ namespace QuameRio
 
 
 		[ZendazoConstructor]
-		public BoxPanel(Engine engine, LoadContext loadcontext, IScope scope, string widgettype)
-			: base(engine, loadcontext, widgettype)
+		public BoxPanel(Engine engine, LoadContext loadcontext, IScope scope)
+			: base(engine, loadcontext, "boxpanel")
 		{
 			Display = new DisplayProperties(this);
 			_listscope = scope;
@@ -1076,7 +1077,7 @@ namespace QuameRio
 				return;
 			}
 
-			selection.LastObject = o;
+			selection.LastObject = startobject;
 
 			bool doingrange = true;
 			int idx = 0;

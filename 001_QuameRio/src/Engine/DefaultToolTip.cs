@@ -2,7 +2,7 @@ using System;
 
 using Zendazo;
 using Cola;
-using Zalsabex.Threading;
+using Zendazo.Runtime;
 
 namespace QuameRio
 {

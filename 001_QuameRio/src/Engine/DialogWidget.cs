@@ -1,6 +1,6 @@
 using Zendazo;
 using Cola;
-using Zalsabex.Threading;
+using Zendazo.Runtime;
 
 namespace QuameRio
 {

@@ -127,6 +127,7 @@ namespace QuameRio {
       // This must __ALWAYS__ be called before creating the window
       // too.  It must also call this early before any dpi API
       // calls.
+      if (Utils.IsWindows) // Linux: no DPI awareness API (ScaleFactor is 1.0 unless -scalefactor=)
       try {
         if (SetProcessDpiAwarenessContext(ProcessDpiAwarenessContext.DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2))
           PerMonitorDpiAwareV2 = true;
@@ -245,7 +246,7 @@ namespace QuameRio {
 		public DeviceOrientation Orientation { get { return DeviceOrientation.Rotate_0; }}
 
 
-    public Icon Icon {
+    public System.Drawing.Icon Icon {
       set => _win.Icon = value;
     }
 
@@ -306,6 +307,8 @@ namespace QuameRio {
     }
 
     static string KeyToChar (Keys keys, bool shift, bool altGr) {
+      if (!Utils.IsWindows)
+        return ManagedKeyToChar(keys, shift);
       var sb = new StringBuilder(256);
       var keyboardState = new byte[256];
       if (shift) {
@@ -317,6 +320,21 @@ namespace QuameRio {
       }
       ToUnicode((uint)keys, 0, keyboardState, sb, 256, 0);
       return sb.ToString();
+    }
+
+    // KeyToChar without user32 (US layout), for Mono on Linux
+    static string ManagedKeyToChar (Keys keys, bool shift) {
+      if (keys >= Keys.A && keys <= Keys.Z)
+        return ((char)((shift ? 'A' : 'a') + (keys - Keys.A))).ToString();
+      if (keys >= Keys.D0 && keys <= Keys.D9)
+        return (shift ? ")!@#$%^&*(" : "0123456789")[keys - Keys.D0].ToString();
+      if (keys >= Keys.NumPad0 && keys <= Keys.Divide)
+        return "0123456789*+,-./"[keys - Keys.NumPad0].ToString();
+      if (keys >= Keys.Oem1 && keys <= Keys.Oemtilde)
+        return (shift ? ":+<_>?~" : ";=,-./`")[keys - Keys.Oem1].ToString();
+      if (keys >= Keys.OemOpenBrackets && keys <= Keys.OemQuotes)
+        return (shift ? "{|}\"" : "[\\]'")[keys - Keys.OemOpenBrackets].ToString();
+      return keys == Keys.Space ? " " : "";
     }
 
     private void ev_KeyDown (object sender, KeyEventArgs e) {
@@ -433,6 +451,8 @@ namespace QuameRio {
             }
           }
 
+          if (!_scalefactor.HasValue && !Utils.IsWindows)
+            _scalefactor = 1.0f;
           if (!_scalefactor.HasValue) {
             if (PerMonitorDpiAwareV2) {
                 uint dpi = GetDpiForWindow(Handle);
@@ -476,6 +496,9 @@ namespace QuameRio {
 
 
     public void Spin () {
+      if (!Utils.IsWindows)
+        Application.DoEvents();
+      else
       UnmanagedDoEvents();
     }
 
@@ -483,6 +506,8 @@ namespace QuameRio {
     public void SwapBuffers() {
       _win.SwapBuffers();
     }
+
+    internal Size DrawableSize => _win.DrawableSize;
 
 
 

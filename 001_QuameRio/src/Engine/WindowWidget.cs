@@ -4,7 +4,7 @@ using System.Drawing;
 
 using Zendazo;
 using Cola;
-using Zalsabex.Threading;
+using Zendazo.Runtime;
 
 namespace QuameRio
 {

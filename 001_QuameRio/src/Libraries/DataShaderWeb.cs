@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Security;
 using System.Runtime.CompilerServices;
+using Zendazo.Runtime;
 
 namespace QuameRio {
 /***********************************************************

@@ -1,4 +1,5 @@
 using Base;
+using Zendazo.Runtime;
 
 namespace QuameRio {
 

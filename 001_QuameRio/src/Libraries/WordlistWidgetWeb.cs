@@ -2,6 +2,8 @@ using Base;
 
 using System;
 using System.Text;
+using Zendazo.Runtime;
+using Zendazo;
 
 namespace QuameRio {
 #pragma warning disable 67, 1591
@@ -139,7 +141,7 @@ public class WordlistWidget : LabelBase {
 
     protected override void OnClickArgs(IScope s, TouchDoneEvent ev) {
         base.OnClickArgs(s, ev);
-        var region = FindRegion(ev.Hits.GetHit(this));
+        var region = FindRegion(ev.Hits?.GetHit(this));
         GetRealLocation(out float left, out float top);
         if (region != null && region.Name.StartsWith("_WIDX_")) {
             var index = Convert.ToInt32(region.Name.Substring(6)) - 1;

@@ -1,6 +1,5 @@
 using System;
 using Zendazo;
-using Zendazo.Interop;
 
 namespace QuameRio
 {

@@ -1,8 +1,6 @@
 using System.IO;
 using Zendazo;
-using Zendazo.Interop;
 using Zendazo.Runtime;
-using Zendazo.Parser;
 using QuameRio;
 
 namespace QuameRio

@@ -6,7 +6,7 @@ using System.Linq;
 using Zendazo.Runtime;
 using Fontagoo;
 using Base;
-using Zalsabex.Http;
+using Zendazo;
 
 namespace QuameRio
 {
@@ -132,7 +132,7 @@ namespace QuameRio
 			{
 				FontSource source = _engine.FontSource;
 				
-				Engine.Font font = _engine.GetFont(_font);
+				TextFont font = _engine.GetFont(_font);
 				
 				uint color   = OGLColor.ToOGL(_textcolor, true);
 				
@@ -790,7 +790,7 @@ namespace QuameRio
 			
 			// We never highlight a box, although we'll highlight regions.
 			if (_hasregions)
-				state.Unset(WidgetState.Highlight, true);
+				state.Unset(WidgetState.Hover, true);
 			
 			string val;
 

@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using Base;
+using Zendazo.Runtime;
+using System.Drawing;
 
 namespace QuameRio
 {
@@ -300,7 +302,7 @@ namespace QuameRio
 			return new Icon() { Size = new Size(1,1), Color = c, U1 = pixel.SingleSolidPixelU, U2 = pixel.SingleSolidPixelU, V1 = pixel.SingleSolidPixelV, V2 = pixel.SingleSolidPixelV, HasAlpha = c.A != 255, Texture = pixel, Smooth = false };
 		}
 
-		public Icon GetIconFromFile(string name, NullSize size, bool wrap, bool premultiplied)
+		public Icon GetIconFromFile(string name, NullSize size = default(NullSize), bool wrap = false, bool premultiplied = false)
 		{
 			string runtime = null;
 

@@ -382,6 +382,7 @@ namespace QuameRio
             }
          }
 
+         Shader.ModelView = BuiltFrom.Transform; // a custom shader is shared by every batch that uses it
          Shader.Load(dev.State, projection);
          foreach(var rb in _r)
          {

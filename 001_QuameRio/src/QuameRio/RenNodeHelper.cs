@@ -1,3 +1,4 @@
+using System.Drawing;
 namespace QuameRio
 {
    public static class RenNodeHelper

@@ -1,6 +1,5 @@
 using System;
 using Zendazo;
-using Zendazo.Parser;
 using Zendazo.Runtime;
 using QuameRio;
 using Fontagoo;

@@ -1,8 +1,9 @@
 using Base;
 using Cola;
-using Zalsabex.Http;
 using System;
 using System.Collections.Generic;
+using Zendazo.Runtime;
+using Zendazo;
 
 namespace QuameRio
 {
@@ -31,7 +32,7 @@ namespace QuameRio
 		}
 
 		[ZendazoConstructor]
-		public VListWidget(Engine engine, LoadContext loadcontext, IScope scope): base(engine,loadcontext,"list") {
+		public VListWidget(Engine engine, LoadContext loadcontext, IScope scope): base(engine,loadcontext,"vlist") {
 			_listscope=scope;
 		}
 
@@ -285,7 +286,7 @@ namespace QuameRio
 					childprops.ctx.Data=_data[rowindex];
 
 					// Separator
-					if(!instance_first) {
+					if(instance_first) {
 						if(childprops.sepnode != null)
 							childprops.sepnode.Hide();
 					} else if(childprops.sepnode != null) {

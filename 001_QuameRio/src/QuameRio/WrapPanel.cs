@@ -2,6 +2,8 @@ using Base;
 using Cola;
 using Fontagoo;
 using System;
+using Zendazo.Runtime;
+using Zendazo;
 
 namespace QuameRio
 {

@@ -1,5 +1,4 @@
 using System;
-using Zendazo.Base;
 using QuameRio.OpenGL;
 using QuameRio;
 

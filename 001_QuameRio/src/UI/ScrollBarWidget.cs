@@ -1,6 +1,9 @@
 using System;
 using System.Drawing;
 using Base;
+using Zendazo.Runtime;
+using Zendazo;
+using Action = System.Action;
 namespace QuameRio
 {
     [ZendazoObject("scrollbar")]
@@ -296,7 +299,7 @@ namespace QuameRio
                 else
                 {
                     _ytouchoff = 0;
-                    float locx = ev.X - Location.X;
+                    float locx = ev.X - lx + Location.X;
                     if ((locx >= _handle_x) && (locx < _handle_x + _handle_w))
                     {
                         _xtouchoff = _handle_x + this._handle_w / 2 - locx + 1;

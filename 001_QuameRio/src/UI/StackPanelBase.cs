@@ -3,6 +3,8 @@ using System.Drawing;
 using Base;
 using Cola;
 using System.Collections.Generic;
+using Zendazo.Runtime;
+using Zendazo;
 
 namespace QuameRio
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices.ComTypes;
 using System.Text;
-using QuameRio.Drawing;
 
 namespace QuameRio {
 	public class UIEvent {

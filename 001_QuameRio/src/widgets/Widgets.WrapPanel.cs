@@ -4,7 +4,7 @@ using System.Linq;
 using Cola;
 using SD = System.Drawing;
 using Zendazo;
-using QuameRio.Drawing;
+using Zendazo.Runtime;
 
 namespace QuameRio {
 	[ZendazoObject("wrappanel", OnLoaded = "OnLoaded", ScopeNoDepsVariables = new string[] { "selectionobject" } )]
@@ -60,7 +60,7 @@ namespace QuameRio {
 		/* Object Life Cycle */
 
 		[ZendazoConstructor]
-		public WrapPanel(Engine engine, Zendazo.LoadContext loadcontext, IScope scope) : base(engine, loadcontext, "wrappanel") {
+		public WrapPanel(Engine engine, LoadContext loadcontext, IScope scope) : base(engine, loadcontext, "wrappanel") {
 			EnsureSelfNode();
 
 			_listscope = scope;
@@ -208,7 +208,7 @@ namespace QuameRio {
 								hfills += 1;
 							}
 						}
-						if(childprops.SizeProp.Value.Height.Value == LayoutSize.Fill) {
+						if(childprops != null && childprops.SizeProp.Value.Height.Value == LayoutSize.Fill) {
 							needrecheight = true;
 						}
 					}
@@ -432,7 +432,7 @@ namespace QuameRio {
 			}
 
 			// set new last
-			selection.LastObject = o;
+			selection.LastObject = nlast;
 
 			// do a range select
 			var looking = true;

@@ -21,7 +21,11 @@ namespace Base
             {
                 StatusCode = (int)response.StatusCode;
                 using (var s = response.GetResponseStream())
-                    Body = s.ReadToEnd();
+                using (var ms = new MemoryStream())
+                {
+                    s.CopyTo(ms);
+                    Body = ms.ToArray();
+                }
             }
         }
 

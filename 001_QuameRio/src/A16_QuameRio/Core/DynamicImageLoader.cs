@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using Base;
+using C5;
 
 namespace QuameRio {
   public sealed class DynamicImageLoader : IImageSpecHelper {
@@ -187,6 +188,7 @@ namespace QuameRio {
             Log.WriteError("Error loading image (immediate): " + errormessage);
             _pending_loads_dict.Remove(pendingload.Spec);
             pendingload.Invoke(null);
+            _UiThread_Update();
             return;
           }
         }

@@ -186,6 +186,7 @@ namespace QuameRio {
 
     public void PutCachedImage(string url, CachedImage cachedimage) {
       lock (_lock) {
+        EnsureCapacity(cachedimage.Size);
         var key = MakeUrlKey(url);
         if (_db.TryGetValue(key, out var value)) { // CHECK AND SET
           var existing = new CachedImage(value);

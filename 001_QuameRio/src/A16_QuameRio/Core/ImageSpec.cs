@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 
 namespace QuameRio {
   public class ImageLoadException : Exception {

@@ -2,6 +2,8 @@ using Zendazo.Runtime;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Zendazo;
+using System.Drawing;
 
 namespace QuameRio
 {

@@ -1,6 +1,4 @@
 using System.IO;
-using Zendazo.Runtime.Ast;
-using Zendazo.Runtime.Script;
 using Base;
 
 namespace Zendazo {

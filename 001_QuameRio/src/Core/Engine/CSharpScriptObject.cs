@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
-using Zendazo.Runtime.Script;
 
 using System.Runtime.CompilerServices;
+using Zendazo.Runtime;
 
 namespace QuameRio
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Zendazo.Runtime.Script;
 
 namespace QuameRio {
 	public struct WidgetState {

@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Linq;
+using Zendazo.Runtime;
+using Zendazo;
+using Action = System.Action;
 
 namespace QuameRio
 {
@@ -962,7 +965,7 @@ namespace QuameRio
 			for (int i = count - 1; i >= 0; i--)
 			{
 				int height = _rowheights[i].heightPixels;
-				if (i != _rowheights_count)
+				if (i != 0)
 					height += spacing;
 
 				if (scrollviewsize <= height)

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Collections.Generic;
 using Fontagoo;
+using Zendazo.Runtime;
 
 namespace QuameRio
 {
@@ -440,7 +441,7 @@ namespace QuameRio
                 _op = new RenNode(w);
                 _op.HiddenFromHitTest = spec.Transparent;
 
-                _op.BlendColorspace = linear_color ? BlendColorspace.Linear : BlendColorspace.SRGB;
+                _op.BlendColorspace = linear_color ? BlendColorspace.Linear : BlendColorspace.SRgb;
 
                 _op.Vertexes = new Vertex[4];
                 _op.VertexesFilled = 4;

@@ -1,5 +1,6 @@
 using System;
 using Zendazo;
+using Zendazo.Runtime;
 
 namespace QuameRio {
 	[ZendazoObject(ScopeVariables = new string[] { "ctx" }, ScopingBehavior = ScopingBehavior.NewScope)]

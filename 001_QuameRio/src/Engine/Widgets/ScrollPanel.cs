@@ -1,5 +1,8 @@
 using System;
 using System.Drawing;
+using Zendazo.Runtime;
+using Zendazo;
+using Action = System.Action;
 
 namespace QuameRio {
 	public enum ScrollIndicator {
@@ -66,11 +69,11 @@ namespace QuameRio {
 		public string ScrollDirection
 		{
 			set {
-				string field = value.ToLower();
-				if (field != "vertical" && field != "horizontal") {
+				string @field = value.ToLower();
+				if (@field != "vertical" && @field != "horizontal") {
 					throw new Exception("invalid scrolldirection property value (must be vertical or horizontal): " + value);
 				}
-				_scrolldirection = field;
+				_scrolldirection = @field;
 				if (_scrolldirection == "vertical") {
 					_flickable.EnableScrolling(false, true);
 				}
@@ -430,7 +433,7 @@ namespace QuameRio {
 		protected override void OnStylePropertyChanged() {
 			base.OnStylePropertyChanged();
 			if (!_handleprop.IsSet) {
-				string handlename = this.Style.GetScrollBarHandle(_styleproperty.Value, this.State);
+				string handlename = Style.GetScrollBarHandle(_styleproperty.Value, this.State);
 				if (handlename != _handlename) {
 					_handlename = handlename;
 					_handle = DrawNode.CreateHelper(this, Drawable.Parse(_loadcontext, handlename), State, _handle, Nodes.Self);

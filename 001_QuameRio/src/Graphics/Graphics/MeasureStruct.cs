@@ -4,6 +4,7 @@ namespace QuameRio
    {
       public static int Fill = -1;
       public static int Auto = -2;
+      public static int Parent = -3; // no size given: the container picks its default child size (BoxPanel)
       public float? Width { get; set; }
       public float? Height { get; set; }
 

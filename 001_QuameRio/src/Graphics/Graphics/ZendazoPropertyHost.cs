@@ -1,4 +1,5 @@
-using Prop = QuameRio.ZendazoPropertyBase;
+using Zendazo;
+using System.Drawing;
 
 namespace QuameRio
 {

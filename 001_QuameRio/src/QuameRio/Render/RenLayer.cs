@@ -2,7 +2,6 @@ using System;
 using Zendazo;
 using System.Collections.Generic;
 using System.Linq;
-using Noto;
 
 namespace QuameRio
 {

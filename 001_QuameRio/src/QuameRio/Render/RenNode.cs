@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Zendazo;
-using Noto;
 
 namespace QuameRio
 {
@@ -161,6 +160,10 @@ namespace QuameRio
 			Value = n.Value;
 			
 			GradientMap = n.GradientMap;
+			GradientMapColor1 = n.GradientMapColor1;
+			GradientMapColor2 = n.GradientMapColor2;
+			GradientMapColor3 = n.GradientMapColor3;
+			GradientMapColor2Pos = n.GradientMapColor2Pos;
 
 			AlphaMaskOnly = n.AlphaMaskOnly;
 			SmoothTexture = n.SmoothTexture;
@@ -219,6 +222,8 @@ namespace QuameRio
 			if (this.Value != o.Value)
 				return false;
 			if (this.GradientMap != o.GradientMap)
+				return false;
+			if (this.GradientMap == Tri.Yes && (this.GradientMapColor1 != o.GradientMapColor1 || this.GradientMapColor2 != o.GradientMapColor2 || this.GradientMapColor3 != o.GradientMapColor3 || this.GradientMapColor2Pos != o.GradientMapColor2Pos))
 				return false;
 			if (this.SmoothTexture != o.SmoothTexture)
 				return false;

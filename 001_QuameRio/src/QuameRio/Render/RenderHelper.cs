@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Noto;
 using System.Linq;
 using Fontagoo;
 using Imagoo;
+using System.Drawing;
 
 namespace QuameRio
 {
@@ -151,7 +151,7 @@ namespace QuameRio
 
 				if (node.Hue != 0)
 				{
-					state.Hue *= node.Hue;
+					state.Hue += node.Hue;
 				}
 
 				if (node.GradientMap == Tri.Yes)
@@ -296,7 +296,7 @@ namespace QuameRio
 		public static HitList HitTest(RenNode node, float x, float y, HitFlags flags = HitFlags.None)
 		{
 			var hits = new List<HitItem>();
-			HitTest(node, GlMatrix.Identity, x, y, Rectangle.All, hits);
+			HitTest(node, GlMatrix.Identity, x, y, RectangleF.All, hits);
 
 			hits.Sort((a, b) =>
 			{
@@ -411,7 +411,7 @@ namespace QuameRio
 			return hitlist;
 		}
 
-		public static void HitTest(RenNode node, GlMatrix transform, float x, float y, Rectangle scissor, List<HitItem> hits)
+		public static void HitTest(RenNode node, GlMatrix transform, float x, float y, RectangleF scissor, List<HitItem> hits)
 		{
 			if (node.HiddenFromHitTest)
 			{

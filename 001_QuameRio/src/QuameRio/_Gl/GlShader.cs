@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using QuameRio.OpenGL;
+using System.Drawing;
 
 namespace QuameRio
 {

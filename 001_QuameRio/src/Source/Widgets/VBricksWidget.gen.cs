@@ -1,11 +1,14 @@
 using QuameRio;
 using System;
+using System.Drawing;
+using Zendazo.Runtime;
+using Zendazo;
 namespace QuameRio
 {
 	public class VBricksChildProperties
 	{
 		public VBricksCellItemCtx ctx;
-		public QuameRio.IScope scope;
+		public Zendazo.IScope scope;
 		public QuameRio.Widget widget;
 	}
 }
@@ -13,11 +16,11 @@ namespace QuameRio
 {
 	public class VBricksCellItemCtx: ScriptObject
 	{
-		private QuameRio.ZendazoContext _sc;
+		private Zendazo.Runtime.ZendazoContext _sc;
 		private QuameRio.VBricksWidget _parent;
 		private int _idx;
 		private object _data;
-		public VBricksCellItemCtx(QuameRio.ZendazoContext sc, int index, QuameRio.VBricksWidget parent)
+		public VBricksCellItemCtx(Zendazo.Runtime.ZendazoContext sc, int index, QuameRio.VBricksWidget parent)
 		{
 			_parent = parent;
 			_sc = sc;
@@ -91,17 +94,17 @@ namespace QuameRio
 }
 namespace QuameRio
 {
-	[Zendazo.Runtime.ZendazoObjectAttribute(ScopeVariables = new string[]{"ctx"}, ScopingBehavior = QuameRio.ScopingBehavior.Inherit)]
+	[Zendazo.Runtime.ZendazoObjectAttribute(ScopeVariables = new string[]{"ctx"}, ScopingBehavior = Zendazo.ScopingBehavior.Inherit)]
 	public class VBricksCellTemplateInstance
 	{
 		public QuameRio.Widget Widget;
-		public QuameRio.IScope Scope;
+		public Zendazo.IScope Scope;
 		[Zendazo.Runtime.ZendazoConstructorAttribute()]
-		public VBricksCellTemplateInstance(QuameRio.IScope scope)
+		public VBricksCellTemplateInstance(Zendazo.IScope scope)
 		{
 			Scope = scope;
 		}
-		[Zendazo.Runtime.ZendazoChildObjectAttribute(Count = QuameRio.ChildCount.Required)]
+		[Zendazo.Runtime.ZendazoChildObjectAttribute(Count = Zendazo.ChildCount.Required)]
 		public void AddChild(QuameRio.Widget w)
 		{
 			this.Widget = w;
@@ -113,7 +116,7 @@ namespace QuameRio
 	[Zendazo.Runtime.ZendazoObjectAttribute("vbricks", ScopeNoDepsVariables = new string[]{"cell_height_index", "selectionobject"})]
 	public class VBricksWidget: QuameRio.RawContainer
 	{
-		private QuameRio.IScope _bricksscope;
+		private Zendazo.IScope _bricksscope;
 		private System.IDataSource _data;
 		private SizeF _cellspacing;
 		private QuameRio.SizeFZendazoProperty _cellspacingprop;
@@ -122,20 +125,20 @@ namespace QuameRio
 		private QuameRio.IntZendazoProperty _eachcellheightprop;
 		private QuameRio.ReferenceObjectZendazoProperty<object> _selectionobjectprop;
 		private QuameRio.DataSourceZendazoProperty _dataprop;
-		private QuameRio.Template<QuameRio.VBricksCellTemplateInstance> _template;
+		private Zendazo.Template<QuameRio.VBricksCellTemplateInstance> _template;
 		private System.Collections.Generic.List<QuameRio.VBricksChildProperties> _cells = new System.Collections.Generic.List<QuameRio.VBricksChildProperties>();
 		private int[] _cellheights = new int[16];
 		[Zendazo.Runtime.ZendazoConstructorAttribute()]
-		public VBricksWidget(QuameRio.Engine engine, QuameRio.LoadContext loadcontext, QuameRio.IScope scope): base (engine, loadcontext, "pagebricks")
+		public VBricksWidget(QuameRio.Engine engine, QuameRio.LoadContext loadcontext, Zendazo.IScope scope): base (engine, loadcontext, "vbricks")
 		{
 			_bricksscope = scope;
 		}
-		[Zendazo.Runtime.ZendazoChildObjectAttribute("cell", Count = QuameRio.ChildCount.Required)]
-		public void AddCellTemplate(QuameRio.Template<QuameRio.VBricksCellTemplateInstance> template)
+		[Zendazo.Runtime.ZendazoChildObjectAttribute("cell", Count = Zendazo.ChildCount.Required)]
+		public void AddCellTemplate(Zendazo.Template<QuameRio.VBricksCellTemplateInstance> template)
 		{
 			_template = template;
 		}
-		[Zendazo.Runtime.ZendazoPropertyAttribute("cellspacing", Type = typeof(Size))]
+		[Zendazo.Runtime.ZendazoPropertyAttribute("cellspacing", Type = typeof(SizeF))]
 		public object __cellspacingprop
 		{
 			set
@@ -143,7 +146,7 @@ namespace QuameRio
 				_cellspacingprop.Set(this, value);
 			}
 		}
-		[Zendazo.Runtime.ZendazoPropertyAttribute("cellwidth", Type = typeof(Size), Required = true)]
+		[Zendazo.Runtime.ZendazoPropertyAttribute("cellwidth", Type = typeof(int), Required = true)]
 		public object _cellwidtheq
 		{
 			set
@@ -151,7 +154,7 @@ namespace QuameRio
 				_cellwidthprop.Set(this, value);
 			}
 		}
-		[Zendazo.Runtime.ZendazoPropertyAttribute("eachcellheight", Type = typeof(Size), Required = true)]
+		[Zendazo.Runtime.ZendazoPropertyAttribute("eachcellheight", Type = typeof(int), Required = true)]
 		public object _eachcellheighteq
 		{
 			set
@@ -266,7 +269,7 @@ namespace QuameRio
 				}
 			}
 		}
-		private void AddCell(QuameRio.IScope scope, Widget c)
+		private void AddCell(Zendazo.IScope scope, Widget c)
 		{
 			var ctx = new VBricksCellItemCtx(_loadcontext.ZendazoContext, _cells.Count, this);
 			var props = new VBricksChildProperties{widget = c, ctx = ctx, scope = scope};

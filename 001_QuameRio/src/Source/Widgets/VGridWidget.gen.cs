@@ -1,20 +1,23 @@
 using QuameRio;
 using System;
+using System.Drawing;
+using Zendazo.Runtime;
+using Zendazo;
 namespace QuameRio
 {
 	public class VGridChildProperties
 	{
 		public VGridCellItemCtx ctx;
-		public QuameRio.IScope scope;
+		public Zendazo.IScope scope;
 		public QuameRio.Widget widget;
 	}
 	public class VGridCellItemCtx: ScriptObject
 	{
-		private QuameRio.ZendazoContext _sc;
+		private Zendazo.Runtime.ZendazoContext _sc;
 		private QuameRio.VGridWidget _parent;
 		private int _idx;
 		private object _data;
-		public VGridCellItemCtx(QuameRio.ZendazoContext sc, int index, QuameRio.VGridWidget parent)
+		public VGridCellItemCtx(Zendazo.Runtime.ZendazoContext sc, int index, QuameRio.VGridWidget parent)
 		{
 			_parent = parent;
 			_sc = sc;
@@ -85,17 +88,17 @@ namespace QuameRio
 			}
 		}
 	}
-	[Zendazo.Runtime.ZendazoObjectAttribute(ScopeVariables = new string[]{"ctx"}, ScopingBehavior = QuameRio.ScopingBehavior.Inherit)]
+	[Zendazo.Runtime.ZendazoObjectAttribute(ScopeVariables = new string[]{"ctx"}, ScopingBehavior = Zendazo.ScopingBehavior.Inherit)]
 	public class VGridCellTemplateInstance
 	{
 		public QuameRio.Widget Widget;
-		public QuameRio.IScope Scope;
+		public Zendazo.IScope Scope;
 		[Zendazo.Runtime.ZendazoConstructorAttribute()]
-		public VGridCellTemplateInstance(QuameRio.IScope scope)
+		public VGridCellTemplateInstance(Zendazo.IScope scope)
 		{
 			Scope = scope;
 		}
-		[Zendazo.Runtime.ZendazoChildObjectAttribute(Count = QuameRio.ChildCount.Required)]
+		[Zendazo.Runtime.ZendazoChildObjectAttribute(Count = Zendazo.ChildCount.Required)]
 		public void AddChild(QuameRio.Widget w)
 		{
 			this.Widget = w;
@@ -104,7 +107,7 @@ namespace QuameRio
 	[Zendazo.Runtime.ZendazoObjectAttribute("vgrid", ScopeNoDepsVariables = new string[]{"selectionobject"})]
 	public class VGridWidget: QuameRio.RawContainer
 	{
-		private QuameRio.IScope _gridscope;
+		private Zendazo.IScope _gridscope;
 		private System.IDataSource _data;
 		private SizeF _cellspacing;
 		private QuameRio.SizeFZendazoProperty _cellspacingprop;
@@ -112,15 +115,15 @@ namespace QuameRio
 		private QuameRio.SizeFZendazoProperty _cellsizeprop;
 		private QuameRio.ReferenceObjectZendazoProperty<object> _selectionobjectprop;
 		private QuameRio.DataSourceZendazoProperty _dataprop;
-		private QuameRio.Template<QuameRio.VGridCellTemplateInstance> _template;
+		private Zendazo.Template<QuameRio.VGridCellTemplateInstance> _template;
 		private System.Collections.Generic.List<QuameRio.VGridChildProperties> _cells = new System.Collections.Generic.List<QuameRio.VGridChildProperties>();
 		[Zendazo.Runtime.ZendazoConstructorAttribute()]
-		public VGridWidget(QuameRio.Engine engine, QuameRio.LoadContext loadcontext, QuameRio.IScope scope): base (engine, loadcontext, "pagegrid")
+		public VGridWidget(QuameRio.Engine engine, QuameRio.LoadContext loadcontext, Zendazo.IScope scope): base (engine, loadcontext, "vgrid")
 		{
 			_gridscope = scope;
 		}
-		[Zendazo.Runtime.ZendazoChildObjectAttribute("cell", Count = QuameRio.ChildCount.Required)]
-		public void AddCellTemplate(QuameRio.Template<QuameRio.VGridCellTemplateInstance> template)
+		[Zendazo.Runtime.ZendazoChildObjectAttribute("cell", Count = Zendazo.ChildCount.Required)]
+		public void AddCellTemplate(Zendazo.Template<QuameRio.VGridCellTemplateInstance> template)
 		{
 			_template = template;
 		}
@@ -217,7 +220,7 @@ namespace QuameRio
 				}
 			}
 		}
-		private void AddCell(QuameRio.IScope scope, Widget c)
+		private void AddCell(Zendazo.IScope scope, Widget c)
 		{
 			var ctx = new VGridCellItemCtx(_loadcontext.ZendazoContext, _cells.Count, this);
 			var props = new VGridChildProperties{widget = c, ctx = ctx, scope = scope};

@@ -1,12 +1,15 @@
 using QuameRio;
 using System;
+using System.Drawing;
+using Zendazo.Runtime;
+using Zendazo;
 namespace QuameRio
 {
 	public class VListChildProperties
 	{
 		public VListRowItemCtx ctx;
 		public QuameRio.DrawNode sepnode;
-		public QuameRio.IScope scope;
+		public Zendazo.IScope scope;
 		public QuameRio.Widget widget;
 	}
 }
@@ -14,17 +17,17 @@ namespace QuameRio
 {
 	public class VListRowItemCtx: ScriptObject
 	{
-		private QuameRio.ZendazoContext _sc;
+		private Zendazo.Runtime.ZendazoContext _sc;
 		private QuameRio.VListWidget _parent;
 		private int _idx;
 		private object _data;
-		public VListRowItemCtx(QuameRio.ZendazoContext sc, int index, QuameRio.VListWidget parent)
+		public VListRowItemCtx(Zendazo.Runtime.ZendazoContext sc, int index, QuameRio.VListWidget parent)
 		{
 			_parent = parent;
 			_sc = sc;
 			_idx = index;
 		}
-		public QuameRio.ZendazoContext ZendazoContext
+		public Zendazo.Runtime.ZendazoContext ZendazoContext
 		{
 			get
 			{

@@ -6,6 +6,8 @@ using System.Linq ;
 
 using Base ;
 using Zendazo.Runtime ;
+using Zendazo ;
+using Action = System.Action ;
 
 namespace QuameRio
 {
@@ -1169,12 +1171,12 @@ namespace QuameRio
 				if ( value )
 				{
 					_flags |= Flags.Hovered ;
-					AddState ( WidgetState.Hovered ) ;
+					AddState ( WidgetState.Hover ) ;
 				}
 				else
 				{
 					_flags &= ~ Flags.Hovered ;
-					RemoveState ( WidgetState.Hovered ) ;
+					RemoveState ( WidgetState.Hover ) ;
 				}
 			}
 		}

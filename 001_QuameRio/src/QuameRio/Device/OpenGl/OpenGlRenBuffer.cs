@@ -32,6 +32,22 @@ namespace QuameRio
             __cache.Add(buf);
         }
 
+        /// <summary>
+        /// Appends whole quads from v[start..start+n) after the quads already filled; returns how many vertexes fit.
+        /// </summary>
+        public unsafe int AddVertexes(Vertex[] v, int start, int n)
+        {
+            var count = System.Math.Min(n, _maxfillvertexes - Quads * 4) & ~3;
+            if (count == 0)
+                return 0;
+            Gl.glBindBuffer(Gl.GL_ARRAY_BUFFER, Buffer);
+            fixed (Vertex* p = v) {
+                Gl.glBufferSubData(Gl.GL_ARRAY_BUFFER, Quads * 80, count * 20, p + start);
+            }
+            Quads += count / 4;
+            return count;
+        }
+
         private RenBuffer()
         {
             Gl.glGenBuffers(1, out Buffer);

@@ -2,6 +2,10 @@ using Cola;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Zendazo.Runtime;
+using Zendazo;
+using Action = System.Action;
+using System.Drawing;
 
 namespace QuameRio
 {

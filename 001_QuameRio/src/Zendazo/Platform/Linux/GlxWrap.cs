@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace QuameRio.OpenGL
 {
@@ -78,5 +79,37 @@ namespace QuameRio.OpenGL
         public const uint GLX_COLOR_INDEX_BIT = 0x00000002;
         public const uint GLX_PBUFFER_CLOBBER_MASK = 0x08000000;
         public const Int64 StructureNotifyMask = (1L << 17);
+
+        // GLX and Xlib entry points GlWindow uses (Linux).
+        const string GLX_DLL = "libGL.so.1";
+        const string X11_DLL = "libX11";
+
+        [DllImport(GLX_DLL)]
+        public static extern IntPtr glXChooseVisual(IntPtr dpy, int screen, int[] attribList);
+
+        [DllImport(GLX_DLL)]
+        public static extern IntPtr glXCreateContext(IntPtr dpy, IntPtr vis, IntPtr shareList, bool direct);
+
+        [DllImport(GLX_DLL)]
+        public static extern void glXDestroyContext(IntPtr dpy, IntPtr ctx);
+
+        [DllImport(GLX_DLL)]
+        public static extern bool glXMakeCurrent(IntPtr dpy, IntPtr drawable, IntPtr ctx);
+
+        [DllImport(GLX_DLL)]
+        public static extern void glXSwapBuffers(IntPtr dpy, IntPtr drawable);
+
+        [DllImport(GLX_DLL)]
+        public static extern IntPtr glXQueryExtensionsString(IntPtr dpy, int screen);
+
+        [DllImport(GLX_DLL)]
+        public static extern IntPtr glXGetProcAddressARB(string name);
+
+        [DllImport(X11_DLL)]
+        public static extern int XFree(IntPtr data);
+
+        [DllImport(X11_DLL)]
+        public static extern int XGetGeometry(IntPtr dpy, IntPtr drawable, out IntPtr root, out int x, out int y,
+            out uint width, out uint height, out uint borderWidth, out uint depth);
     }
 }

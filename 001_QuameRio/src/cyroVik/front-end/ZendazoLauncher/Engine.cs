@@ -8,6 +8,8 @@ using System.Drawing.Text;
 using System.Linq;
 using Zendazo.Runtime;
 using Fontagoo;
+using Action = System.Action;
+using Zendazo;
 
 namespace QuameRio
 {

@@ -2,8 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Zendazo;
-using Zendazo.Parsing;
-using Zendazo.Values;
+using Zendazo.Runtime;
+using Action = System.Action;
+using System.Drawing;
 
 namespace QuameRio {
     [ZendazoObjectAttribute("pagegrid", 

@@ -42,6 +42,7 @@ namespace QuameRio
         public DeviceTarget(out Window w)
         {
             _guithread = Thread.CurrentThread;
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false; // new controls keep ours (below)
             _window = new OpenGlWindow();
             var handle = _window.Handle; // creates the form's window, and with it GlWindow's current GL context
 

@@ -6,32 +6,47 @@ using Base;
 namespace QuameRio
 {
     /// <summary>
-    /// Runs queued work on a fixed number of background threads.
+    /// Runs queued work on at most a fixed number of thread pool threads at once (no thread of its own stays waiting).
     /// </summary>
     public class ParallelWorkScheduler
     {
-        private readonly BlockingCollection<Action> _work = new BlockingCollection<Action>();
+        private readonly ConcurrentQueue<Action> _work = new ConcurrentQueue<Action>();
+        private readonly int _jobs;
+        private int _running;
 
         public ParallelWorkScheduler(int jobs)
         {
-            for (var i = 0; i < jobs; i++)
-                new Thread(_Run) { IsBackground = true, Name = "ParallelWorkScheduler " + i }.Start();
+            _jobs = jobs;
         }
 
         public void Enqueue(Action work)
         {
-            _work.Add(work);
+            _work.Enqueue(work);
+            _StartRunner();
+        }
+
+        private void _StartRunner()
+        {
+            if (Interlocked.Increment(ref _running) <= _jobs)
+                ThreadPool.QueueUserWorkItem(_ => _Run());
+            else
+                Interlocked.Decrement(ref _running);
         }
 
         private void _Run()
         {
-            foreach (var work in _work.GetConsumingEnumerable()) {
+            Action work;
+            while (_work.TryDequeue(out work)) {
                 try {
                     work();
                 } catch (Exception ex) {
                     Log.WriteError($"ParallelWorkScheduler: {ex}");
                 }
             }
+            Interlocked.Decrement(ref _running);
+            // work queued while this runner was finishing, when all were busy, has no runner yet
+            if (!_work.IsEmpty)
+                _StartRunner();
         }
     }
 }

@@ -117,8 +117,9 @@ namespace QuameRio
 
         void _Render()
         {
-            _forcerender = false;
-            _drawable = _window.DrawableSize;
+            var drawable = _window.DrawableSize;
+            _forcerender = drawable != _drawable; // Mesa takes a new window size at the swap: draw the next frame too
+            _drawable = drawable;
             var scale = _window.ScaleFactor;
             _rootprojection = GlMatrix.NewOrtho(0, _drawable.Width / scale, _drawable.Height / scale, 0, -1, 1);
             _engine.Render();

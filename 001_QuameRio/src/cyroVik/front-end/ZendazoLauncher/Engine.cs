@@ -834,6 +834,8 @@ namespace QuameRio
                     if (!_dirtytopwidgets[i++].Visible)
                         continue;
 
+                    if (LayoutTrace)
+                        Log.WriteTrace("[quamerio] layout {0}", _dirtytopwidgets[i - 1]);
                     _dirtytopwidgets[i - 1].DoLayout();
                 }
                 _dirtytopwidgetcount = 0;
@@ -860,6 +862,9 @@ namespace QuameRio
             RenderHelper.BuildBatches(DeviceTarget, _rootrenlayer, RootRenNode, RootRenNode, false, 0);
 
             _rootrenlayer.Sort();
+            if (_rendertrace)
+                foreach (var r in _rootrenlayer.Renderables)
+                    Log.WriteTrace("[quamerio] render {0}", r);
 
             DeviceTarget.Begin();
             _rootrenlayer.Render(DeviceTarget);

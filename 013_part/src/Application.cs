@@ -22,6 +22,7 @@ using ContentAlignment = System.Drawing.ContentAlignment;
 using Font = System.Drawing.Font;
 using FontStyle = System.Drawing.FontStyle;
 using Image = System.Drawing.Image;
+using Padding = System.Windows.Forms.Padding;
 using Rectangle = System.Drawing.Rectangle;
 using Size = System.Drawing.Size;
 
@@ -52,7 +53,7 @@ namespace Eldelin
             var openmedia = argv.FirstOrDefault(x => x.Length > 0 && x[0] != '-' && x[0] != '/' && !x.ToLowerInvariant().EndsWith(".exe"));
             if (openmedia != null) {
                 string ext = Path.GetExtension(openmedia).ToLower();
-                if (Eldelin.Storage.StorageUtils.IsAudioFile(openmedia) && IPC.SendMessage(Base.Utils.AppName + "-main-host" + Base.Utils.AppNameModifier, "PLAYFILE:" + openmedia)) {
+                if (Eldelin.Storage.StorageUtils.IsAudioFile(openmedia) && IPC.SendMessage(Base.Utils.AppName + "-main-host" + Base.Utils.AppNameModifier, "PLAYFILE:" + Path.GetFullPath(openmedia))) {
                     return;
                 }
             }
@@ -202,6 +203,10 @@ namespace Eldelin
                 var root = new RootDesktopClient("RalveVan", window, engine, loadcontext);
                 Thread.Sleep(1000);
                 root.ShowWindow(fullscreen, maximize, minimize);
+                if (minimize) { // the splash was never shown (CreateSplash(!minimize)): it has no handle to BeginInvoke on
+                    if (uri != null) root.OpenFile(uri.ToString());
+                    return;
+                }
                 _splash.BeginInvoke(new ThreadStart(()=>{
                     _splash.TopMost = true;
                     Thread.Sleep(1500);
@@ -412,6 +417,7 @@ namespace Eldelin
             // This is being filled in hackily by tools\cli.optimus.export but does not need
             // to appear.
             NvOptimusEnablement = 0x1;
+            if (!Base.Utils.IsWindows) return; // kernel32 is Windows only
 #if !MACOS
             // Revoke Write Protection
             var me = Assembly.GetExecutingAssembly();
@@ -473,6 +479,7 @@ namespace Eldelin
             // This is being filled in hackily by tools\cli.optimus.export but does not need
             // to appear.
             AmdPowerXpressRequestHighPerformance = 0x1;
+            if (!Base.Utils.IsWindows) return; // kernel32 is Windows only
 #if !MACOS
             // Revoke Write Protection
             var me = Assembly.GetExecutingAssembly();

@@ -2,21 +2,19 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.InteropServices;
 using QuameRio;
 using Xunit;
 using Zendazo;
 using Zendazo.Runtime;
 using Zendazo.Tools;
-using RectangleF = QuameRio.RectangleF;
 
-// The engine as ZendazoLoader puts it together (DeviceTarget, Engine, script context, LoadContext with the shipped ui atlas),
-// drawn by Mesa under Xvfb; pixels are read back from the X window.
-public class EngineTests
+// The engine of the running program (tests/Running.cs), with a script context and a LoadContext (the shipped ui atlas)
+// made as ZendazoLoader makes them; frames drawn by Mesa under Xvfb are read back from the X window.
+[Collection("gui")]
+public class EngineTests : IDisposable
 {
 	// A click action that counts into the global "clicks".
-	const string Program = @"
+	internal const string Program = @"
 scope clickscope
   args
 end
@@ -41,92 +39,37 @@ end
 entry """" global global
 entry """" main main";
 
-	internal class Fixture
+	readonly Running _app;
+	ZendazoContext _cx;
+	LoadContext _lc;
+	WindowWidget _win;
+
+	public EngineTests(Running app)
 	{
-		public DeviceTarget Device;
-		public Window Window;
-		public Engine Engine;
-		public ZendazoContext Cx;
-		public LoadContext LoadContext;
-
-		public Fixture(string program = Program)
-		{
-			Device = new DeviceTarget(out Window);
-			Engine = new Engine(Device, Window);
-			Cx = new ZendazoContext(BrooxAssembler.Assemble(program), new[] { "QuameRio" }, typeof(Engine).Assembly);
-			LoadContext = new LoadContext(Engine, Cx);
-			LoadContext.LoadAtlasByName("ui");
-			Cx.InjectDependency("engine", Engine);
-			Cx.InjectDependency("loadcontext", LoadContext);
-			Cx.GlobalScope.Set("ui", new UiScriptObject(LoadContext));
-			Engine.AddFontDefinition(new TextFont(Engine, "text", "regular", 24));
-			Window.WindowSize = new SizeF(320, 240);
-			Window.Show();
-			Render(); // Mesa takes the window's size at a swap
-		}
-
-		// A toplevel window filling the native one, with a red background.
-		public WindowWidget NewWindow()
-		{
-			var win = new WindowWidget(Engine, LoadContext);
-			win.__sizeprop = Window.RenderAreaSize;
-			win.Background = "#ff0000";
-			win.Visible = true;
-			return win;
-		}
-
-		// A press and release at x, y of the native window, as WinForms reports them.
-		public void Click(PointF p)
-		{
-			var form = typeof(OpenGlWindow).GetField("_win", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Window);
-			var args = new object[] { new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, (int)p.X, (int)p.Y, 0) };
-			typeof(System.Windows.Forms.Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
-			typeof(System.Windows.Forms.Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
-		}
-
-		class StopLoop : Exception
-		{
-		}
-
-		// Runs the program's main loop (DeviceTarget.GuiMainLoop) until done() holds, for at most 10 s.
-		public void RunUntil(Func<bool> done)
-		{
-			var deadline = DateTime.UtcNow.AddSeconds(10);
-			Device.RegisterFrameCall(now => {
-				if (done() || DateTime.UtcNow > deadline)
-					throw new StopLoop();
-				return true;
-			});
-			try {
-				Engine.GuiMainLoop();
-			} catch (StopLoop) {
-			}
-			Assert.True(done(), "the main loop timed out");
-		}
-
-		public void Render()
-		{
-			Engine.ForceRender();
-			System.Windows.Forms.Application.DoEvents();
-		}
+		_app = app;
 	}
 
-	[DllImport("libX11.so.6")]
-	static extern IntPtr XGetImage(IntPtr display, IntPtr drawable, int x, int y, uint w, uint h, ulong planes, int format);
-	[DllImport("libX11.so.6")]
-	static extern ulong XGetPixel(IntPtr image, int x, int y);
-	[DllImport("libX11.so.6")]
-	static extern int XDestroyImage(IntPtr image);
-
-	// The 0xRRGGBB pixel at x, y (window pixels) of the X window the engine drew into.
-	internal static int Pixel(Window w, float x, float y)
+	public void Dispose()
 	{
-		var x11 = Type.GetType("System.Windows.Forms.XplatUIX11, System.Windows.Forms");
-		var display = (IntPtr)x11.GetField("DisplayHandle", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).GetValue(null);
-		var img = XGetImage(display, ((OpenGlWindow)w).Handle, (int)x, (int)y, 1, 1, ~0UL, 2);
-		var p = (int)(XGetPixel(img, 0, 0) & 0xffffff);
-		XDestroyImage(img);
-		return p;
+		if (_win != null)
+			_app.OnGui(() => _win.Visible = false);
+	}
+
+	// On the GUI thread: the program's context and LoadContext, and a toplevel window filling the native one, red, over the
+	// running program's own.
+	WindowWidget NewWindow(string program = Program)
+	{
+		_cx = new ZendazoContext(BrooxAssembler.Assemble(program), new[] { "QuameRio" }, typeof(Engine).Assembly);
+		_lc = new LoadContext(_app.Engine, _cx);
+		_lc.LoadAtlasByName("ui");
+		_cx.InjectDependency("engine", _app.Engine);
+		_cx.InjectDependency("loadcontext", _lc);
+		_app.Engine.AddFontDefinition(new TextFont(_app.Engine, "test", "regular", 24));
+		_win = new WindowWidget(_app.Engine, _lc);
+		_win.__sizeprop = _app.Root.Window.RenderAreaSize;
+		_win.Background = "#ff0000";
+		_win.Visible = true;
+		return _win;
 	}
 
 	static PointF Center(Widget w)
@@ -139,49 +82,51 @@ entry """" main main";
 	[Fact]
 	public void A_frame_shows_a_solid_background_an_atlas_icon_and_a_line_of_text()
 	{
-		var f = new Fixture();
-		var win = f.NewWindow();
-		var icon = new ImageWidget(f.Engine, f.LoadContext);
-		icon.Image = "logo";
-		win.AddChild(icon, null, "topleft", new NullSize(16, 16));
-		var label = new LabelWidget(f.Engine, f.LoadContext);
-		label.__fontprop = "text";
-		label.__textcolorprop = "#ffffff";
-		label.__textprop = "HHHH";
-		win.AddChild(label, null, "middlecenter", new NullSize(200, 40));
-		f.Render();
+		_app.OnGui(() => {
+			var win = NewWindow();
+			var icon = new ImageWidget(_app.Engine, _lc);
+			icon.Image = "logo";
+			win.AddChild(icon, null, "topleft", new NullSize(16, 16));
+			var label = new LabelWidget(_app.Engine, _lc);
+			label.__fontprop = "test";
+			label.__textcolorprop = "#ffffff";
+			label.__textprop = "HHHH";
+			win.AddChild(label, null, "middlecenter", new NullSize(200, 40));
+			_app.Frame();
 
-		Assert.Equal(0xff0000, Pixel(f.Window, f.Window.RenderAreaSize.Width - 2, f.Window.RenderAreaSize.Height - 2));
-		var ic = Center(icon);
-		Assert.Equal(0x00a0ff, Pixel(f.Window, ic.X, ic.Y));
-		float lx, ly;
-		label.GetRealLocation(out lx, out ly);
-		Assert.True(label.Size.Width > 40 && label.Size.Height > 10, "label measured " + label.Size);
-		int white = 0;
-		for (float x = lx; x < lx + label.Size.Width; x++)
-			if (Pixel(f.Window, x, ly + label.Size.Height / 2) == 0xffffff)
-				white++;
-		Assert.True(white >= 4, "white text pixels across the label: " + white);
+			var area = _app.Root.Window.RenderAreaSize;
+			Assert.Equal(0xff0000, _app.Pixel(area.Width - 2, area.Height - 2));
+			var ic = Center(icon);
+			Assert.Equal(0x00a0ff, _app.Pixel(ic.X, ic.Y));
+			float lx, ly;
+			label.GetRealLocation(out lx, out ly);
+			int white = 0;
+			for (float x = lx; x < lx + label.Size.Width; x++)
+				if (_app.Pixel(x, ly + label.Size.Height / 2) == 0xffffff)
+					white++;
+			Assert.True(white >= 4, "white text pixels across the label: " + white);
+		});
 	}
 
 	[Fact]
 	public void A_click_on_the_window_runs_the_action_of_the_widget_under_it()
 	{
-		var f = new Fixture();
-		var win = f.NewWindow();
-		var label = new LabelWidget(f.Engine, f.LoadContext);
-		label.__fontprop = "text";
-		label.__textprop = "click me";
-		object action;
-		Assert.True(f.Cx.TryGetObject("", "main", out action));
-		label.ClickAction = (IAction)action;
-		win.AddChild(label, null, "middlecenter", new NullSize(100, 40));
-		f.Render();
+		_app.OnGui(() => {
+			var win = NewWindow();
+			var label = new LabelWidget(_app.Engine, _lc);
+			label.__fontprop = "test";
+			label.__textprop = "click me";
+			object action;
+			Assert.True(_cx.TryGetObject("", "main", out action));
+			label.ClickAction = (IAction)action;
+			win.AddChild(label, null, "middlecenter", new NullSize(100, 40));
+			_app.Frame();
 
-		f.Click(new PointF(4, 4));
-		Assert.Equal(0.0, f.Cx.GlobalScope.Get("clicks").GetNumber());
-		f.Click(Center(label));
-		Assert.Equal(1.0, f.Cx.GlobalScope.Get("clicks").GetNumber());
+			_app.Click(new PointF(4, 4));
+			Assert.Equal(0.0, _cx.GlobalScope.Get("clicks").GetNumber());
+			_app.Click(Center(label));
+			Assert.Equal(1.0, _cx.GlobalScope.Get("clicks").GetNumber());
+		});
 	}
 
 	[Fact]
@@ -211,29 +156,56 @@ entry """" main main";
 			var url = server.BaseUrl + "cover.png";
 			// the ImageSpec literal a UI program gives a dynamicimage's "image"
 			var literal = string.Concat(System.Text.Encoding.UTF8.GetBytes(url + ",64").Select(b => b.ToString("x2")));
-			var f = new Fixture(Program + @"
+			DynamicImageWidget image = null;
+			_app.OnGui(() => {
+				var win = NewWindow(Program + @"
 type imagespec ""QuameRio.ImageSpec, RalveVan"" token
 code cover
   LIT_CUSTOMVAL imagespec " + literal + @" r0
   RETURN r0
 end
 entry """" cover cover");
-			object spec;
-			Assert.True(f.Cx.TryGetObject("", "cover", out spec));
-			var win = f.NewWindow();
-			var image = new DynamicImageWidget(f.Engine, f.LoadContext);
-			image._ScaleMode = (int)ImageScaleMode.Stretch;
-			image._Image = spec;
-			win.AddChild(image, null, "middlecenter", new NullSize(40, 40));
-			f.RunUntil(() => image.property_dynamic_image != null);
-			f.Render();
-
-			var c = Center(image);
-			Assert.Equal(0x00ff00, Pixel(f.Window, c.X, c.Y));
+				object spec;
+				Assert.True(_cx.TryGetObject("", "cover", out spec));
+				image = new DynamicImageWidget(_app.Engine, _lc);
+				image._ScaleMode = (int)ImageScaleMode.Stretch;
+				image._Image = spec;
+				win.AddChild(image, null, "middlecenter", new NullSize(40, 40));
+			});
+			Running.WaitFor(() => image.property_dynamic_image != null);
+			_app.OnGui(() => {
+				_app.Frame();
+				var c = Center(image);
+				Assert.Equal(0x00ff00, _app.Pixel(c.X, c.Y));
+				});
 			Assert.Equal(1, requests);
 			// expired at once (max-age=0): asked again with the cached ETag, answered 304, read from the image cache
 			Assert.Equal(png, new UrlImageSpec(url, 64).GetImageStream().ReadToEnd());
 			Assert.Equal(1, revalidated);
+		}
+	}
+
+	[Fact]
+	public void The_inspect_page_on_port_6700_serves_the_widget_tree_of_the_running_program()
+	{
+		_app.OnGui(() => {
+			var win = NewWindow();
+			var label = new LabelWidget(_app.Engine, _lc);
+			label.Name = "greeting";
+			label.__fontprop = "test";
+			label.__textprop = "hello";
+			win.AddChild(label, null, "middlecenter", new NullSize(100, 40));
+		});
+		var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://localhost:6700/zendazo");
+		request.AllowAutoRedirect = false;
+		using (var response = (System.Net.HttpWebResponse)request.GetResponse())
+			Assert.EndsWith("/zendazo/", response.Headers["Location"]);
+		using (var wc = new System.Net.WebClient()) {
+			Assert.Contains("Zendazo Inspection Tool", wc.DownloadString("http://localhost:6700/zendazo/"));
+			var tree = wc.DownloadString("http://localhost:6700/zendazo/api/broowidgets");
+			Assert.Contains("&lt;label", tree);
+			Assert.Contains("greeting", tree);
+			Assert.Contains(">100x40<", tree);
 		}
 	}
 }

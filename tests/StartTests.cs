@@ -1,0 +1,148 @@
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using Base;
+using Eldelin;
+using Eldelin.Client;
+using QuameRio;
+using Xunit;
+using Zendazo;
+
+// The start (013_part): the shipped UI program and its bindings loaded by ZendazoLoader into a window (Xvfb), the
+// RootDesktop of Application.Main acting on what a second start sends over IPC, the backend it hands files to
+// (the running program of the "gui" collection, tests/Running.cs).
+[Collection("gui")]
+public class StartTests
+{
+    static void InitializeBackend()
+    {
+        Running.InitializeBackend();
+    }
+
+    static void WaitFor(Func<bool> done)
+    {
+        Running.WaitFor(done);
+    }
+
+    readonly Running _app;
+
+    public StartTests(Running app)
+    {
+        _app = app;
+    }
+
+    [Fact]
+    public void Main_window_shows_the_branding_and_a_click_on_the_button_runs_its_action()
+    {
+        var cx = _app.Root.LoadContext.ZendazoContext;
+        var label = (LabelWidget)cx.GlobalScope.Get("label").GetObject();
+        var button = (ButtonWidget)cx.GlobalScope.Get("button").GetObject();
+        Assert.Equal("RalveVan", label.property_text);
+        Assert.True(_app.Root.Window.Visible);
+        WaitFor(() => button.Size.Width > 0);
+
+        _app.OnGui(() => {
+            Assert.True(_app.Root.MainWindow.ReallyVisible);
+            float x, y;
+            button.GetRealLocation(out x, out y);
+            x += button.Size.Width / 2;
+            y += button.Size.Height / 2;
+            var hits = RenderHelper.HitTest(_app.Root.Engine.RootRenNode, x, y);
+            Assert.Same(button, hits[0].Widget);
+            TouchNode.DoTouchStart(hits, new TouchStartEvent { X = x, Y = y, Hits = hits });
+            TouchNode.DoTouchDone(hits, new TouchDoneEvent { X = x, Y = y, Hits = hits });
+        });
+        Assert.Equal("Hello!", label.property_text);
+    }
+
+    [Fact]
+    public void Window_messages_of_a_second_start_change_the_running_window()
+    {
+        var w = _app.Root.Window;
+        Assert.False(IPC.SendMessage(_app.Channel + "-nobody", "SHOW"));
+        Assert.True(IPC.SendMessage(_app.Channel, "FULLSCREEN"));
+        WaitFor(() => w.IsFullScreen);
+        Assert.True(IPC.SendMessage(_app.Channel, "TOGGLEFULLSCREEN"));
+        WaitFor(() => !w.IsFullScreen);
+        _app.OnGui(() => w.Hide());
+        Assert.False(w.Visible);
+        Assert.True(IPC.SendMessage(_app.Channel, "SHOW"));
+        WaitFor(() => w.Visible);
+    }
+
+    [Fact]
+    public void Media_files_and_zalsabex_uris_sent_to_the_running_instance_reach_the_backend()
+    {
+        var song = Path.GetFullPath("song.flac");
+        Assert.True(IPC.SendMessage(_app.Channel, "PLAYFILE:" + song));
+        Assert.True(IPC.SendMessage(_app.Channel, "URI:zalsabex://album/42"));
+        var broker = Eldelin.Broker.Modules.Core.Api;
+        WaitFor(() => Array.IndexOf(broker.Received, "open zalsabex://album/42") >= 0);
+        Assert.Contains("open " + song, broker.Received);
+        _app.OnGui(() => _app.Root.OpenFile(new Uri(song).ToString()));
+        Assert.Equal("open " + song, broker.Received[broker.Received.Length - 1]);
+    }
+
+    [Fact]
+    public void Apptype_setting_reaches_the_backend_config()
+    {
+        var apptype = new EldelinSettings("apptype");
+        try {
+            apptype.String = "mobile";
+            InitializeBackend();
+            Assert.Equal(Eldelin.Broker.Api.AppType.Mobile, Eldelin.Broker.Modules.Core.Api.Config.AppType);
+            apptype.String = "appliance";
+            InitializeBackend();
+            Assert.Equal(Eldelin.Broker.Api.AppType.Appliance, Eldelin.Broker.Modules.Core.Api.Config.AppType);
+        }
+        finally {
+            apptype.String = null;
+        }
+    }
+
+    [Fact]
+    public void Selected_language_picks_the_UI_program_of_that_language_and_falls_back_to_english()
+    {
+        var selected = new EldelinSettings("selected_language");
+        var culture = Thread.CurrentThread.CurrentUICulture;
+        try {
+            Thread.CurrentThread.CurrentUICulture = new CultureInfo("fr-FR");
+            string lang;
+            selected.String = "de";
+            Assert.Equal("RalveVan.de.broox", ApplicationCommon.PickLanguageZendazoX(selected, out lang));
+            Assert.Equal("de", lang);
+            selected.String = "xx";
+            Assert.Equal("RalveVan.en.broox", ApplicationCommon.PickLanguageZendazoX(selected, out lang));
+            Assert.Equal("en", lang);
+        }
+        finally {
+            selected.String = null;
+            Thread.CurrentThread.CurrentUICulture = culture;
+        }
+    }
+
+    // Application.Main itself, in a process of its own (its settings and IPC channel in a temporary home).
+    [Fact]
+    public void Unknown_apptype_ends_the_start_with_exit_code_2()
+    {
+        var home = Path.Combine(Path.GetTempPath(), "ralvevan-start-" + Guid.NewGuid().ToString("N"));
+        var settings = Path.Combine(home, "share", "RalveVan", "Settings");
+        Directory.CreateDirectory(settings);
+        File.WriteAllText(Path.Combine(settings, "apptype"), "bogus");
+        var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RalveVan.exe") + "\"") {
+            UseShellExecute = false,
+            RedirectStandardError = true,
+        };
+        psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, "share");
+        psi.EnvironmentVariables["TMPDIR"] = home;
+        using (var p = Process.Start(psi)) {
+            var log = p.StandardError.ReadToEndAsync();
+            Assert.True(p.WaitForExit(60000), "still running");
+            Assert.Contains("Unrecognized apptype 'bogus'", log.Result);
+            Assert.Equal(2, p.ExitCode);
+        }
+    }
+}

@@ -81,10 +81,10 @@ public class Running
             throw error;
     }
 
-    public static void WaitFor(Func<bool> done)
+    public static void WaitFor(Func<bool> done, int ms = 10000)
     {
         var sw = Stopwatch.StartNew();
-        while (!done() && sw.ElapsedMilliseconds < 10000)
+        while (!done() && sw.ElapsedMilliseconds < ms)
             Thread.Sleep(20);
         Assert.True(done(), "timed out");
     }

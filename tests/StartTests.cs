@@ -22,9 +22,9 @@ public class StartTests
         Running.InitializeBackend();
     }
 
-    static void WaitFor(Func<bool> done)
+    static void WaitFor(Func<bool> done, int ms = 10000)
     {
-        Running.WaitFor(done);
+        Running.WaitFor(done, ms);
     }
 
     readonly Running _app;
@@ -143,6 +143,39 @@ public class StartTests
             Assert.True(p.WaitForExit(60000), "still running");
             Assert.Contains("Unrecognized apptype 'bogus'", log.Result);
             Assert.Equal(2, p.ExitCode);
+        }
+    }
+
+    // Application.Main in a process of its own, as a user starts it: the options turn on what they name, and a second
+    // start's -quit ends it.
+    [Fact]
+    public void Started_with_trace_options_it_traces_and_a_second_start_with_quit_ends_it()
+    {
+        var home = Path.Combine(Path.GetTempPath(), "ralvevan-start-" + Guid.NewGuid().ToString("N"));
+        Func<string, ProcessStartInfo> start = args => {
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RalveVan.exe") + "\" " + args) {
+                UseShellExecute = false,
+                RedirectStandardError = true,
+            };
+            psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, "share");
+            psi.EnvironmentVariables["TMPDIR"] = home;
+            return psi;
+        };
+        Directory.CreateDirectory(home);
+        using (var first = Process.Start(start("-perftimers -rendertrace -layouttrace"))) {
+            var log = new System.Text.StringBuilder();
+            first.ErrorDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
+            first.BeginErrorReadLine();
+            Func<string, bool> logged = text => { lock (log) return log.ToString().Contains(text); };
+            WaitFor(() => logged("[quamerio] render ") && logged("[quamerio] layout ") && logged("[pt] "), 60000);
+            using (var second = Process.Start(start("-quit"))) {
+                second.StandardError.ReadToEnd();
+                Assert.True(second.WaitForExit(30000));
+                Assert.Equal(0, second.ExitCode);
+            }
+            Assert.True(first.WaitForExit(30000), "still running after -quit");
+            Assert.Equal(0, first.ExitCode);
+            Assert.True(logged("received QUIT"));
         }
     }
 }

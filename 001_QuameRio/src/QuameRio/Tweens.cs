@@ -141,26 +141,30 @@ public class TweenElastic : Tween
 		}
 	}
 }
-// Overshoots (s = 1.70158) before settling.
+// Overshoots (by s = 1.70158) before settling.
 public class TweenBack : Tween
 {
-	const double S = 1.70158;
 	Tween.TweenType _type;
+	double _s;
 
-	public TweenBack (TweenType t)
+	public TweenBack (TweenType t) : this (t, 1.70158)
+	{
+	}
+	protected TweenBack (TweenType t, double s)
 	{
 		_type = t;
+		_s = s;
 	}
 	public override double GetPos (double time)
 	{
 		switch (_type) {
 		case TweenType.In:
-			return time * time * ((S + 1) * time - S);
+			return time * time * ((_s + 1) * time - _s);
 		case TweenType.Out:
 			--time;
-			return time * time * ((S + 1) * time + S) + 1;
+			return time * time * ((_s + 1) * time + _s) + 1;
 		case TweenType.InOut:
-			double s = S * 1.525;
+			double s = _s * 1.525;
 			time *= 2;
 			if (time < 1)
 				return time * time * ((s + 1) * time - s) / 2;
@@ -172,26 +176,10 @@ public class TweenBack : Tween
 	}
 }
 // A gentler overshoot than TweenBack (s = 1).
-public class TweenBackEase : Tween
+public class TweenBackEase : TweenBack
 {
-	const double S = 1.0;
-	Tween.TweenType _type;
-
-	public TweenBackEase (TweenType t)
+	public TweenBackEase (TweenType t) : base (t, 1.0)
 	{
-		_type = t;
-	}
-	public override double GetPos (double time)
-	{
-		switch (_type) {
-		case TweenType.In:
-			return time * time * ((S + 1) * time - S);
-		case TweenType.Out:
-			--time;
-			return time * time * ((S + 1) * time + S) + 1;
-		default:
-			throw new Exception ("what type of tween is this: " + _type.ToString ());
-		}
 	}
 }
 }

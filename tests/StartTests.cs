@@ -74,14 +74,10 @@ public class StartTests
     }
 
     [Fact]
-    public void Media_files_and_zalsabex_uris_sent_to_the_running_instance_reach_the_backend()
+    public void A_file_uri_given_at_the_start_reaches_the_backend_as_a_path()
     {
         var song = Path.GetFullPath("song.flac");
-        Assert.True(IPC.SendMessage(_app.Channel, "PLAYFILE:" + song));
-        Assert.True(IPC.SendMessage(_app.Channel, "URI:zalsabex://album/42"));
         var broker = Eldelin.Broker.Modules.Core.Api;
-        WaitFor(() => Array.IndexOf(broker.Received, "open zalsabex://album/42") >= 0);
-        Assert.Contains("open " + song, broker.Received);
         _app.OnGui(() => _app.Root.OpenFile(new Uri(song).ToString()));
         Assert.Equal("open " + song, broker.Received[broker.Received.Length - 1]);
     }
@@ -146,10 +142,10 @@ public class StartTests
         }
     }
 
-    // Application.Main in a process of its own, as a user starts it: the options turn on what they name, and a second
-    // start's -quit ends it.
+    // Application.Main in a process of its own, as a user starts it: the options turn on what they name; a second start
+    // hands a relative media file path and a zalsabex:// URI to its backend, and -quit ends it.
     [Fact]
-    public void Started_with_trace_options_it_traces_and_a_second_start_with_quit_ends_it()
+    public void Started_with_trace_options_it_traces_and_second_starts_hand_it_files_and_quit()
     {
         var home = Path.Combine(Path.GetTempPath(), "ralvevan-start-" + Guid.NewGuid().ToString("N"));
         Func<string, ProcessStartInfo> start = args => {
@@ -168,6 +164,15 @@ public class StartTests
             first.BeginErrorReadLine();
             Func<string, bool> logged = text => { lock (log) return log.ToString().Contains(text); };
             WaitFor(() => logged("[quamerio] render ") && logged("[quamerio] layout ") && logged("[pt] "), 60000);
+            foreach (var args in new[] { "song.flac", "zalsabex://album/42" }) {
+                var psi = start(args);
+                psi.WorkingDirectory = home;
+                using (var second = Process.Start(psi)) {
+                    second.StandardError.ReadToEnd();
+                    Assert.True(second.WaitForExit(30000));
+                }
+            }
+            WaitFor(() => logged("[broker] open " + Path.Combine(home, "song.flac")) && logged("[broker] open zalsabex://album/42"));
             using (var second = Process.Start(start("-quit"))) {
                 second.StandardError.ReadToEnd();
                 Assert.True(second.WaitForExit(30000));

@@ -106,17 +106,18 @@ namespace QuameRio {
 
 		/* Wheel and touchpad */
 
-		// Scrolls by (dx, dy). A plain wheel (no phase) moves inside the range; a touchpad gesture may pull past the
+		// Moves the content by (dx, dy), as a finger moving by (dx, dy) does (the callers pass -lines: a wheel turned
+		// down scrolls down). A plain wheel (no phase) moves inside the range; a touchpad gesture may pull past the
 		// ends and bounces back when it ends.
 		public void Swipe(int dx, int dy, WheelPhase? phase) {
 			_anim = 0;
 			UserScroll = true;
 			if (phase == null) {
-				MoveTo(_scrollx ? Clamp(_px + dx, _minx, _maxx) : _px, _scrolly ? Clamp(_py + dy, _miny, _maxy) : _py);
+				MoveTo(_scrollx ? Clamp(_px - dx, _minx, _maxx) : _px, _scrolly ? Clamp(_py - dy, _miny, _maxy) : _py);
 				return;
 			}
 			if (phase == WheelPhase.Began || phase == WheelPhase.Changed) {
-				Pull(dx, dy);
+				Pull(-dx, -dy);
 			}
 			else {
 				Settle();

@@ -1435,6 +1435,7 @@ namespace QuameRio
 			if ( Nodes.Children == null )
 			{
 				Nodes.Children = new RenNode ( this ) ;
+				Nodes.Children.ExtraZ = Thickness ; // as _PostUpdate keeps it: children made after the last update (list rows) stack above
 				if ( Nodes.Self != null )
 				{
 					Nodes.Self.Add ( Nodes.Children ) ;

@@ -1,10 +1,12 @@
 using System;
+using System.Runtime.InteropServices;
 using QuameRio.OpenGL;
 
 namespace QuameRio
 {
 	// 4x4 transform, row-vector convention: v' = v * M (the `M * v` operator below), so `a * b` applies a, then b
 	// (RenderHelper composes `node.Transform * parent`). Memory order m11..m44 is what glUniformMatrix4fv takes untransposed.
+	[StructLayout(LayoutKind.Sequential)]
 	public struct GlMatrix : IComparable<GlMatrix>
 	{
 		public float m11, m12, m13, m14;
@@ -104,15 +106,18 @@ namespace QuameRio
 			return a.CompareTo(b) != 0;
 		}
 
-		public int CompareTo(GlMatrix o)
+		// Element by element in memory order (the fields are sequential); no arrays: batching compares transforms each frame.
+		public unsafe int CompareTo(GlMatrix o)
 		{
-			var a = ToArray();
-			var b = o.ToArray();
-			for (int i = 0; i < a.Length; i++)
+			fixed (float* a = &m11)
 			{
-				var c = a[i].CompareTo(b[i]);
-				if (c != 0)
-					return c;
+				var b = &o.m11;
+				for (int i = 0; i < 16; i++)
+				{
+					var c = a[i].CompareTo(b[i]);
+					if (c != 0)
+						return c;
+				}
 			}
 			return 0;
 		}
@@ -122,11 +127,14 @@ namespace QuameRio
 			return o is GlMatrix && this == (GlMatrix)o;
 		}
 
-		public override int GetHashCode()
+		public unsafe override int GetHashCode()
 		{
 			int h = 17;
-			foreach (var f in ToArray())
-				h = h * 31 + f.GetHashCode();
+			fixed (float* a = &m11)
+			{
+				for (int i = 0; i < 16; i++)
+					h = h * 31 + a[i].GetHashCode();
+			}
 			return h;
 		}
 

@@ -55,21 +55,10 @@ entry """" main main";
 			_app.OnGui(() => _win.Visible = false);
 	}
 
-	// On the GUI thread: the program's context and LoadContext, and a toplevel window filling the native one, red, over the
-	// running program's own.
+	// On the GUI thread: the program's window, over the running program's own (Running.NewWindow).
 	WindowWidget NewWindow(string program = Program)
 	{
-		_cx = new ZendazoContext(BrooxAssembler.Assemble(program), new[] { "QuameRio" }, typeof(Engine).Assembly);
-		_lc = new LoadContext(_app.Engine, _cx);
-		_lc.LoadAtlasByName("ui");
-		_cx.InjectDependency("engine", _app.Engine);
-		_cx.InjectDependency("loadcontext", _lc);
-		_app.Engine.AddFontDefinition(new TextFont(_app.Engine, "test", "regular", 24));
-		_win = new WindowWidget(_app.Engine, _lc);
-		_win.__sizeprop = _app.Root.Window.RenderAreaSize;
-		_win.Background = "#ff0000";
-		_win.Visible = true;
-		return _win;
+		return _win = _app.NewWindow(program, typeof(Engine).Assembly, out _cx, out _lc);
 	}
 
 	static PointF Center(Widget w)

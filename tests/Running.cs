@@ -10,6 +10,7 @@ using Eldelin.Client;
 using QuameRio;
 using Xunit;
 using Zendazo;
+using Zendazo.Tools;
 using Action = System.Action;
 
 // The tests that draw run in one collection over one running program: what Application.Main starts (backend, IPC host on a
@@ -87,6 +88,23 @@ public class Running
         while (!done() && sw.ElapsedMilliseconds < ms)
             Thread.Sleep(20);
         Assert.True(done(), "timed out");
+    }
+
+    // On the GUI thread: a script program's context and LoadContext (the ui atlas) over the running engine, made as
+    // ZendazoLoader makes them, with the font "test"; and a toplevel window filling the native one, red.
+    public WindowWidget NewWindow(string program, Assembly bindings, out Zendazo.Runtime.ZendazoContext cx, out LoadContext lc)
+    {
+        cx = new Zendazo.Runtime.ZendazoContext(BrooxAssembler.Assemble(program), new[] { "QuameRio" }, bindings);
+        lc = new LoadContext(Engine, cx);
+        lc.LoadAtlasByName("ui");
+        cx.InjectDependency("engine", Engine);
+        cx.InjectDependency("loadcontext", lc);
+        Engine.AddFontDefinition(new TextFont(Engine, "test", "regular", 24));
+        var win = new WindowWidget(Engine, lc);
+        win.__sizeprop = Root.Window.RenderAreaSize;
+        win.Background = "#ff0000";
+        win.Visible = true;
+        return win;
     }
 
     // On the GUI thread: draws now, twice (Mesa takes a new window size at a swap, and other tests resize the window).

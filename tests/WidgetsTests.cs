@@ -256,19 +256,10 @@ entry """" menu_ui menu_ui
 		});
 	}
 
-	// On the GUI thread: the program's context and LoadContext, and a toplevel window filling the native one, red.
+	// On the GUI thread: the program's window (Running.NewWindow), bound by this assembly's adapters.
 	WindowWidget NewWindow()
 	{
-		_cx = new ZendazoContext(BrooxAssembler.Assemble(Program), new[] { "QuameRio" }, typeof(WidgetsTests).Assembly);
-		_lc = new LoadContext(_app.Engine, _cx);
-		_lc.LoadAtlasByName("ui");
-		_cx.InjectDependency("engine", _app.Engine);
-		_cx.InjectDependency("loadcontext", _lc);
-		_app.Engine.AddFontDefinition(new TextFont(_app.Engine, "test", "regular", 24));
-		var win = new WindowWidget(_app.Engine, _lc);
-		win.__sizeprop = _app.Root.Window.RenderAreaSize;
-		win.Background = "#ff0000";
-		win.Visible = true;
+		var win = _app.NewWindow(Program, typeof(WidgetsTests).Assembly, out _cx, out _lc);
 		_windows.Add(win);
 		return win;
 	}

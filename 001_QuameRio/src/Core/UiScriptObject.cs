@@ -26,21 +26,15 @@ namespace QuameRio {
 		}
 	}
 
-	// The script global `os`.
+	// The script global `os` (no member of it is used yet).
 	public class OsScriptObject : ScriptObject {
-		readonly Engine _engine;
-
 		public OsScriptObject(Engine engine) {
-			_engine = engine;
 		}
 	}
 
-	// The script global `droo`.
+	// The script global `droo` (no member of it is used yet).
 	public class Droo : ScriptObject {
-		readonly LoadContext _loadcontext;
-
 		public Droo(LoadContext loadcontext) {
-			_loadcontext = loadcontext;
 		}
 	}
 }

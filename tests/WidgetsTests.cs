@@ -441,6 +441,32 @@ entry """" menu_ui menu_ui
 	}
 
 	[Fact]
+	public void A_list_with_more_rows_than_fit_and_no_scroll_handle_takes_hover_the_wheel_and_clicks_on_scrolled_rows()
+	{
+		_app.OnGui(() => {
+			var win = NewWindow();
+			var colors = Get<ZendazoList>("colors");
+			foreach (var c in new[] { "#ffff00", "#00ffff", "#ff00ff", "#ffffff", "#000000", "#808080" })
+				colors.method_add(Value.Make(c));
+			var selection = new Selection(_lc);
+			_cx.GlobalScope.Set("selection", selection);
+			NewList(win, colors);
+			_app.Frame();
+			var p = new PointF(50, 25);
+			Mouse("OnMouseMove", p);
+			_app.Frame();
+			Assert.Equal(0x00ff00, _app.Pixel(p.X, p.Y));
+
+			// one notch: three rows of 30px further down
+			Mouse("OnMouseWheel", p, -120);
+			_app.Frame();
+			Assert.Equal(new[] { 0x00ffff, 0xff00ff, 0xffffff }, new[] { _app.Pixel(p.X, 25), _app.Pixel(p.X, 55), _app.Pixel(p.X, 85) });
+			_app.Click(p);
+			Assert.Equal(new[] { ((IDataSource)colors)[3] }, selection.Cast<object>());
+		});
+	}
+
+	[Fact]
 	public void A_popup_shows_near_its_widget_and_a_click_outside_closes_it_without_reaching_the_widget_under_it()
 	{
 		_app.OnGui(() => {

@@ -1350,7 +1350,7 @@ namespace QuameRio
 			else
 			{
 
-				if ((_scrollindicator == ScrollIndicator.Always) || (_sbhandleshown && _scrollabletotalitemcount > _scrollableviewitemcount))
+				if (_handle != null && ((_scrollindicator == ScrollIndicator.Always) || (_sbhandleshown && _scrollabletotalitemcount > _scrollableviewitemcount)))
 				{
 					ScrollPanel.SetHandlePosition(SB_GetCrossSize(), _handle, BaseThickness, Nodes.Self, _scrollabletotalitemcount, _scrollableviewitemcount, true, _scrolloffset, _overy, h / 2, x, y, w, h, out _handle_y, out _handle_h);
 				}

@@ -125,7 +125,7 @@ public class ColaTests
             Assert.Equal((206, "89", "bytes 8-9/10"), (r.status, r.body, r.headers["Content-Range"]));
 
             r = Fetch(url, "HEAD");
-            Assert.Equal((200, ""), (r.status, r.body));
+            Assert.Equal((200, "", "10"), (r.status, r.body, r.headers["Content-Length"]));
             r = Fetch(url, "POST", form: "x=1");
             Assert.Equal((405, "GET, HEAD"), (r.status, r.headers["Allow"]));
         }

@@ -361,6 +361,7 @@ namespace Cola
                     
                     if (t.Request.Method == HttpMethod.Head)
                     {
+                        t.Response.Headers.ContentLength = datastream.Length;
                         datastream.Close();
                         Respond(t, HttpStatusCode.Ok);
                     }

@@ -130,10 +130,13 @@ public class DesktopTests
         File.SetLastWriteTimeUtc(Path.Combine(dir, "iTunes Library.xml"), DateTime.UtcNow.AddDays(-1));
         File.WriteAllText(Path.Combine(dir, "iTunes Music Library.xml"),
             "<dict>\n\t<key>Location</key><string>file:///home/u/Music/A%20B/c+d.mp3</string>\n" +
-            "\t<key>Name</key><string>x</string>\n\t<key>Location</key><string>file://localhost/Users/u/e.m4a</string>\n</dict>\n");
+            "\t<key>Name</key><string>x</string>\n\t<key>Location</key><string>file://localhost/Users/u/e.m4a</string>\n" +
+            "\t<key>Location</key><string>file://localhost/home/u/Music/Simon%20&#38;%20Garfunkel/07%20Mrs.%20Robinson.mp3</string>\n" +
+            "\t<key>Location</key><string>file://localhost/home/u/Music/Rock%20&amp;%20Roll%20Ain&#39;t.mp3</string>\n</dict>\n");
         var xml = ITunes.GetITunesXmlPath(dir);
         Assert.Equal("iTunes Music Library.xml", Path.GetFileName(xml));
-        Assert.Equal(new[] { "/home/u/Music/A B/c+d.mp3", "/Users/u/e.m4a" }, ITunes.GetPathsFromITunesXml(xml).ToArray());
+        Assert.Equal(new[] { "/home/u/Music/A B/c+d.mp3", "/Users/u/e.m4a", "/home/u/Music/Simon & Garfunkel/07 Mrs. Robinson.mp3",
+            "/home/u/Music/Rock & Roll Ain't.mp3" }, ITunes.GetPathsFromITunesXml(xml).ToArray());
         Directory.Delete(dir, true);
     }
 

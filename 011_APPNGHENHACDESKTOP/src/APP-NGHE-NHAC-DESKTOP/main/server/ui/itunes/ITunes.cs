@@ -81,7 +81,7 @@ namespace Eldelin
 					if (num2 != -1)
 					{
 						num += "<string>".Length;
-						yield return new Uri(input.Substring(num, num2 - num)).LocalPath;
+						yield return new Uri(System.Net.WebUtility.HtmlDecode(input.Substring(num, num2 - num))).LocalPath;
 					}
 				}
 			}

@@ -91,6 +91,11 @@ namespace QuameRio {
     private void Reset() {
       lock (_lock) {
         Log.WriteWarning("[zendazo/imagecache] clearing cache due to corruption");
+        if (_db != null) {
+          var db = _db;
+          _db = null;
+          db.Dispose();
+        }
 
         try {
           Directory.Delete(this._dir, true);

@@ -124,6 +124,8 @@ namespace QuameRio
 		protected override void _Dispose()
 		{
 			base._Dispose();
+			if (_data != null)
+				_data.Changed -= evc_datachanged;
 			_separatorprop.Dispose();
 			_spacingprop.Dispose();
 			_rowheightprop.Dispose();
@@ -746,7 +748,7 @@ namespace QuameRio
 			{
 				Array.Resize(ref _rowheights, count + 16);
 			}
-			if (_data != null)
+			if (_data != null || _rowheights_count != 0)
 			{
 				_rowheights_count = count;
 				int spacing = engine.ConvertToPixels(Math.Max(_spacing, _sepsize));
@@ -1413,7 +1415,7 @@ namespace QuameRio
 			bool first = true;
 
 			int i = 0;
-			bool mode = selection.Contains(o);
+			bool mode = selection.Contains(o2);
 			while (i < _data.Count)
 			{
 				object o3 = ConvertSelectionObject(_data[i++]);

@@ -358,6 +358,13 @@ namespace QuameRio
 			}
 		}
 
+		protected override void _Dispose()
+		{
+			base._Dispose();
+			if (_data != null)
+				_data.Changed -= evc_datachanged;
+		}
+
 		protected override void _Update()
 		{
 			_pegged = 0;
@@ -864,7 +871,7 @@ namespace QuameRio
 					}
 					else if( _GetChildGravity(cp) == "bottomleft" || _GetChildGravity(cp) == "bottomcenter" || _GetChildGravity(cp) == "bottomright" )
 					{
-						y = tt + (h - p.Bottom) - (props.Bottom + c.MeasuredHeight);
+						y = tt + (h - p.TotalHeight) - (props.Bottom + c.MeasuredHeight);
 						pegged.Add( System.Tuple.Create(c, peg, tl, y) );
 					}
 					else
@@ -1082,7 +1089,7 @@ namespace QuameRio
 			bool doingrange = true;
 			int idx = 0;
 
-			bool wassel = selection.Contains(o);
+			bool wassel = selection.Contains(startobject);
 
 			while( idx < _data.Count )
 			{

@@ -654,7 +654,7 @@ namespace QuameRio
                         break;
                     case "fillcenter":
                         {
-                            x = engine.GridFitClosest(x + (w / 2 - size.Width) / 2);
+                            x = engine.GridFitClosest(x + (w - size.Width) / 2);
                             w = size.Width;
                         }
                         break;

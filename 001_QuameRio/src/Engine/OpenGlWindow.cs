@@ -349,6 +349,8 @@ namespace QuameRio {
 
 
     public bool SendKey (KeyEvent ev) {
+			if (KeyPress == null)
+				return false;
 			foreach (KeyPressHandler del in KeyPress.GetInvocationList()) {
 				if ((bool)del.DynamicInvoke(ev))
 					return true;

@@ -86,6 +86,7 @@ public class DataShaderWidget : Widget {
 
     protected override void _Dispose() {
         base._Dispose();
+        if (_data != null) _data.Changed -= evc_datachanged;
         _dataProp.Dispose();
         _dataTexture?.Dispose();
         _dataShader?.Dispose();

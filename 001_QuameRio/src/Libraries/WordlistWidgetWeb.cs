@@ -57,6 +57,8 @@ public class WordlistWidget : LabelBase {
 
     protected override void _Dispose() {
         base._Dispose();
+        if (_data != null) _data.Changed -= evc_datachanged;
+        _data = null;
         _prefixprop.Dispose();
         _suffixprop.Dispose();
         _dataprop.Dispose();

@@ -55,7 +55,7 @@ namespace QuameRio
 			{
 				string line;
 				while ((line = reader.ReadLine()) != null)
-					list.Add(Convert.ToDouble(line));
+					list.Add(Convert.ToDouble(line, CultureInfo.InvariantCulture));
 			}
 
 			double scale = 1.0;
@@ -82,7 +82,7 @@ namespace QuameRio
 			timer.Start();
 
 			var atlases = new Dictionary<string, DeviceTexture>();
-			using (var reader = new StreamReader(open_file(atlasname+"_atlas@"+scale+"x.spec")))
+			using (var reader = new StreamReader(open_file(atlasname+"_atlas@"+scale.ToString(CultureInfo.InvariantCulture)+"x.spec")))
 			{
 				string data;
 				while ((data = reader.ReadLine()) != null)
@@ -96,7 +96,7 @@ namespace QuameRio
 					var h = Convert.ToInt32(split[4]);
 					var alpha = split[5] == "a";
 					var smooth = split[6] == "s";
-					var atlas_scale = Convert.ToDouble(split[7]);
+					var atlas_scale = Convert.ToDouble(split[7], CultureInfo.InvariantCulture);
 					var name = split[8];
 
 					DeviceTexture atlas;

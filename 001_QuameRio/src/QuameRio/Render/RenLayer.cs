@@ -145,7 +145,8 @@ namespace QuameRio
 
 		internal void Discard()
 		{
-			_parent.RemoveLayer(this);
+			if (_parent != null && _parent._layers != null)
+				_parent.RemoveLayer(this);
 			_parent = null;
 			if (_batches != null)
 			{

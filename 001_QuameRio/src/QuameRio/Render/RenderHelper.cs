@@ -424,6 +424,7 @@ namespace QuameRio
 			if (y > node.Bounds.Y + node.Bounds.Height) return;
 
 			int added = 0;
+			transform = node.Transform * transform;
 			
 			if (node.VertexesFilled != 0)
 			{
@@ -545,7 +546,7 @@ namespace QuameRio
 			{
 				foreach (var child in node.Children.ToList())
 				{
-					HitTest(child, node.Transform * transform, x, y, scissor, hits);
+					HitTest(child, transform, x, y, scissor, hits);
 				}
 			}
 		}

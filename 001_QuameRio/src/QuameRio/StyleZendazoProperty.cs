@@ -45,9 +45,7 @@ public struct StyleZendazoProperty : IDisposable
 				return _cache;
 			
 			_iscached = 1;
-			if (_eq == null)
-				_static = null;
-			else
+			if (_eq != null)
 				_static = _eq.Equation.GetStringValue ();
 
 			_cache = Style.GetStyles (_w, _widgettype, _static, null, true);

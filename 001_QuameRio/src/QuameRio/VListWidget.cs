@@ -38,6 +38,8 @@ namespace QuameRio
 
 		protected override void _Dispose() {
 			base._Dispose();
+			if(_data!=null)
+				_data.Changed-=evc_datachanged;
 			_separatorprop.Dispose();
 			_spacingprop.Dispose();
 			_rowheightprop.Dispose();
@@ -182,11 +184,12 @@ namespace QuameRio
 				int rowindex = 0;
 
 				if(_eachrowheightprop.IsSet) {
-					var per_row_height = (int)Math.Round((float)_eachrowheightprop.Value * sf,MidpointRounding.AwayFromZero);
+					int per_row_height;
 
 					while(rowindex < count) {
 						_listscope.Set("row_height_index",rowindex);
 						_eachrowheightprop.ClearCache();
+						per_row_height = (int)Math.Round((float)_eachrowheightprop.Value * sf,MidpointRounding.AwayFromZero);
 
 						accumulated += per_row_height;
 						if(rowindex != 0)

@@ -161,7 +161,7 @@ namespace QuameRio
 
 			if (itemcount == 0) return 0;
 
-			var tmp = ((float)itemcount / (float)_cellwrapcount * (_cellothersize + _cellspace) - _cellspace + _GetWrappingSide(padding));
+			var tmp = ((float)Math.Ceiling((float)itemcount / (float)_cellwrapcount) * (_cellothersize + _cellspace) - _cellspace + _GetScrollingSide(padding));
 
 			return Engine.GridFitUp(tmp);
 		}
@@ -230,6 +230,13 @@ namespace QuameRio
 		{
 			RefreshCellIndexAndData();
 			RequestLayout();
+		}
+
+		protected override void _Dispose()
+		{
+			base._Dispose();
+			if (_data != null)
+				_data.Changed -= evc_datachanged;
 		}
 		
 		protected override void _Update()
@@ -984,7 +991,7 @@ namespace QuameRio
 			 //if o.selected - unselect others, else select others
 			 var go = true;
 			 var i = 0;
-			 var islast = selection.Contains(o);
+			 var islast = selection.Contains(o2);
 			 while (i < _data.Count)
 			 {
 				var oo = ConvertSelectionObject(_data[i++]);

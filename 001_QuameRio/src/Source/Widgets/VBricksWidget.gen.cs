@@ -192,6 +192,10 @@ namespace QuameRio
 		protected override void _Dispose()
 		{
 			base._Dispose();
+			if(_data != null)
+			{
+				_data.Changed -= evc_datachanged;
+			}
 			_cellspacingprop.Dispose();
 			_cellwidthprop.Dispose();
 			_eachcellheightprop.Dispose();
@@ -291,7 +295,7 @@ namespace QuameRio
 				SetMeasureSize(Mezz.Resolve(0, w, Engine), Mezz.Resolve(0, h, Engine));
 				return;
 			}
-			float[] colheights = new float[Math.Max(1, (int)Math.Floor((w.Span + _cellspacing.Width) / (_cellwidth + _cellspacing.Width)))];
+			float[] colheights = new float[Math.Max(1, (int)Math.Floor((w.Span - p.Left - p.Right + _cellspacing.Width) / (_cellwidth + _cellspacing.Width)))];
 			int ci = 0;
 			int row = 0;
 			for(int i = 0; i < datasource; i++)
@@ -333,7 +337,7 @@ namespace QuameRio
 			int childi = 0;
 			if(_cellwidth != 0)
 			{
-				float[] colheights = new float[Math.Max(1, (int)Math.Floor((w + _cellspacing.Width) / (_cellwidth + _cellspacing.Width)))];
+				float[] colheights = new float[Math.Max(1, (int)Math.Floor((w - p.Left - p.Right + _cellspacing.Width) / (_cellwidth + _cellspacing.Width)))];
 				int ci = 0;
 				int row = 0;
 				float curx = x + p.Left;
@@ -425,7 +429,7 @@ namespace QuameRio
 			selection.LastObject = togo;
 			bool state = true;
 			int i = 0;
-			bool contains = selection.Contains(o);
+			bool contains = selection.Contains(togo);
 			while (i < _data.Count)
 			{
 				object datum = ConvertSelectionObject(_data[i++]);

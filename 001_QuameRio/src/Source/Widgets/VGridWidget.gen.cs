@@ -173,6 +173,10 @@ namespace QuameRio
 		protected override void _Dispose()
 		{
 			base._Dispose();
+			if(_data != null)
+			{
+				_data.Changed -= evc_datachanged;
+			}
 			_cellspacingprop.Dispose();
 			_cellsizeprop.Dispose();
 			_selectionobjectprop.Dispose();
@@ -336,7 +340,7 @@ namespace QuameRio
 			selection.LastObject = togo;
 			bool state = true;
 			int i = 0;
-			bool contains = selection.Contains(o);
+			bool contains = selection.Contains(togo);
 			while (i < _data.Count)
 			{
 				object datum = ConvertSelectionObject(_data[i++]);

@@ -527,7 +527,7 @@ namespace QuameRio
                 else
                     c = mix(_c2, _c3, (gray.r - _c2p) / (1.0 - _c2p));
 
-                outputBlendSRGB(vec4(c.rgb, c.a * alpha));
+                outputBlendSRGB(vec4(c.rgb, c.a * c3.a * alpha));
             }
             ";
 

@@ -212,14 +212,14 @@ namespace QuameRio
                 var scrollrange = this.Size.Height - _handle_h - _bar.Drawable.Padding.TotalHeight;
                 y -= (ly + _bar.Drawable.Padding.Top + _handle_h / 2);
                 y = Math.Min (Math.Max (0, y), scrollrange);
-                newscrolloffset = this.Engine.GridFitClosest (y / scrollrange * (_scrollrange - _scrollviewsize));
+                newscrolloffset = scrollrange != 0 ? this.Engine.GridFitClosest (y / scrollrange * (_scrollrange - _scrollviewsize)) : 0;
             }
             else
             {
                 var scrollrange = this.Size.Width - _handle_w - _bar.Drawable.Padding.TotalWidth;
                 x -= (lx + _bar.Drawable.Padding.Left + _handle_w / 2);
                 x = Math.Min (Math.Max (0, x), scrollrange);
-                newscrolloffset = this.Engine.GridFitClosest (x / scrollrange * (_scrollrange - _scrollviewsize));
+                newscrolloffset = scrollrange != 0 ? this.Engine.GridFitClosest (x / scrollrange * (_scrollrange - _scrollviewsize)) : 0;
             }
             if (newscrolloffset >= _scrollrange - _scrollviewsize)
             {
@@ -381,6 +381,8 @@ namespace QuameRio
             else
                 handlepadding = Padding.ZeroPadding;
 
+            if (_handle == null)
+                return;
             if (_scrollrange == 0)
             {
                 _handle.Hide ();

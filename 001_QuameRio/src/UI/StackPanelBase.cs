@@ -54,6 +54,8 @@ namespace QuameRio
 		protected override void _Dispose ()
 		{
 			base._Dispose ();
+			if(_data!=null)
+				_data.Changed-=evc_datachanged;
 			_dataprop.Dispose ();
 		}
 		public object property_data
@@ -248,17 +250,17 @@ namespace QuameRio
 					else if (gravity == "bottomleft")
 					{
 						deltax = margin.Left;
-						deltay = h - (margin.TotalHeight + child.MeasuredHeight);
+						deltay = h - (margin.Bottom + child.MeasuredHeight);
 					}
 					else if (gravity == "bottomcenter")
 					{
 						deltax = Engine.GridFitClosest (margin.Left + w / 2 - offsetx);
-						deltay = h - (margin.TotalHeight + child.MeasuredHeight);
+						deltay = h - (margin.Bottom + child.MeasuredHeight);
 					}
 					else if (gravity == "bottomright")
 					{
 						deltax = w - (margin.Right + child.MeasuredWidth);
-						deltay = h - (margin.TotalHeight + child.MeasuredHeight);
+						deltay = h - (margin.Bottom + child.MeasuredHeight);
 					}
 					child.Layout (x + deltax, y + deltay, child.MeasuredWidth, child.MeasuredHeight, scrolledx, scrolledy, clipx, clipy, clipw, cliph);
 				}

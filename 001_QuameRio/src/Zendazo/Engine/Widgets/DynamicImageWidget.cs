@@ -149,8 +149,25 @@ namespace QuameRio
 			}
 		}
 
+		private void _CancelPendingLoad()
+		{
+			_loadseq++;
+			if (_pending_load != null)
+			{
+				_engine.DynamicImageLoader.CancelLoadImmediate(_pending_load);
+				_pending_load = null;
+			}
+		}
+
 		protected override void _Dispose()
 		{
+			_CancelPendingLoad();
+			_engine.DynamicImageLoader.ReleaseImmediate(_dynimageprop.Value);
+			if (_dynimageprop.Value != null)
+			{
+				_liveimagecount--;
+			}
+
 			base._Dispose();
 
 			_stateprop.Dispose();
@@ -322,6 +339,7 @@ namespace QuameRio
 					RunImageAction(_stateprop.Value.ToString(), null);
 
 					// cancel load/release image
+					_CancelPendingLoad();
 					_engine.DynamicImageLoader.ReleaseImmediate(_dynimageprop.Value);
 					
 					if (_dynimageprop.Value != null)

@@ -54,6 +54,12 @@ namespace QuameRio
 
         static void _Mark(string name)
         {
+            if (__sb == null)
+                __sb = new StringBuilder();
+
+            if (__timers == null)
+                __timers = new Stack<_Timer>();
+
             if (__timers.Count == 0)
             {
                 __sb.AppendLine("  " + name + new string(' ', Math.Max(1, 240 - name.Length - 3 * __timers.Count)) + " ");
@@ -87,6 +93,8 @@ namespace QuameRio
 
         static public void Flush()
         {
+            if (__sb == null)
+                return;
             Log.WriteDebug("\n" + __sb.ToString());
             __sb.Clear();
         }

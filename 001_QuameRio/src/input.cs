@@ -884,6 +884,8 @@ namespace QuameRio
 		protected override void _Dispose()
 		{
 			base._Dispose();
+			if (this._childdata != null)
+				this._childdata.Changed -= this.evc_childdatachanged;
 			_childdataprop.Dispose();
 
 			foreach (var elt in _items)
@@ -970,12 +972,14 @@ namespace QuameRio
 					}
 					else
 					{
-						this._items.RemoveAt(index + this._explicitchildcount);
+						((MenuDataItem)this._items[index + this._explicitchildcount]).ctx.Data = this._childdata[index];
+						index++;
 					}
 				}
 
 				while ((index + this._explicitchildcount) < this._items.Count)
 				{
+					this._items[index + this._explicitchildcount].Dispose();
 					this._items.RemoveAt(index + this._explicitchildcount);
 				}
 			}

@@ -173,6 +173,9 @@ namespace QuameRio {
         protected override void _Dispose()
         {
             base._Dispose();
+            if(_data != null) {
+                _data.Changed -= evc_datachanged;
+            }
             _disabledragprop.Dispose();
             _rowsprop.Dispose();
             _colsprop.Dispose();
@@ -864,7 +867,7 @@ namespace QuameRio {
             // Cover cases where either direction is possible
             // Make it so "frm" is encountered first
             int i = 0;
-            bool origsel = selection.Contains(o);
+            bool origsel = selection.Contains(frm);
             while(i < _data.Count) {
                 var c = ConvertSelectionObject(_data[i++]);
                 if(hitlast) {

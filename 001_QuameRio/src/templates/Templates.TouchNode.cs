@@ -71,6 +71,7 @@ namespace QuameRio {
 				preview(hits[i].Widget);
 				if(ev.Block) { hits.RemoveRange(0, i); break; }
 			}
+			ev.Block = false;
 			i = 0;
 			for(; i < hits.Count; i += 1) {
 				if(ev.Block) { break; }

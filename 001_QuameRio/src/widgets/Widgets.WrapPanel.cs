@@ -69,6 +69,7 @@ namespace QuameRio {
 		}
 
 		protected override void _Dispose() {
+			if(_data != null) { _data.Changed -= evc_datachanged; }
 			base._Dispose();
 			_selectionobjectprop.Dispose();
 			_dataprop.Dispose();
@@ -277,6 +278,7 @@ namespace QuameRio {
 						row = new Row(_spacing);
 						rows.Add(row);
 						i -= 1;
+						displaycount -= 1;
 					}
 				}
 				i += 1;
@@ -437,7 +439,7 @@ namespace QuameRio {
 			// do a range select
 			var looking = true;
 			var i = 0;
-			var selected = selection.Contains(o);
+			var selected = selection.Contains(nlast);
 			while(i < _data.Count) {
 				var so = ConvertSelectionObject(_data[i++]);
 				if(looking) {

@@ -861,6 +861,12 @@ namespace Cola
             if (callback == null)
                 throw new ArgumentNullException("callback");
 
+            if (SynchronizationContext.Current == _cx)
+            {
+                callback(state);
+                return;
+            }
+
             SendOrPostWrapper w = new SendOrPostWrapper
                                     {
                                         Event = new ManualResetEvent(false),

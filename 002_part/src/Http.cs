@@ -340,7 +340,8 @@ namespace Eldelin.Http
                 probe.Stop();
             }
             BoundPort = port;
-            string host = addr == null || addr.Equals(IPAddress.Any) ? "*" : addr.ToString();
+            string host = addr == null || addr.Equals(IPAddress.Any) ? "*" :
+                addr.AddressFamily == AddressFamily.InterNetworkV6 ? "[" + addr + "]" : addr.ToString();
             _listener.Prefixes.Add("http://" + host + ":" + port + "/");
             // HttpListener matches the Host header: loopback is also "localhost"
             if (addr != null && IPAddress.IsLoopback(addr))

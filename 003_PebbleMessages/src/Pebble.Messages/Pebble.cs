@@ -105,6 +105,7 @@ namespace Eldelin.Msg.Pebble
         public void Clear() {
             this._Name = null;
             this._Value = null;
+            this._dynamicmessage = null;
         }
         internal class Singleton {
             private Singleton() {
@@ -337,6 +338,8 @@ namespace Eldelin.Msg.Pebble
             this._PageFaults = 0;
             this._BlockInputs = 0;
             this._BlockOutputs = 0;
+            this._setFlag0 = 0;
+            this._dynamicmessage = null;
         }
         internal class Singleton {
             private Singleton() {
@@ -447,6 +450,8 @@ namespace Eldelin.Msg.Pebble
         public void Clear() {
             this._Name = null;
             this._Count = 0;
+            this._setFlag0 = 0;
+            this._dynamicmessage = null;
         }
         internal class Singleton {
             private Singleton() {
@@ -558,6 +563,7 @@ namespace Eldelin.Msg.Pebble
         public void Clear() {
             this._Name = null;
             this._Log.Clear();
+            this._dynamicmessage = null;
         }
         internal class Singleton {
             private Singleton() {
@@ -773,6 +779,7 @@ namespace Eldelin.Msg.Pebble
             this._Timers.Clear();
             this._HitCounters.Clear();
             this._Loggers.Clear();
+            this._dynamicmessage = null;
         }
         internal class Singleton {
             private Singleton() {

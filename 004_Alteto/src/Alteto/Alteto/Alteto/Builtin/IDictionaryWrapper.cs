@@ -75,7 +75,8 @@ namespace Zendazo.Runtime
             {
                 try
                 {
-                    return _imp[(int)(double)idx];
+                    if (_imp.Contains((int)(double)idx))
+                        return _imp[(int)(double)idx];
                 }
                 catch (KeyNotFoundException)
                 {

@@ -253,7 +253,7 @@ namespace Zendazo.Runtime
                 if (v != null)
                 {
                     var y = v.GetDynamicValue();
-                    if (level > 0 && y is IEnumerable)
+                    if (level > 0 && y is IEnumerable && !(y is string))
                     {
                         _Flatten(level - 1, (IEnumerable)y, ret);
                     }
@@ -453,7 +453,7 @@ namespace Zendazo.Runtime
 
         object IDataSource.this[int idx]
         {
-            get { return subscript_get(idx).GetDynamicValue(); }
+            get { var v = subscript_get(idx); return v == null ? null : v.GetDynamicValue(); }
         }
 
         public int Count

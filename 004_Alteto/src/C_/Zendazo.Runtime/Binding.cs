@@ -200,12 +200,12 @@ namespace Zendazo.Runtime
 				{
 					if (this.IsVarArgs)
 					{
-						if (argnames.Length < this.PositionalParameters.Count)
+						if (argnames.Length < this.PositionalParameters.Count - 1)
 							return false;
-						for (int i = 0; i < this.PositionalParameters.Count; i++)
+						for (int i = 0; i < this.PositionalParameters.Count - 1; i++)
 							if (this.Parameters[i].Name != argnames[i])
 								return false;
-						for (int i = this.PositionalParameters.Count; i < argnames.Length; i++)
+						for (int i = this.PositionalParameters.Count - 1; i < argnames.Length; i++)
 							if (argnames[i] != null)
 								return false;
 						return true;
@@ -267,7 +267,7 @@ namespace Zendazo.Runtime
 			private void AddMethod(Type type, MethodInfo mi)
 			{
 				var pis = mi.GetParameters();
-				var arity = pis.Length;
+				var arity = mi.IsStatic ? pis.Length - 1 : pis.Length;
 				var isvarargs = pis.Length > 0 && pis[pis.Length - 1].GetCustomAttributes(typeof(ParamArrayAttribute), false).Length > 0;
 				foreach (var member in _members)
 				{
@@ -658,7 +658,7 @@ namespace Zendazo.Runtime
 				var getter = exposed.GetPropertyGet(name);
 				if (getter != null)
 					return getter(this, obj);
-				var meth = exposed.GetMethodGroup(name);
+				var meth = (isconstcontext ? exposed.GetConstMethodGroup(name) : null) ?? exposed.GetMethodGroup(name);
 				if (meth != null)
 					return MakeDynamic(new BoundFunction(this, obj, name, isconstcontext, meth));
 				var fallback = exposed.GetFallbackPropertyGet();

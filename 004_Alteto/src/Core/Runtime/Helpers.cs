@@ -259,8 +259,8 @@ namespace Zendazo.Runtime
 
         public static bool Op_eq(double a, string b) { return a == ToNumber(b); }
         public static bool Op_eq(string a, double b) { return ToNumber(a) == b; }
-        public static bool Op_eq(string a, int b) { return b == ToInteger(a); }
-        public static bool Op_eq(int a, string b) { return a == ToInteger(b); }
+        public static bool Op_eq(string a, int b) { return b == ToNumber(a); }
+        public static bool Op_eq(int a, string b) { return a == ToNumber(b); }
 
 
 

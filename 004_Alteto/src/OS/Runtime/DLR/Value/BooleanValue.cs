@@ -33,7 +33,7 @@ namespace Zendazo.Runtime
         }
         public override object GetObject()
         {
-            return new Primitive(typeof(string));
+            return new Primitive(typeof(bool));
         }
 
         #region used by JSInterp

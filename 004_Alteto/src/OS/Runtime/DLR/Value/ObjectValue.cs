@@ -45,7 +45,7 @@ namespace Zendazo.Runtime
 
         internal override bool Op_eq_double(double b)
         {
-            return ((_o == null) == !(b == 0));   //0 == false ? true : false
+            return ((_o != null) == !(b == 0));   //0 == false ? true : false
         }
         internal override bool Op_eq_bool(bool b)
         {

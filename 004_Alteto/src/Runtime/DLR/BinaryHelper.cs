@@ -506,12 +506,12 @@ namespace Zendazo.Runtime
             ms.Write(buf, 0, 16);
         }
 
-        private static byte[] __guidbuf = new byte[16];
         public static Guid ReadGuid(byte[] r, ref int pos)
         {
-            Array.Copy(r, pos, __guidbuf, 0, 16);
+            byte[] guidbuf = new byte[16];
+            Array.Copy(r, pos, guidbuf, 0, 16);
             pos += 16;
-            return new Guid(__guidbuf);
+            return new Guid(guidbuf);
         }
 
         public static void WriteOptionalString(string p, Stream ms)

@@ -12,6 +12,8 @@ namespace Zendazo.Runtime
 			if (o is Value)
 				o = ((Value)o).GetDynamicValue();
 
+			if (o == null) return 0;
+
 			var t = o.GetType();
 
 			if (t == typeof(Value))

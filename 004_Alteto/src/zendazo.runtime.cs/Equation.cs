@@ -172,7 +172,14 @@ namespace Zendazo.Runtime {
 				var origdepcount = _dependencycount;
 				_dependencies = null;
 				_dependencycount = 0;
-				_cache = interp.Run(Scope, Code, ArgList.Empty, "equation");
+				try {
+					_cache = interp.Run(Scope, Code, ArgList.Empty, "equation");
+				}
+				catch {
+					_dependencies = origdeps;
+					_dependencycount = origdepcount;
+					throw;
+				}
 
 				if ((long)_dependencycount * origdepcount < 1000L) {
 					// likely small number of dependencies, just naive search

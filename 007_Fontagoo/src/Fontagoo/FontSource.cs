@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 namespace Fontagoo
@@ -13,7 +14,7 @@ namespace Fontagoo
 			Font font = null;
 			var comboParts = comboName.Split(new[] { '-' });
 			float size;
-			if (comboParts.Length == 2 && float.TryParse(comboParts[0], out size))
+			if (comboParts.Length == 2 && float.TryParse(comboParts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out size))
 			{
 				font = GetFont(comboParts[1], size);
 				if (font == null)

@@ -81,7 +81,7 @@ namespace Harfbuzz
 		// See hb_buffer_add_codepoints() 
 		[DllImport(HB_NATIVE_LIBRARY, CallingConvention = HB_CALLING_CONVENTION)]
 		public static extern void hb_buffer_add_utf8(IntPtr buffer,
-			[MarshalAs(UnmanagedType.LPStr)] string text,
+			[MarshalAs(UnmanagedType.LPUTF8Str)] string text,
 			Int32 text_length,
 			UInt32 item_offset,
 			Int32 item_length);

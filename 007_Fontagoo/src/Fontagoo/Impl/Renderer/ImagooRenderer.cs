@@ -33,19 +33,26 @@ namespace Fontagoo
 
     public void RenderUnderline(uint color, int x1, int x2, int y, int h)
     {
-      int w = x2 - x1;
-      int lines = h;
+      int w = Math.Min(x2, _bmp.Width) - x1;
+      int lines = Math.Min(h, _bmp.Height - y);
+      int bpp = _bmp.Channels == 3 ? 3 : 4;
 
       unsafe
       {
-        byte* p = _bmp.Buffer.Data + x1 * 4 + y * _bmp.Stride;
+        byte* p = _bmp.Buffer.Data + x1 * bpp + y * _bmp.Stride;
 
         for(int yy = 0; yy++ < lines;)
         {
           uint* pp = (uint*)p;
 
           for(int xx = 0; xx++ < w; )
-            *pp++ = color;
+            if(bpp == 4)
+              *pp++ = color;
+            else
+            {
+              byte* q = p + (xx - 1) * 3;
+              q[0] = (byte)color; q[1] = (byte)(color >> 8); q[2] = (byte)(color >> 16);
+            }
 
           p += _bmp.Stride;
         }
@@ -54,19 +61,26 @@ namespace Fontagoo
 
     public void RenderStrike(uint color, int x1, int x2, int y1, int h)
     {
-      int w = x2 - x1;
-      int lines = h;
+      int w = Math.Min(x2, _bmp.Width) - x1;
+      int lines = Math.Min(h, _bmp.Height - y1);
+      int bpp = _bmp.Channels == 3 ? 3 : 4;
 
       unsafe
       {
-        byte* p = _bmp.Buffer.Data + x1 * 4 + y1 * _bmp.Stride;
+        byte* p = _bmp.Buffer.Data + x1 * bpp + y1 * _bmp.Stride;
 
         for(int yy = 0; yy++ < lines;)
         {
           uint* pp = (uint*)p;
 
           for(int xx = 0; xx++ < w;)
-            *pp++ = color;
+            if(bpp == 4)
+              *pp++ = color;
+            else
+            {
+              byte* q = p + (xx - 1) * 3;
+              q[0] = (byte)color; q[1] = (byte)(color >> 8); q[2] = (byte)(color >> 16);
+            }
 
           p += _bmp.Stride;
         }

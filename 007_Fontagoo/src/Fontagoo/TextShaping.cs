@@ -269,7 +269,7 @@ namespace Fontagoo
 			_cachedGlyphs = glyphs as Glyph[];
 			if (_cachedGlyphs == null)
 			{
-				_cachedGlyphs = glyphs.ToList();
+				_cachedGlyphs = (glyphs ?? new Glyph[0]).ToList();
 			}
 			_cachedGlyphScale = scale;
 		}

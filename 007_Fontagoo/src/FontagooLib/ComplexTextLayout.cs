@@ -23,6 +23,8 @@ namespace Fontagoo
     float _extraLineSpacing;
     float _secondLineIndent;
     bool _ellipsifyIfClipped;
+    int _alignedWidth;
+    int _alignedHeight;
 
     uint[] _utf32;
     uint[] _utf32Visual;
@@ -655,7 +657,8 @@ namespace Fontagoo
         if(runsInLine.Count > 0)
         {
           // add if there is room
-          if(lines.Count < MaxLines)
+          if((lines.Count < MaxLines) &&
+             ((lines.Count == 0) || ((ascent + maxFontHeight + lineSpacingPixels) <= _heightAvailable)))
           {
             widthLeft += JustifyWhitespace(spacesInLine, maxWidthSubpixels - widthLeft, maxWidthSubpixels);
 
@@ -723,6 +726,9 @@ namespace Fontagoo
         }
       }
 
+      _alignedWidth = _widthAvailable;
+      _alignedHeight = _heightAvailable;
+
       _cachedLayoutResults = new ComplexTextLayoutResult(
                                                          lines, _regions, glyphCount, underlineCount,
                                                          Math.Min((totalWidthSubpixels + 63) >> 6, _widthAvailable), ascent,
@@ -741,7 +747,7 @@ namespace Fontagoo
       if(_cachedLayoutResults == null)
         Layout();
 
-      if(w == _widthAvailable && h == _heightAvailable)
+      if(w == _alignedWidth && h == _alignedHeight)
         return _cachedLayoutResults;
 
       int v_offset = 0;
@@ -779,6 +785,9 @@ namespace Fontagoo
 
         line.AlignedYOffset = line.YOffset + v_offset;
       }
+
+      _alignedWidth = w;
+      _alignedHeight = h;
 
       return _cachedLayoutResults;
     }

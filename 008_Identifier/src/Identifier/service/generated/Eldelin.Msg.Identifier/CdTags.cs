@@ -280,6 +280,8 @@ namespace Eldelin.Msg.Identifier
             _MediaCount = null;
             _TrackNumber = null;
             _TrackCount = null;
+            _setFlag0 = 0;
+            _dynamicmessage = null;
         }
     }
 }

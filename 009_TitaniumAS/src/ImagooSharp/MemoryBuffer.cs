@@ -49,7 +49,9 @@ namespace Imagoo
 						mstream.Write (buf.Data, 0, rd);
 
 					// and return our constructed MemoryBuffer
-					return mstream.Buffer.Retain ();
+					var result = mstream.Buffer.Retain ();
+					result.Length = (int) mstream.Length;
+					return result;
 				}
 
 			} finally {
@@ -216,7 +218,7 @@ namespace Imagoo
 
 			public override int Read(byte[] buffer, int offset, int count) {
 				if (_pos + count > Length)
-					count = (int) (Length - _pos);
+					count = (int) Math.Max (0L, Length - _pos);
 				_buf.CopyTo (buffer, _pos, offset, count);
 				_pos += count;
 				return count;

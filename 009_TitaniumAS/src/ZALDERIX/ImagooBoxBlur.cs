@@ -492,11 +492,11 @@ namespace Imagoo
 					for (int col = 0; col < w; col++) {
 						byte alpha = p[3];
 						byte newAlpha = (byte)(a + ((alpha * inverse * 257 + 257) >> 16));
-						*p = (byte)(((r + ((*p * inverse * 257 + 257) >> 16)) * newAlpha * 257 + 257) >> 16);
+						*p = (byte)(r + ((*p * inverse * 257 + 257) >> 16));
 						p++;
-						*p = (byte)(((g + ((*p * inverse * 257 + 257) >> 16)) * newAlpha * 257 + 257) >> 16);
+						*p = (byte)(g + ((*p * inverse * 257 + 257) >> 16));
 						p++;
-						*p = (byte)(((b + ((*p * inverse * 257 + 257) >> 16)) * newAlpha * 257 + 257) >> 16);
+						*p = (byte)(b + ((*p * inverse * 257 + 257) >> 16));
 						p++;
 						*p++ = newAlpha;
 					}
@@ -732,8 +732,8 @@ namespace Imagoo
 					PNG.Free (png);
 				}
 			} else if (format == ImageFormat.ZendazoRaw) {
-				int size = width * height * bitsPerPixel / 8;
-				if (data_length < 16 + size) {
+				long size = (long)width * height * bitsPerPixel / 8;
+				if (size < 0 || data_length < 16 + size) {
 					throw new Exception ("broorawdata is too small");
 				}
 				Base.Utils.memcpy (allocFunc (width, height, width, height, bitsPerPixel / 8), new IntPtr (dataptr + 16), new UIntPtr ((ulong)size));

@@ -143,9 +143,9 @@ namespace Imagoo
 
     public static void ToHSL(byte r_, byte g_, byte b_, out double hue, out double saturation, out double lightness)
     {
-      double r = r_;
-      double g = g_;
-      double b = b_;
+      double r = r_ / 255.0;
+      double g = g_ / 255.0;
+      double b = b_ / 255.0;
       hue = 0;
       saturation = 0;
       lightness = 0;
@@ -572,7 +572,7 @@ namespace Imagoo
         {
           for (int x = 0; x < width; x++)
           {
-            if (oldbmp[3] == 0)
+            if (oldbmp[0] == 0)
             {
               *(newbmp++) = 0;
               *(newbmp++) = 0;
@@ -581,9 +581,9 @@ namespace Imagoo
             }
             else
             {
-              *(newbmp++) = *(oldbmp++);
-              *(newbmp++) = *(oldbmp++);
-              *(newbmp++) = *(oldbmp++);
+              *(newbmp++) = *(++oldbmp);
+              *(newbmp++) = *(++oldbmp);
+              *(newbmp++) = *(++oldbmp);
               oldbmp++;
             }
           }
@@ -1086,8 +1086,8 @@ namespace Imagoo
 
     public static unsafe void ComposeGradientOnRGB(byte* s, int s_stride, int s_x, int s_y, int s_w, int s_h, byte* d, int d_stride, int d_x, int d_y, int d_w, int d_h, GradientDirection dir)
     {
-      byte* s_i = s + s_y * s_stride + s_x;
-      byte* d_i = d + d_y * d_stride + d_x;
+      byte* s_i = s + s_y * s_stride + s_x * 3;
+      byte* d_i = d + d_y * d_stride + d_x * 3;
       int x, y;
       switch (dir)
       {
@@ -1099,9 +1099,9 @@ namespace Imagoo
             x = 0;
             for (; x < s_w; x++)
             {
-              *d_i++ = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16));
-              *d_i++ = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16));
-              *d_i++ = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16));
+              *d_i = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16)); d_i++;
+              *d_i = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16)); d_i++;
+              *d_i = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16)); d_i++;
             }
             s_i += (s_stride - s_w * 3);
             d_i += (d_stride - s_w * 3);
@@ -1115,9 +1115,9 @@ namespace Imagoo
             x = 0;
             for (; x < s_w; x++)
             {
-              *d_i++ = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16));
-              *d_i++ = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16));
-              *d_i++ = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16));
+              *d_i = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16)); d_i++;
+              *d_i = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16)); d_i++;
+              *d_i = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16)); d_i++;
             }
             s_i += (s_stride - s_w * 3);
             d_i += (d_stride - s_w * 3);
@@ -1131,12 +1131,14 @@ namespace Imagoo
             y = 0;
             for (; y < s_h; y++)
             {
-              *d_i++ = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16));
-              *d_i++ = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16));
-              *d_i++ = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16));
+              *d_i = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16)); d_i++;
+              *d_i = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16)); d_i++;
+              *d_i = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16)); d_i++;
+              s_i += s_stride - 3;
+              d_i += d_stride - 3;
             }
-            s_i += (s_stride - s_h * 3);
-            d_i += (d_stride - s_h * 3);
+            s_i += 3 - s_h * s_stride;
+            d_i += 3 - s_h * d_stride;
           }
           break;
         case GradientDirection.FromRight:
@@ -1147,12 +1149,14 @@ namespace Imagoo
             y = 0;
             for (; y < s_h; y++)
             {
-              *d_i++ = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16));
-              *d_i++ = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16));
-              *d_i++ = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16));
+              *d_i = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16)); d_i++;
+              *d_i = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16)); d_i++;
+              *d_i = (byte)(*s_i++ + ((((*d_i) * (255 - mult)) * 257 + 257) >> 16)); d_i++;
+              s_i += s_stride - 3;
+              d_i += d_stride - 3;
             }
-            s_i += (s_stride - s_h * 3);
-            d_i += (d_stride - s_h * 3);
+            s_i += 3 - s_h * s_stride;
+            d_i += 3 - s_h * d_stride;
           }
           break;
       }
@@ -1269,11 +1273,11 @@ namespace Imagoo
             {
               byte a = d_i[3];
               byte na = (byte)(div + ((a * (255 - div)) * 257 + 257 >> 16));
-              *d_i = (byte)(grad_r + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
+              *d_i = (byte)((grad_r * div * 257 + 257 >> 16) + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
               d_i++;
-              *d_i = (byte)(grad_g + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
+              *d_i = (byte)((grad_g * div * 257 + 257 >> 16) + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
               d_i++;
-              *d_i = (byte)(grad_b + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
+              *d_i = (byte)((grad_b * div * 257 + 257 >> 16) + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
               d_i++;
               *d_i++ = na;
             }
@@ -1290,11 +1294,11 @@ namespace Imagoo
             {
               byte a = d_i[3];
               byte na = (byte)(div + ((a * (255 - div)) * 257 + 257 >> 16));
-              *d_i = (byte)(grad_r + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
+              *d_i = (byte)((grad_r * div * 257 + 257 >> 16) + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
               d_i++;
-              *d_i = (byte)(grad_g + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
+              *d_i = (byte)((grad_g * div * 257 + 257 >> 16) + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
               d_i++;
-              *d_i = (byte)(grad_b + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
+              *d_i = (byte)((grad_b * div * 257 + 257 >> 16) + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
               d_i++;
               *d_i++ = na;
             }
@@ -1311,11 +1315,11 @@ namespace Imagoo
             {
               byte a = d_i[3];
               byte na = (byte)(div + ((a * (255 - div)) * 257 + 257 >> 16));
-              *d_i = (byte)(grad_r + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
+              *d_i = (byte)((grad_r * div * 257 + 257 >> 16) + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
               d_i++;
-              *d_i = (byte)(grad_g + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
+              *d_i = (byte)((grad_g * div * 257 + 257 >> 16) + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
               d_i++;
-              *d_i = (byte)(grad_b + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
+              *d_i = (byte)((grad_b * div * 257 + 257 >> 16) + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
               d_i++;
               *d_i = na;
               d_i += d_stride - 3;
@@ -1333,11 +1337,11 @@ namespace Imagoo
             {
               byte a = d_i[3];
               byte na = (byte)(div + ((a * (255 - div)) * 257 + 257 >> 16));
-              *d_i = (byte)(grad_r + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
+              *d_i = (byte)((grad_r * div * 257 + 257 >> 16) + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
               d_i++;
-              *d_i = (byte)(grad_g + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
+              *d_i = (byte)((grad_g * div * 257 + 257 >> 16) + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
               d_i++;
-              *d_i = (byte)(grad_b + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
+              *d_i = (byte)((grad_b * div * 257 + 257 >> 16) + (((*d_i) * (255 - div)) * 257 + 257 >> 16));
               d_i++;
               *d_i = na;
               d_i += d_stride - 3;

@@ -46,7 +46,7 @@ namespace Fontagoo {
             fontUnderlinePosition = 0;
             fontUnderlineThickness = 0;
 
-            do {
+            while(runStart < offset + length) {
                 // Find a font face that contains the first character
                 var faceId = _ftFontIds.FirstOrDefault(x => _ftCache.CharacterMapLookup(x, utf32Chars[runStart]) != 0);
                 if(faceId == System.IntPtr.Zero) {
@@ -81,7 +81,7 @@ namespace Fontagoo {
                 runningGlyphCount += run_fontGlyphCount;
 
                 runStart += runLength;
-            } while(runStart < offset + length);
+            }
 
             fontGlyphCount = runningGlyphCount;
 

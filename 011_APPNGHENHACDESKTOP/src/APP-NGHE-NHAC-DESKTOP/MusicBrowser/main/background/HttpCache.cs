@@ -84,6 +84,12 @@ namespace Eldelin
 			lock (_lock)
 			{
 				global::Base.Log.WriteWarning("[httpcache] clearing cache due to corruption");
+				if (_db != null)
+				{
+					Database db = _db;
+					_db = null;
+					db.Dispose();
+				}
 				try
 				{
 					Directory.Delete(_dbpath, true);

@@ -439,7 +439,10 @@ namespace Zalsabex.Analytics
 
 		private Base.JDictionary ch((byte[], Event) x)
 		{
-			return x.Item2.ToJson(_superprops);
+			lock (_lock)
+			{
+				return x.Item2.ToJson(_superprops);
+			}
 		}
 
 		#region IDisposable implementation
@@ -565,7 +568,7 @@ namespace Zalsabex.Analytics
 				foreach (var x in superprops)
 					props[x.Key + ":" + x.Value.Type.ToString()] = x.Value.ToJson();
 			}
-			foreach (var x in this.Properties)
+			foreach (var x in this.Properties.Where(x => x.Value != null && !x.Value.IsNull))
 				props[x.Key + ":" + x.Value.Type.ToString()] = x.Value.ToJson();
 			
 			return new JDictionary { 

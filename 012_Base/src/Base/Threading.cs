@@ -56,7 +56,7 @@ namespace Base
             if (_handlers == null)
                 return;
             lock (_handlers)
-                _handlers.RemoveAll(h => h.Item1 == handler);
+                _handlers.RemoveAll(h => object.Equals(h.Item1, handler));
         }
 
         public void Invoke(Action<T> call)

@@ -205,12 +205,12 @@ namespace Eldelin
 
                     var web_update = (WebUpdate)update;
 
+                    var curname = System.Reflection.Assembly.GetEntryAssembly().Location;
+                    var backupname = curname + "_old";
                     int exitcode = -1;
                     try
                     {
                         Log.WriteInfo("[base/updater] Installing update");
-                        var curname = System.Reflection.Assembly.GetEntryAssembly().Location;
-                        var backupname = curname + "_old";
 
                         if (!File.Exists(backupname))
                             File.Move(curname, backupname);
@@ -236,6 +236,8 @@ namespace Eldelin
                     }
                     catch (Exception e)
                     {
+                        if (!File.Exists(curname) && File.Exists(backupname))
+                            File.Move(backupname, curname);
                         InstallFailed(update, e);
                         return;
                     }
@@ -247,6 +249,8 @@ namespace Eldelin
                     }
                     else 
                     {
+                        if (!File.Exists(curname) && File.Exists(backupname))
+                            File.Move(backupname, curname);
                         InstallFailed(update, new Exception("update installer exited with " + exitcode));
                     }
                 }

@@ -390,7 +390,7 @@ namespace Eldelin
         public static Content ContentFromBytes(byte[] buf, int offset = 0, int count = -1, string contenttype = null)
         {
             if (count == -1)
-                count = buf.Length;
+                count = buf.Length - offset;
             return new BytesContent(buf, offset, count, contenttype);
         }
 

@@ -314,6 +314,8 @@ namespace MusicDb {
       _CreationTime = null;
       _Items.Clear();
       _SyncData = null;
+      _setFlag0 = 0;
+      _dynamicmessage = null;
     }
 
     #endregion

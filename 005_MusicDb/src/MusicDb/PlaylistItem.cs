@@ -151,6 +151,8 @@ namespace MusicDb {
       _TrackId = null;
       _StorageBackendId = null;
       _FileKey = null;
+      _setFlag0 = 0;
+      _dynamicmessage = null;
     }
 
     #endregion

@@ -117,6 +117,8 @@ namespace MusicDb {
       _BrokerId = new System.Guid();
       _PlaylistId = new System.Sooid();
       _Timestamp = (long)0;
+      _setFlag0 = 0;
+      _dynamicmessage = null;
     }
 
     #endregion

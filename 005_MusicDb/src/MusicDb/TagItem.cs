@@ -238,6 +238,8 @@ namespace MusicDb {
       _FileKey = null;
       _TinyFileKey = null;
       _Genre = null;
+      _setFlag0 = 0;
+      _dynamicmessage = null;
     }
 
     #endregion

@@ -188,6 +188,8 @@ namespace Eldelin.Msg.Identifier {
       _WithTrace = null;
       _Collection = null;
       _ReturnTidal = null;
+      _setFlag0 = 0;
+      _dynamicmessage = null;
     }
     internal class Singleton {
       private Singleton() {}
@@ -379,6 +381,8 @@ namespace Eldelin.Msg.Identifier {
       _Metadata.Clear();
       _Pebble = null;
       _Trace = null;
+      _setFlag0 = 0;
+      _dynamicmessage = null;
     }
     internal class Singleton {
       private Singleton() {}
@@ -494,6 +498,8 @@ namespace Eldelin.Msg.Identifier {
       _RequestId = new System.Guid();
       _Toc.Clear();
       _PebbleTrace = null;
+      _setFlag0 = 0;
+      _dynamicmessage = null;
     }
     internal class Singleton {
       private Singleton() {}
@@ -630,6 +636,8 @@ namespace Eldelin.Msg.Identifier {
       _Success = false;
       _TrackTags.Clear();
       _Pebble = null;
+      _setFlag0 = 0;
+      _dynamicmessage = null;
     }
     internal class Singleton {
       private Singleton() {}
@@ -731,6 +739,8 @@ namespace Eldelin.Msg.Identifier {
     public void Clear() {
       _FileId = new Sooid();
       _Tags = null;
+      _setFlag0 = 0;
+      _dynamicmessage = null;
     }
     internal class Singleton {
       private Singleton() {}
@@ -848,6 +858,8 @@ namespace Eldelin.Msg.Identifier {
       _FileId = new Sooid();
       _TrackId = new Sooid();
       _ContentHash = 0;
+      _setFlag0 = 0;
+      _dynamicmessage = null;
     }
     internal class Singleton {
       private Singleton() {}
@@ -964,6 +976,8 @@ namespace Eldelin.Msg.Identifier {
       _ObjectId = new Sooid();
       _ContentHash = 0;
       _ObjectType = null;
+      _setFlag0 = 0;
+      _dynamicmessage = null;
     }
     internal class Singleton {
       private Singleton() {}

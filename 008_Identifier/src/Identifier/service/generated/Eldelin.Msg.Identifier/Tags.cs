@@ -407,6 +407,8 @@ namespace Eldelin.Msg.Identifier
             _ProductCode = null;
             _Label = null;
             _CatalogNumber = null;
+            _setFlag0 = 0;
+            _dynamicmessage = null;
         }
     }
 }

@@ -290,24 +290,7 @@ public class BaseTests
             File.Copy(typeof(WinVersion).Assembly.Location, Path.Combine(dir, "app.exe"));
             File.WriteAllText(Path.Combine(dir, "stale.exe_old"), "");
             Directory.CreateDirectory(Path.Combine(dir, "17"));
-            using (var updates = new UpdateServer())
-            using (var bits = new BitsServer(new JDictionary { { "zalsabex.broker.update_url", updates.UpdateUrl } }))
-            {
-                updates.Publish("stable", MakeRelease(401));
-                var domain = AppDomain.CreateDomain("updater-install", null, AppDomain.CurrentDomain.SetupInformation);
-                try
-                {
-                    domain.ExecuteAssembly(Path.Combine(dir, "app.exe"));
-                    domain.SetData("bits", bits.Url);
-                    domain.SetData("tmpdir", dir);
-                    domain.DoCallBack(InstallInThisDomain);
-                    Assert.Equal("completed", domain.GetData("result"));
-                }
-                finally
-                {
-                    AppDomain.Unload(domain);
-                }
-            }
+            Assert.Equal("completed", Install(dir, MakeRelease(401)));
             Assert.False(File.Exists(Path.Combine(dir, "stale.exe_old")));
             Assert.False(Directory.Exists(Path.Combine(dir, "17")));
             Assert.True(File.Exists(Path.Combine(dir, "app.exe_old")));
@@ -316,6 +299,49 @@ public class BaseTests
         finally
         {
             Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public void Updater_puts_the_program_back_when_the_installer_fails()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "ralvevan-update-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            File.Copy(typeof(WinVersion).Assembly.Location, Path.Combine(dir, "app.exe"));
+            var release = MakeRelease(402);
+            release.Installer = Encoding.UTF8.GetBytes("#!/bin/sh\nexit 3\n");
+            Assert.StartsWith("install failed", Install(dir, release));
+            Assert.True(File.Exists(Path.Combine(dir, "app.exe")));
+            Assert.False(File.Exists(Path.Combine(dir, "app.exe_old")));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    // Publishes the release and runs the updater in an AppDomain whose entry program is dir/app.exe; what it reported.
+    static string Install(string dir, UpdateServer.Release release)
+    {
+        using (var updates = new UpdateServer())
+        using (var bits = new BitsServer(new JDictionary { { "zalsabex.broker.update_url", updates.UpdateUrl } }))
+        {
+            updates.Publish("stable", release);
+            var domain = AppDomain.CreateDomain("updater-install", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.ExecuteAssembly(Path.Combine(dir, "app.exe"));
+                domain.SetData("bits", bits.Url);
+                domain.SetData("tmpdir", dir);
+                domain.DoCallBack(InstallInThisDomain);
+                return (string)domain.GetData("result");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
         }
     }
 

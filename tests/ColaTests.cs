@@ -166,6 +166,8 @@ public class ColaTests
 
         var s = new Server(".");
         Thread loop = null;
+        // a handler runs on the loop: a Send from it runs at once
+        s.RouteExact("/send", t => s.Send(_ => s.Respond(t, HttpStatusCode.Ok, "sent"), null));
         s.RouteAll(t =>
         {
             bool onloop = Thread.CurrentThread == loop;
@@ -189,6 +191,8 @@ public class ColaTests
             }
         }
         Assert.Equal((200, "True True /any/path"), (r.status, r.body));
+        r = Fetch("http://localhost:" + port + "/send");
+        Assert.Equal((200, "sent"), (r.status, r.body));
 
         Thread sent = null;
         s.Send(_ => sent = Thread.CurrentThread, null);

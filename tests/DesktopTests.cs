@@ -68,7 +68,7 @@ public class DesktopTests
             var em = new EventManager(dir);
             em.AddUserId("zalsabex:u1");
             em.SetSuperProperty("app", "ralvevan");
-            em.Report(new Event { Type = "app.start", Properties = { { "tracks", 3 }, { "tags", new[] { "a", "b" } } } });
+            em.Report(new Event { Type = "app.start", Properties = { { "tracks", 3 }, { "tags", new[] { "a", "b" } }, { "genres", (string[])null } } });
 
             server.Code = 503;
             FlushContext.Flush(em);

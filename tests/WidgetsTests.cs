@@ -376,6 +376,13 @@ entry """" menu_ui menu_ui
 			Mouse("OnMouseWheel", p, 120);
 			_app.Frame();
 			Assert.Equal(0x00ff00, _app.Pixel(p.X, p.Y));
+
+			// a scroll bar given a bar and no handle draws its bar
+			var bar = new ScrollBarWidget(_app.Engine, _lc);
+			bar.__barprop = "#808080";
+			win.AddChild(bar, new Padding(10, 0, 0, 120), "topleft", new NullSize(10, 100));
+			_app.Frame();
+			Assert.Equal(0x808080, _app.Pixel(125, 50));
 		});
 	}
 
@@ -396,7 +403,7 @@ entry """" menu_ui menu_ui
 		_app.OnGui(() => {
 			var win = NewWindow();
 			var colors = Get<ZendazoList>("colors");
-			NewList(win, colors);
+			var list = NewList(win, colors);
 			var grid = new GridWidget(_app.Engine, _lc, _cx.GlobalScope);
 			grid.AddCellTemplate(Get<Template<GridCellTemplateInstance>>("cells"));
 			grid.__requested_wrap_count = 2;
@@ -414,6 +421,11 @@ entry """" menu_ui menu_ui
 			colors.method_remove_at(0);
 			_app.Frame();
 			Assert.Equal(new[] { 0x0000ff, 0xffff00, 0xff0000, 0x0000ff, 0xffff00, 0xff0000 }, shown());
+
+			// without data the list has nothing to scroll
+			list._datasourceeq = null;
+			_app.Frame();
+			Assert.Equal(0, list.ScrollableTotalItemCount);
 		});
 	}
 

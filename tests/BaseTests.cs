@@ -11,8 +11,8 @@ using Eldelin;
 using Stubs;
 using Xunit;
 
-// Jobs of 012_Base (EasyHttp, ServiceProxyBase, Updater, MachineId, FIFOThreadPool, ProgressLogger, tool
-// descriptors) and the Base library the other parts rest on. Servers are loopback stand-ins started here.
+// Base's utilities (EasyHttp, ServiceProxyBase, Updater, MachineId, FIFOThreadPool, ProgressLogger, tool
+// descriptors) and the Base library the rest of the program rests on. Servers are loopback stand-ins started here.
 public class BaseTests
 {
     static BaseTests()

@@ -9,7 +9,7 @@ using Cola;
 using Xunit;
 using HttpStatusCode = Eldelin.Http.HttpStatusCode;
 
-// Job 15: the Cola HTTP server framework (002_part/src/Cola.cs) over Eldelin.Http, on loopback.
+// The Cola HTTP server framework (src/Cola/Cola.cs) over Eldelin.Http, on loopback.
 public class ColaTests
 {
     // A request with no automatic redirect; error statuses come back as replies too.

@@ -13,7 +13,7 @@ using Stubs;
 using Xunit;
 using Zalsabex.Analytics;
 
-// Jobs of 011_APPNGHENHACDESKTOP: analytics events (LevelDb queue, events server stand-in), HttpCache, the
+// The desktop client's background parts: analytics events (LevelDb queue, events server stand-in), HttpCache, the
 // iTunes library XML, and ClientSupport's push commands (push channel and upload server stand-ins).
 public class DesktopTests
 {

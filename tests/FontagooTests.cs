@@ -2,7 +2,7 @@ using System.Linq;
 using Fontagoo;
 using Xunit;
 
-// Fontagoo (007/010): FriBidi + HarfBuzz + FreeType over Debian's Noto fonts, laid out and drawn into an Imagoo bitmap.
+// Fontagoo: FriBidi + HarfBuzz + FreeType over Debian's Noto fonts, laid out and drawn into an Imagoo bitmap.
 public class FontagooTests
 {
     static ComplexTextLayout Layout(string text, HorizontalTextAlignment align, int width, int maxLines = 0, bool formatted = false)

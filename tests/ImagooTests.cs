@@ -5,7 +5,7 @@ using Xunit;
 using SD = System.Drawing;
 using SDI = System.Drawing.Imaging;
 
-// Imagoo (009) through Bitmap and Resizer, over the jpegdds / imagescaler stand-in (stubs/jpegdds).
+// Imagoo through Bitmap and Resizer, over the jpegdds / imagescaler stand-in (stubs/jpegdds).
 public class ImagooTests
 {
 	// 32x16: the top-left 16x8 quarter red, the rest blue (finds swapped axes and flipped rows).

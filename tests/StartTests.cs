@@ -11,7 +11,7 @@ using QuameRio;
 using Xunit;
 using Zendazo;
 
-// The start (013_part): the shipped UI program and its bindings loaded by ZendazoLoader into a window (Xvfb), the
+// The start (src/Eldelin/Application.cs): the shipped UI program and its bindings loaded by ZendazoLoader into a window (Xvfb), the
 // RootDesktop of Application.Main acting on what a second start sends over IPC, the backend it hands files to
 // (the running program of the "gui" collection, tests/Running.cs).
 [Collection("gui")]

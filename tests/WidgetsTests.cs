@@ -10,7 +10,7 @@ using Zendazo.Runtime;
 using Zendazo.Tools;
 using RectangleF = System.Drawing.RectangleF;
 
-// The bindings of the tests' own script programs (as 013_part/ui/TypeAdapters.cs binds the shipped one's): a row's or
+// The bindings of the tests' own script programs (as ui/TypeAdapters.cs binds the shipped one's): a row's or
 // a cell's ctx.data.
 public static class TypeAdapter_QuameRio_ListRowItemCtx
 {

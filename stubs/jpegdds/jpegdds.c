@@ -1,6 +1,6 @@
 /*
  * Stand-in for the maker's native image libraries "jpegdds" and "imagescaler" (not to be had).
- * Exports exactly the entry points Imagoo's [DllImport]s declare (009_TitaniumAS/src/TitaniumAS/graphics:
+ * Exports exactly the entry points Imagoo's [DllImport]s declare (src/Imagoo:
  * PNG.cs, JpegDecoder.cs, JpegEncoder.cs, GifDecoder.cs, BmpDecoder.cs, TiffDecoder.cs, NativeUtils.cs),
  * with their signatures, and hands the codec work to Debian's libpng, libjpeg-turbo, giflib, libtiff and
  * libsquish (DXT1). BMP decoding and scaling are plain C here.

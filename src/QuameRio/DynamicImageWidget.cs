@@ -549,13 +549,8 @@ namespace QuameRio
 				if (y < this.Engine.Window.RenderAreaSize.Height) priority = DynamicImageLoadPriority.High; else priority = DynamicImageLoadPriority.Low;
 
 				// a bit of a hack so that we can identify old loads
-				int loadseq = ++_loadseq;
-				
-				if (_pending_load != null)
-				{
-					_engine.DynamicImageLoader.CancelLoadImmediate(_pending_load);
-					_pending_load = null;
-				}
+				_CancelPendingLoad();
+				int loadseq = _loadseq;
 				
 				_pending_load = _engine.DynamicImageLoader.LoadImmediate(_imageprop.Value, priority, img =>
 				{

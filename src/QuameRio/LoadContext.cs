@@ -304,7 +304,7 @@ namespace QuameRio
 
 		public Icon GetIconFromFile(string name, NullSize size = default(NullSize), bool wrap = false, bool premultiplied = false)
 		{
-			string runtime = null;
+			string runtime = name;
 
 			if (name[0] == '~')
 			{

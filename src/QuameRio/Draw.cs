@@ -513,19 +513,19 @@ namespace QuameRio
                                 _op.Vertexes[2].c = color2;
                                 _op.Vertexes[3].c = colorm;
                                 break;
-                            case 3:
+                            case 7:
                                 _op.Vertexes[0].c = colorm;
                                 _op.Vertexes[1].c = color2;
                                 _op.Vertexes[2].c = colorm;
                                 _op.Vertexes[3].c = color1;
                                 break;
-                            case 7:
+                            case 9:
                                 _op.Vertexes[0].c = color2;
                                 _op.Vertexes[1].c = colorm;
                                 _op.Vertexes[2].c = color1;
                                 _op.Vertexes[3].c = colorm;
                                 break;
-                            case 9:
+                            case 3:
                                 _op.Vertexes[0].c = colorm;
                                 _op.Vertexes[1].c = color1;
                                 _op.Vertexes[2].c = colorm;

@@ -184,19 +184,19 @@ namespace QuameRio
                                 _op.Vertexes[2].c = clr2;
                                 _op.Vertexes[3].c = clr3;
                                 break;
-                            case 3:
+                            case 7:
                                 _op.Vertexes[0].c = clr3;
                                 _op.Vertexes[1].c = clr2;
                                 _op.Vertexes[2].c = clr3;
                                 _op.Vertexes[3].c = clr1;
                                 break;
-                            case 7:
+                            case 9:
                                 _op.Vertexes[0].c = clr2;
                                 _op.Vertexes[1].c = clr3;
                                 _op.Vertexes[2].c = clr1;
                                 _op.Vertexes[3].c = clr3;
                                 break;
-                            case 9:
+                            case 3:
                                 _op.Vertexes[0].c = clr3;
                                 _op.Vertexes[1].c = clr1;
                                 _op.Vertexes[2].c = clr3;

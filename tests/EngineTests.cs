@@ -98,6 +98,37 @@ entry """" main main";
 	}
 
 	[Fact]
+	public void A_diagonal_gradient_and_a_tiled_image_file_draw_as_their_drawables_say()
+	{
+		var png = Path.Combine(Path.GetTempPath(), "ralvevan-tests-tile.png");
+		using (var bmp = new Bitmap(4, 4)) {
+			using (var g = Graphics.FromImage(bmp))
+				g.Clear(Color.Lime);
+			bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+		}
+		_app.OnGui(() => {
+			var win = NewWindow();
+			// "3-7": colour1 at the corner where the "2-8" gradient's colour1 edge meets the "6-4" one's (vertex 1)
+			_lc.DrawableCache["test_gradient"] = new GradientColorDrawable(_lc) { __brooonly_MyColor1 = "#ff0000", __brooonly_MyColor2 = "#0000ff", Direction = "3-7" };
+			// a file name without the "~/" prefix is a resource path (here an absolute one)
+			_lc.DrawableCache["test_tile"] = new ImageDrawable(_lc) { __brooonly_Image = png, __brooonly_MyColor = "#ffffff", Gravity = "tiled" };
+			var gradient = new ImageWidget(_app.Engine, _lc);
+			gradient.Image = "test_gradient";
+			win.AddChild(gradient, null, "topleft", new NullSize(64, 64));
+			var tile = new ImageWidget(_app.Engine, _lc);
+			tile.Image = "test_tile";
+			win.AddChild(tile, new Padding(0, 0, 0, 100), "topleft", new NullSize(32, 32));
+			_app.Frame();
+
+			int topright = _app.Pixel(62, 1), bottomleft = _app.Pixel(1, 62);
+			Assert.True(topright >> 16 > 0xc0 && (topright & 0xff) < 0x40, topright.ToString("x6"));
+			Assert.True(bottomleft >> 16 < 0x40 && (bottomleft & 0xff) > 0xc0, bottomleft.ToString("x6"));
+			var c = Center(tile);
+			Assert.Equal(0x00ff00, _app.Pixel(c.X, c.Y));
+		});
+	}
+
+	[Fact]
 	public void A_click_on_the_window_runs_the_action_of_the_widget_under_it()
 	{
 		_app.OnGui(() => {

@@ -44,7 +44,7 @@ namespace Zendazo.Runtime
 
         public bool ContainsKey(K key)
         {
-            return _m._imp.ContainsKey(_binding.MakeDynamic(key));
+            return _m._imp.ContainsKey(Value.MakeDynamic(key));
         }
 
         public void Clear()
@@ -70,7 +70,7 @@ namespace Zendazo.Runtime
         public bool TryGetValue(K key, out V value)
         {
             Value v;
-            if (_m._imp.TryGetValue(_binding.MakeDynamic(key), out v))
+            if (_m._imp.TryGetValue(Value.MakeDynamic(key), out v))
             {
                 value = DynamicMarshal.ObjectToValue<V>(v);
                 return true;
@@ -83,7 +83,7 @@ namespace Zendazo.Runtime
         {
             get
             {
-                var v = _m._imp[_binding.MakeDynamic(key)];
+                var v = _m._imp[Value.MakeDynamic(key)];
                 return DynamicMarshal.ObjectToValue<V>(v);
             }
             set

@@ -58,7 +58,7 @@ namespace Zendazo.Runtime
 
         public int IndexOf(T item)
         {
-            return _l._imp.IndexOf(_binding.MakeDynamic(item));
+            return _l._imp.IndexOf(Value.MakeDynamic(item));
         }
 
         public T this[int index]
@@ -75,7 +75,7 @@ namespace Zendazo.Runtime
 
         public bool Contains(T item)
         {
-            return _l._imp.Contains(_binding.MakeDynamic(item));
+            return _l._imp.Contains(Value.MakeDynamic(item));
         }
 
         public int Count

@@ -291,5 +291,16 @@ entry """" main main");
         Assert.Equal("x", Coerce.ToString(Value.Make("x")));
         Assert.Equal(5.0, Value.MakeDynamic(5).GetNumber());
         Assert.Equal("1765400000000", Helpers.ToString(1765400000000.0));
+        Assert.True(Helpers.Op_lt((object)2.0, (object)"10"));
+    }
+
+    [Fact]
+    public void Script_map_and_list_marshal_to_dictionary_and_list_lookups()
+    {
+        var dict = DynamicMarshal.ObjectToValue<System.Collections.Generic.IDictionary<string, double>>(new ZendazoMap(new[] { "a" }, new[] { Value.Make(1.5) }));
+        Assert.True(dict.ContainsKey("a"));
+        Assert.Equal(1.5, dict["a"]);
+        var list = DynamicMarshal.ObjectToValue<System.Collections.Generic.IList<string>>(new ZendazoList(new[] { Value.Make("x"), Value.Make("y") }));
+        Assert.Equal(1, list.IndexOf("y"));
     }
 }

@@ -60,6 +60,8 @@ namespace Zendazo.Runtime
                 return -1;
             if (left_comparable != null && right_comparable == null)
                 return 1;
+            if (left.GetType() != right.GetType())
+                return Value.MakeDynamic(left).GetNumber().CompareTo(Value.MakeDynamic(right).GetNumber());
 
             return left_comparable.CompareTo(right_comparable);
         }
